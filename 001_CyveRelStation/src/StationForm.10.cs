@@ -52,7 +52,7 @@ namespace CyveRel.Station {
         /// previews[index] must belong to catalog[index]. The PictureBoxes only show these images;
         /// SelectThemeAsync disposes them after this dialog returns.
         /// </summary>
-        private ReadyTheme ShowReadyThemePicker(ReadyTheme[] catalog, IList<Image> previews, Form owner) {
+        private ReadyTheme ShowReadyThemePickerLegacy(ReadyTheme[] catalog, IList<Image> previews, Form owner) {
             using (var dialog = new Form()) {
                 dialog.Text = T("Готовые макеты"); dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
                 dialog.MaximizeBox = false; dialog.MinimizeBox = false; dialog.ShowInTaskbar = false;

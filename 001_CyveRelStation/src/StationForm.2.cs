@@ -487,7 +487,7 @@ namespace CyveRel.Station
             finally { connect.Enabled = true; }
         }
 
-        private async void PrinterChanged(object sender, EventArgs args)
+        private async void PrinterChangedLegacy(object sender, EventArgs args)
         {
             if (loading) return;
             // While the request runs, loading is true, so selection events raised meanwhile return
@@ -498,7 +498,7 @@ namespace CyveRel.Station
             finally { loading = false; }
         }
 
-        private async void PaperChanged(object sender, EventArgs args)
+        private async void PaperChangedLegacy(object sender, EventArgs args)
         {
             if (loading || paper.SelectedItem == null) return;
             loading = true; try { await RequestNoContent("POST", "/api/selection", JsonText(new Dictionary<string, object> { { "paper", paper.SelectedItem } })); UpdatePrinterAndPaper(); UpdateJobActions(); }

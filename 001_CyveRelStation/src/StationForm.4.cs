@@ -407,7 +407,7 @@ namespace CyveRel.Station
             message.Text = settingsNotice.Text;
         }
 
-        private async void SyncClick(object sender, EventArgs args)
+        private async void SyncClickLegacy(object sender, EventArgs args)
         {
             SetBusy(true, T("Обновляем список съемок…"));
 
@@ -1131,7 +1131,7 @@ namespace CyveRel.Station
 
         }
 
-        private async Task RunBatch(string action, List<Job> selected, Func<Job, Task<string>> operation, string completion)
+        private async Task RunBatchLegacy(string action, List<Job> selected, Func<Job, Task<string>> operation, string completion)
 
         {
 

@@ -49,7 +49,7 @@ internal sealed partial class StationForm : Form {
         public AutoPrintEvent[] events { get; set; }
     }
 
-    private async void LanguageChanged(object sender, EventArgs args) {
+    private async void LanguageChangedLegacy(object sender, EventArgs args) {
         await LoadAll();
     }
 

@@ -109,7 +109,7 @@ internal sealed partial class StationForm : Form {
         return source;
     }
 
-    private static async Task<byte[]> ReadResponse(WebResponse response, CancellationToken token) {
+    private static async Task<byte[]> ReadResponseLegacy(WebResponse response, CancellationToken token) {
         using (response)
         using (Stream stream = response.GetResponseStream())
         using (CancellationTokenRegistration registration = token.Register(delegate { response.Close(); })) {
@@ -139,7 +139,9 @@ internal sealed partial class StationForm : Form {
             : "Станция CyveRel временно недоступна."), error);
     }
 
-    private async Task<string> Request(string route, string method = "GET", object body = null) {
+    private Task<string> Request(string route, string method = "GET", object body = null) => SendRequest(route, method, body);
+
+    private async Task<string> RequestLegacy(string route, string method = "GET", object body = null) {
         using (CancellationTokenSource timeout = RequestCancellation(route)) {
             CancellationToken token = timeout.Token;
             try {
@@ -168,7 +170,7 @@ internal sealed partial class StationForm : Form {
         }
     }
 
-    private async Task<Image> RequestImage(string route, object body = null) {
+    private async Task<Image> RequestImageLegacy(string route, object body = null) {
         using (CancellationTokenSource timeout = RequestCancellation(route)) {
             CancellationToken token = timeout.Token;
             try {
@@ -288,7 +290,7 @@ internal sealed partial class StationForm : Form {
         return thumbnail;
     }
 
-    private async void LoadThumbnails(Job[] items) 
+    private async void LoadThumbnailsLegacy(Job[] items) 
     {
         var jobModes = new List<string>();
         var keys = new HashSet<string>();
@@ -436,7 +438,7 @@ internal sealed partial class StationForm : Form {
         }
     }
 
-    private async Task RefreshPrinters(bool onlyWhenIdle = false) {
+    private async Task RefreshPrintersLegacy(bool onlyWhenIdle = false) {
         try {
             if (onlyWhenIdle && (loading || HasOpenDropdown())) return;
             string raw = await Request("/api/printers");
@@ -612,7 +614,7 @@ internal sealed partial class StationForm : Form {
         if (autoPrintProgress.Height != height) autoPrintProgress.Height = height;
     }
 
-    private async Task RefreshAutoPrintStatus() {
+    private async Task RefreshAutoPrintStatusLegacy() {
         try {
             AutoPrintStatus status = AutoPrintStatus.FromJson(await Request("/api/auto_print/status"));
             // A reply without an activation id leaves the status empty, unless a mode change is in
@@ -666,7 +668,7 @@ internal sealed partial class StationForm : Form {
         finally { suppressSettingsEvents = false; }
     }
 
-    private async Task PersistSettings(bool enableAutoPrint) {
+    private async Task PersistSettingsLegacy(bool enableAutoPrint) {
         Settings settings = new Settings {
             language = savedSettings.language ?? "ru",
             printer = Convert.ToString(printer.SelectedItem),
@@ -707,7 +709,7 @@ internal sealed partial class StationForm : Form {
         }
     }
 
-    private async Task RefreshConnection() {
+    private async Task RefreshConnectionLegacy() {
         string raw = await Request("/api/connection");
         var item = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(raw);
         stationConnected = (bool)item["connected"];
@@ -736,7 +738,7 @@ internal sealed partial class StationForm : Form {
         if (!editing && !string.IsNullOrEmpty(code.Text)) code.Clear();
     }
 
-    private async Task RefreshJobs() {
+    private async Task RefreshJobsLegacy() {
         int generation = modelGeneration;
         try {
             string query = "?view=station~campaign=" + Uri.EscapeDataString(campaignFilter.SelectedItem == null ? "all" : Convert.ToString(campaignFilter.SelectedItem)) + "~sort=" + Uri.EscapeDataString(sortOrder.SelectedItem == null ? "editor" : Convert.ToString(sortOrder.SelectedItem));
