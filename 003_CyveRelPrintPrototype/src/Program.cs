@@ -351,4 +351,33 @@ namespace CyveRel.PrintPrototype
             }
         }
     }
+
+    static class Program
+    {
+        private static int Main(string[] args)
+        {
+            try
+            {
+                if (args.Length >= 3 && args[0] == "render")
+                {
+                    var photos = new string[args.Length - 3];
+                    for (int index = 0; index < photos.Length; index++) photos[index] = Path.GetFullPath(args[index + 3]);
+                    LegacyRenderer.Render(Path.GetFullPath(args[1]), photos, Path.GetFullPath(args[2]));
+                    return 0;
+                }
+                if (args.Length == 2 && args[0] == "calibration")
+                {
+                    Calibration.Render(args[1]);
+                    return 0;
+                }
+                Console.Error.WriteLine("Usage: render <template.json> <output.png> <photo> [photo…] (1–4 photos) | calibration <output.png>");
+                return 2;
+            }
+            catch (Exception error)
+            {
+                Console.Error.WriteLine(error.Message);
+                return 1;
+            }
+        }
+    }
 }
