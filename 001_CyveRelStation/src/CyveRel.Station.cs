@@ -482,5 +482,9 @@ namespace CyveRel.Station
         {
             return new Label { Text = text, AutoSize = true, Font = new Font("Segoe UI Semibold", 10F), Margin = new Padding(0, 8, 0, 4) };
         }
+
+        private void ShowUpdate(StationUpdateManifest manifest, bool checkedNow) { SetAvailableUpdate(manifest); }
+
+        private Task RefreshAsync() { PollTimerTick(poll, EventArgs.Empty); return Task.FromResult(0); }
     }
 }

@@ -34,6 +34,7 @@ namespace CyveRel.Station {
                 // ошибки локального сервера.
                 ApplySettings(savedSettings);
             }
+            await RefreshCloud();
         }
 
         private async Task RefreshCloud() {

@@ -13,9 +13,10 @@ namespace CyveRel.Station
         {
             // The default name is session-local; the variable can override it.
             var mutexName = Environment.GetEnvironmentVariable("CYVEREL_STATION_MUTEX") ?? @"Local\CyveRel.Station";
-            var sid = WindowsIdentity.GetCurrent().User.Value;
+            var user = CurrentUser();
+            var sid = user != null ? user.Value : Environment.UserName;
             var security = new EventWaitHandleSecurity();
-            security.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User, EventWaitHandleRights.FullControl, AccessControlType.Allow));
+            if (user != null) security.AddAccessRule(new EventWaitHandleAccessRule(user, EventWaitHandleRights.FullControl, AccessControlType.Allow));
             bool openWaitHandleCreated;
             // Created before the mutex check so a second copy can reach the same event; the user's
             // SID in the name keeps each user's signal separate.
@@ -49,6 +50,16 @@ namespace CyveRel.Station
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Mono has no user SID (NotImplementedException); null there leaves the wait handle's
+        /// default security and names the signal after the user name.
+        /// </summary>
+        private static SecurityIdentifier CurrentUser()
+        {
+            try { return WindowsIdentity.GetCurrent().User; }
+            catch (NotImplementedException) { return null; }
         }
     }
 }

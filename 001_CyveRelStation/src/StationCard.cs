@@ -36,12 +36,23 @@ namespace CyveRel.Station
                 Math.Max(0f, Height - scale));
             // Radius grows with DPI, so 144 DPI gives 18.
             using (var path = StationPalette.RoundRectangle(rect, 12f * scale))
-            using (var fill = new SolidBrush(Color.White))
-            using (var stroke = new Pen(StationPalette.Border, scale))
+            using (var fill = new SolidBrush(SurfaceColor))
+            using (var stroke = new Pen(BorderColor, scale))
             {
                 e.Graphics.FillPath(fill, path);
                 e.Graphics.DrawPath(stroke, path);
             }
+        }
+
+        internal Color SurfaceColor { get; set; } = Color.White;
+
+        internal Color BorderColor { get; set; } = StationPalette.Border;
+
+        internal void SetSurfaceTones(Color surface, Color border)
+        {
+            SurfaceColor = surface;
+            BorderColor = border;
+            Invalidate();
         }
     }
 }

@@ -12,6 +12,12 @@ using Microsoft.Win32;
 
 namespace CyveRel.Station {
     internal sealed partial class StationForm : Form {
+        private static readonly Color clForeground = StationPalette.Chocolate, clMuted = StationPalette.Muted, clGuest = StationPalette.Canvas, clSurface = Color.White;
+        // Headings use this colour too, so it is the palette's dark outline colour, not the light card border.
+        private static readonly Color clBorder = StationPalette.Chocolate, clAccent = StationPalette.Coral, clAccentSoft = Color.FromArgb(255, 237, 182);
+        private Form wizard;
+        private Font uiFont { get { return Font; } }
+
         /// <summary>
         /// Loads the theme catalogue, lets the user pick one theme, and returns it with its overlay
         /// as base64 PNG. Returns null if the owner closed during the downloads or the picker was
@@ -104,7 +110,8 @@ namespace CyveRel.Station {
                 var back = new StationButton { Text = T("Назад"), Left = 22, Width = 112, Height = 34 };
                 var next = new StationButton { Text = T("Далее"), Left = 364, Width = 112, Height = 34, Primary = true };
                                 dialog.Controls.AddRange(new Control[] { progress, caption, body, dots, back, next });
-                                var physicalPaper = false;
+                                var selectedPrinter = Array.Find(printers, IsSelectedPrinter);
+                                var physicalPaper = selectedPrinter != null && !selectedPrinter.isVirtual && paper.SelectedItem != null;
                 var verified = new CheckBox { Text = T("Я напечатал этот тестовый макет как обычный фотопринтер и увидел бумажную пробу"), AutoSize = false, Width = 360, Height = 48, ForeColor = clForeground };
                 // The test-print confirmation is tied to this printer and paper pair, e.g.
                 // "P1||10x15". Changing either one no longer matches the stored value, so the box
@@ -122,7 +129,7 @@ namespace CyveRel.Station {
                 var eventChoice = new StationComboBox { Width = body.ClientSize.Width - body.Padding.Horizontal, Height = 24 };
                 // This is a copy of the main event filter's items. The main filter only changes
                 // through selectEvent, when a step-5 button is used.
-                foreach (StationComboOption option in campaignFilter.Items) eventChoice.Items.Add(option);
+                foreach (CampaignOption option in campaignFilter.Items) eventChoice.Items.Add(option);
                 // With no event chosen, the main filter is left as it was.
                 Action selectEvent = () => { if (eventChoice.SelectedItem != null) campaignFilter.SelectedItem = eventChoice.SelectedItem; };
                 var step = 0;

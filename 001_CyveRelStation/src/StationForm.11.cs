@@ -19,6 +19,8 @@ internal sealed partial class StationForm : Form
         finally { checkingUpdate = false; if (!IsDisposed) checkUpdates.Enabled = !loading && !downloadingUpdate; }
     }
 
+    private void ShowUpdateDownloadProgress(int percent) { ShowUpdateProgress(percent); }
+
     private async void OnInstallUpdateClick(object? sender, EventArgs args)
     {
         if (loading || downloadingUpdate || availableUpdate == null || InstallUpdate == null) return;

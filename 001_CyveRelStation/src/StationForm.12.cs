@@ -35,15 +35,15 @@ internal sealed partial class StationForm : Form {
   }
   private async void ConfirmSelected(object sender, EventArgs args){
     if(loading)return;
-    // Only photo jobs in these statuses are confirmed. Any other selected rows are counted as
+    // Only jobs that can be marked printed are confirmed. Any other selected rows are counted as
     // skipped in the prompt.
-    var selected=SelectedJobs(job=>job.kind=="photo"&&(job.status=="sent"||job.status=="retry"||job.status=="queued"||job.status=="processing"||job.status=="done"||job.status=="failed"));
+    var selected=SelectedJobs(CanMarkPrinted);
     if(selected.Count==0)return;
     if(selected.Exists(job=>job.requiresPrintCheck)&&!ConfirmPrintCheck())return;
     // Skipped count is selected rows minus eligible jobs. For example, 5 rows with 3 eligible
     // shows 3 and 2.
     if(MessageBox.Show(T("Подтверждаете, что все эти бумажные отпечатки вышли из принтера?\nКоличество: ")+selected.Count+T("\nПропущено по статусу или PDF: ")+(jobs.SelectedItems.Count-selected.Count),"CyveRel",MessageBoxButtons.OKCancel,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.OK)return;
-    await RunBatch(T("Подтверждено отпечатков"),selected,job=>Request("/api/jobs/"+Uri.EscapeDataString(job.id)+"/printed","POST"),"");
+    await RunBatch(T("Подтверждено отпечатков"),selected,MarkJobPrinted,"");
   }
   /// <summary>
   /// Runs the operation one job at a time and stops at the first failure. For example, a failure on

@@ -105,6 +105,10 @@ namespace CyveRel.Station
             await LoadThumbnails(currentJobs);
         }
 
+        private readonly StationConfig config = new StationConfig();
+
+        private Task RefreshFromStation() { return LoadStation(); }
+
         private void ThumbnailPollTick(object sender, EventArgs args)
         {
             // While the window is hidden instead of closed, the timer keeps ticking, but
@@ -130,6 +134,8 @@ namespace CyveRel.Station
         {
             return job.canDelete;
         }
+
+        private static bool IsDeletable(Job job) { return CanDelete(job); }
 
         private Task<string> DeleteJob(Job job)
         {
@@ -182,7 +188,11 @@ namespace CyveRel.Station
             public string errorCode { get; set; }
         }
 
-        private sealed class Paper { public string name { get; set; } }
+        private sealed class Paper { public string name { get; set; }
+            public string key { get; set; }
+            public double width { get; set; }
+            public double height { get; set; }
+        }
 
         private sealed class Printer
         {
@@ -191,6 +201,7 @@ namespace CyveRel.Station
             public bool isVirtual { get; set; }
             public string status { get; set; }
             public int queuedJobs { get; set; }
+            public bool isDefault { get; set; }
         }
 
         private sealed class AutoPrintPolicy
@@ -233,6 +244,7 @@ namespace CyveRel.Station
             public string scaleMode { get; set; }
             public decimal offsetXmm { get; set; }
             public decimal offsetYmm { get; set; }
+            public string language { get; set; }
         }
 
         private sealed class Job
@@ -262,6 +274,13 @@ namespace CyveRel.Station
             public bool canCancelSpool { get; set; }
             public string spoolCancelRequestedAt { get; set; }
             public string spoolCancelState { get; set; }
+            public string kind { get; set; }
+            public string routeId { get; set; }
+            public string printMode { get; set; }
+            public EditorPage editorPage { get; set; }
+            public string editorMode { get; set; }
+            public string[] files { get; set; }
+            public int revision { get; set; }
         }
 
         private sealed class StorageStatus
@@ -309,6 +328,16 @@ namespace CyveRel.Station
             public string templatePhotoLayer { get; set; }
             public string layoutSource { get; set; }
             public object templateLayout { get; set; }
+        }
+
+        private sealed class EditorPage
+        {
+            public string mode { get; set; }
+        }
+
+        private sealed class StationConfig
+        {
+            internal Task EnsureAsync() { return Task.FromResult(0); }
         }
     }
 }

@@ -20,6 +20,10 @@ internal sealed partial class StationForm : Form {
         public string preset { get; set; }
         public string overlayUrl { get; set; }
         public string previewUrl { get; set; }
+        public string category { get; set; }
+        public string title { get; set; }
+        public string badge { get; set; }
+        public string description { get; set; }
     }
     private sealed class ReadyThemes {
         public ReadyTheme[] data { get; set; }

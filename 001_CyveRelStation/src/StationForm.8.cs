@@ -14,7 +14,7 @@ namespace CyveRel.Station
 {
     sealed partial class StationForm : Form
     {
-        async Task<Image> RequestImage(string route, object body)
+        async Task<Image> RequestImage(string route, object body = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(new Uri(baseUri, route));
             request.Headers["X-Print-Key"] = key;
@@ -67,7 +67,7 @@ namespace CyveRel.Station
                 }
             }
         }
-        async void LoadThumbnails(Job[] items)
+        async Task LoadThumbnails(Job[] items)
         {
             // Only one pass runs at a time. Calls made while a pass is running are dropped, not
             // queued.
@@ -154,7 +154,7 @@ namespace CyveRel.Station
                 SetBusy(false, null);
             }
         }
-        async Task RefreshPrinters(bool onlyWhenIdle)
+        async Task RefreshPrinters(bool onlyWhenIdle = false)
         {
             // This reference is compared after the awaits to detect settings saved while the
             // requests ran.

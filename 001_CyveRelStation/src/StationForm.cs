@@ -402,7 +402,7 @@ internal sealed partial class StationForm : Form {
                 throw new InvalidOperationException(T("Не удалось проверить связь с программой печати."));
 
             string raw = await Request("/api/settings");
-            Settings settings = Settings.FromJson(raw);
+            Settings settings = json.Deserialize<Settings>(raw);
             // The connection is refreshed before settings are applied, because the status text
             // depends on stationConnected.
             await RefreshConnection();
@@ -616,7 +616,7 @@ internal sealed partial class StationForm : Form {
 
     private async Task RefreshAutoPrintStatusLegacy() {
         try {
-            AutoPrintStatus status = AutoPrintStatus.FromJson(await Request("/api/auto_print/status"));
+            AutoPrintStatus status = json.Deserialize<AutoPrintStatus>(await Request("/api/auto_print/status"));
             // A reply without an activation id leaves the status empty, unless a mode change is in
             // progress. In that case up to 4 more polls, 500 ms apart, wait about 2 s for the new
             // worker. If none reports, the previous status stays.
@@ -629,7 +629,7 @@ internal sealed partial class StationForm : Form {
                 // before presenting locally saved state without a worker status.
                 for (int attempt = 0; attempt < 4; attempt++) {
                     await Task.Delay(500);
-                    status = AutoPrintStatus.FromJson(await Request("/api/auto_print/status"));
+                    status = json.Deserialize<AutoPrintStatus>(await Request("/api/auto_print/status"));
                     if (status.activationId != string.Empty) {
                         autoPrintStatus = status;
                         break;
@@ -687,9 +687,9 @@ internal sealed partial class StationForm : Form {
         settings.folderProfile = savedSettings.folderProfile;
         // Saving and starting a worker can exceed 20 seconds on a slow CyveRel; never
         // restore an old checkbox state merely because the HTTP reply was late.
-        var raw = await Request("/api/settings/save", "POST", settings.ToJson(false));
+        var raw = await Request("/api/settings/save", "POST", settings);
         // The controls are refreshed from the reply, not from the values sent.
-        settings = Settings.FromJson(raw);
+        settings = json.Deserialize<Settings>(raw);
         await RefreshConnection();
         ApplySettings(settings);
         UpdatePrintModeUi();
@@ -700,7 +700,7 @@ internal sealed partial class StationForm : Form {
         suppressSettingsEvents = true;
         // Each step fails on its own, so the connection and status are still refreshed if
         // reloading settings fails.
-        try { ApplySettings(Settings.FromJson(await Request("/api/settings"))); } catch { }
+        try { ApplySettings(json.Deserialize<Settings>(await Request("/api/settings"))); } catch { }
         finally {
             suppressSettingsEvents = false;
             try { await RefreshConnection(); } catch { }
@@ -746,7 +746,7 @@ internal sealed partial class StationForm : Form {
             // Results for an older model generation are discarded.
             if (generation != modelGeneration) return;
             // Jobs are ordered by routeId where present, otherwise by id.
-            Virtual = Job.ArrayFromJson(raw).OrderBy(item => item.routeId == null ? JoinId(item.id) : JoinId(item.routeId)).ToArray();
+            Virtual = json.Deserialize<Job[]>(raw).OrderBy(item => item.routeId == null ? JoinId(item.id) : JoinId(item.routeId)).ToArray();
             // This call is not awaited. Its own generation check drops its results if the jobs
             // reload again.
             LoadThumbnails(Virtual);
@@ -757,5 +757,54 @@ internal sealed partial class StationForm : Form {
         finally { AutoClearBusy(); }
     }
 
+    private int modelGeneration;
+
+    private Job[] Virtual { get { return currentJobs; } set { currentJobs = value; } }
+
+    private void AutoClearBusy() { }
+
+    private void PositionAutoToast() { FitAutoPrintProgress(); }
+
+    private static string JoinId(string id) { return id; }
+
+    private static string thumbKey(string id, int index, int revision, string file, string mode) {
+        return id + "|" + index + "|" + revision + "|" + file + "|" + mode;
+    }
+
+    private static object DictValue(Dictionary<string, object> values, string name, object fallback) {
+        return values.ContainsKey(name) ? values[name] : fallback;
+    }
+
+    private static string DictValue(Dictionary<string, object> values, string name, string fallback) {
+        return (string)DictValue(values, name, (object)fallback);
+    }
+
+    private static double DictDouble(Dictionary<string, object> values, string name, double fallback) {
+        return values.ContainsKey(name) ? Convert.ToDouble(values[name]) : fallback;
+    }
+
+    private static class API {
+        internal const string OkKey = "ok";
+
+        internal static bool TryParse(string text, out JsonValue value) {
+            try { value = new JsonValue(new JavaScriptSerializer().DeserializeObject(text)); return true; }
+            catch (ArgumentException) { value = null; return false; }
+        }
+    }
+
+    private sealed class JsonValue {
+        private readonly object value;
+
+        internal JsonValue(object value) { this.value = value; }
+
+        internal JsonValue this[string name] {
+            get {
+                var values = value as Dictionary<string, object>;
+                return new JsonValue(values != null && values.ContainsKey(name) ? values[name] : null);
+            }
+        }
+
+        internal bool? Bool { get { return value as bool?; } }
+    }
 }
 }

@@ -270,5 +270,7 @@ namespace CyveRel.Station
             // replaced by its translation. When no key matched anywhere, it equals value.
             return output.ToString();
         }
+        internal static string CategoryTitle(string category){return category;}
+        internal static System.Drawing.Font LatinFont(System.Drawing.Font font,string family){return font;}
     }
 }

@@ -62,7 +62,7 @@ namespace CyveRel.Station
                 base.OnLayout(e);
                 return;
             }
-            var scale = DeviceDpi / 96f;
+            var scale = LayoutDpi() / 96f;
             // Top padding takes half the spare height, at least 2. Height 40 with PreferredHeight
             // 20 gives 10.
             Padding = new Padding(
@@ -72,6 +72,19 @@ namespace CyveRel.Station
                 2);
             base.OnLayout(e);
         }
+
+        /// <summary>
+        /// Mono lacks Control.DeviceDpi (MissingMethodException when the reading method is
+        /// compiled), so there the 96 DPI baseline is used.
+        /// </summary>
+        private int LayoutDpi()
+        {
+            try { return DeviceDpiOf(this); }
+            catch (MissingMethodException) { return 96; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int DeviceDpiOf(Control control) { return control.DeviceDpi; }
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
