@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace CyveRel.Station
@@ -449,7 +450,7 @@ namespace CyveRel.Station
             SetBusy(false);
             try
             {
-                var result = await JsonObject(await Api("POST", "/api/diagnostics"));
+                var result = json.Deserialize<Dictionary<string, object>>(await Request("/api/diagnostics", "POST"));
                 string path = Str(result, "reportPath");
                 message.Text = path == "" ? T("Диагностика создана.") : string.Format(T("Диагностика создана: {0}"), path);
                 // Explorer is opened with the report selected only when the reported file exists.
@@ -512,7 +513,9 @@ namespace CyveRel.Station
             catch (Exception error) { ShowError(error); } finally { loading = false; }
         }
 
-        private async void TestSheetClick(object sender, EventArgs args)
+        private void TestSheetClick(object sender, EventArgs args) { TestSheetClicked(sender, args); }
+
+        private async void TestSheetClickLegacy(object sender, EventArgs args)
         {
             if (printers.Length == 0 || printer.SelectedItem == null || paper.SelectedItem == null)
             { message.Text = T("Выберите принтер и бумагу."); return; }
@@ -527,7 +530,9 @@ namespace CyveRel.Station
             finally { testSheet.Enabled = true; }
         }
 
-        private async void ToggleAutoPrintClick(object sender, EventArgs args)
+        private void ToggleAutoPrintClick(object sender, EventArgs args) { ToggleAutoPrint(sender, args); }
+
+        private async void ToggleAutoPrintClickLegacy(object sender, EventArgs args)
         {
             bool originallyEnabled = autoPrint.Checked;
             // Turning auto-print off asks first. Declining puts the box back to checked.
@@ -539,6 +544,22 @@ namespace CyveRel.Station
             try { await RequestNoContent("POST", "/api/auto-print", JsonText(new Dictionary<string, object> { { "enabled", !originallyEnabled } })); autoPrint.Checked = !originallyEnabled; UpdatePrinterAndPaper(); }
             catch (Exception error) { ShowError(error); }
             finally { autoPrint.Enabled = true; }
+        }
+
+        private TextBox pairing { get { return code; } }
+
+        private Task LoadState() { return LoadStation(); }
+
+        private void UpdatePrinterAndPaper() { UpdatePrintModeUi(); }
+
+        private string JsonText(Dictionary<string, object> values) { return json.Serialize(values); }
+
+        private Task RequestNoContent(string method, string route, string body) { return Request(route, method, json.DeserializeObject(body)); }
+
+        private static string Str(Dictionary<string, object> values, string name)
+        {
+            object value;
+            return values != null && values.TryGetValue(name, out value) && value != null ? Convert.ToString(value) : "";
         }
     }
 }

@@ -128,7 +128,9 @@ namespace CyveRel.Station
 
         }
 
-        private void LaunchGuideClick(object sender, EventArgs args)
+        private void LaunchGuideClick(object sender, EventArgs args) { ShowWizard(false); }
+
+        private void LaunchGuideClickLegacy(object sender, EventArgs args)
 
         {
 
@@ -250,11 +252,7 @@ namespace CyveRel.Station
 
                     WindowState = FormWindowState.Maximized;
 
-                    if (galleryButton.Enabled && ResumeCampaignButton(galleryEvents))
-
-                        galleryButton.PerformClick();
-
-                    else SwitchCampaign(tabs.TabPages[0]);
+                    SelectSection(true);
 
                 };
 
@@ -293,9 +291,9 @@ namespace CyveRel.Station
 
                     back.Visible = step > 0; next.Visible = step < 4; close.Text = step == 4 ? T("Готово") : T("Закрыть");
 
-                    if (step == 0) action(T("Открыть Автоматизацию"), delegate { SwitchCampaign(tabs.TabPages[1]); });
+                    if (step == 0) action(T("Открыть Автоматизацию"), delegate { SelectSection(false); });
 
-                    else if (step == 1) action(selectedPrinter == null ? T("Выбрать принтер") : T("Принтер выбран: ") + selectedPrinter.displayName, delegate { SwitchCampaign(tabs.TabPages[1]); });
+                    else if (step == 1) action(selectedPrinter == null ? T("Выбрать принтер") : T("Принтер выбран: ") + selectedPrinter.name, delegate { SelectSection(false); });
 
                     else if (step == 2) action(T("Открыть согласованную бумагу"), delegate { OpenPrintPaperPicker(); });
 
@@ -469,11 +467,13 @@ namespace CyveRel.Station
             // read. On any failure the list is emptied rather than left stale.
             try { Directory.CreateDirectory(StateDirectory); await LoadPrinters(); await RefreshState(); await RefreshStorage(); SetBusy(false, T("Очередь обновлена.")); }
 
-            catch (Exception error) { RenderJobs(new Job[0]); SetBusy(false, LocalizeException(error)); }
+            catch (Exception error) { currentJobs = new Job[0]; RenderJobs(); SetBusy(false, LocalizeException(error)); }
 
         }
 
-        private async void JobSelected(object sender, EventArgs args)
+        private void JobSelected(object sender, EventArgs args) { SelectedIndexChanged(sender, args); }
+
+        private async void JobSelectedLegacy(object sender, EventArgs args)
 
         {
 
@@ -489,7 +489,7 @@ namespace CyveRel.Station
 
                 await RefreshState();
 
-                if (tabs.SelectedTab == settingsTab)
+                if (settingsTab.Visible)
 
                 {
 
@@ -599,20 +599,15 @@ namespace CyveRel.Station
             try
             {
                 SetBusy(true, T("Проверяем обновления…"));
-                var manifest = await Controllers.StationSignedFiles.ParseStationManifest(
-                    await Controllers.StationSigned.CheckStationUpdate(
-                        settingsUrl.Text, settingsToken.Text), StationVersion, Library.Admin, Library.Sha256);
+                var manifest = await StationUpdates.CheckAsync(lifetime.Token);
+                if (!StationUpdates.IsNewer(manifest)) manifest = null;
                 // The form may have closed while the check was awaited.
                 if (IsDisposed) return;
-                // Recorded only after the manifest was fetched and parsed. Failures go to the
-                // catch without marking.
-                StationUpdates.MarkChecked();
                 SetAvailableUpdate(manifest);
                 SetBusy(false, manifest == null ? T("Эта версия уже актуальна") : T("Найдено обновление ") + manifest.version);
                 if (manifest == null)
                     MessageBox.Show(this, T("Эта версия уже актуальна."), StationTitle,
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
-                else StationUpdates.Show(this);
             }
             catch (Exception error)
             {
@@ -639,14 +634,14 @@ namespace CyveRel.Station
                 installUpdate.Enabled = false;
                 installUpdate.Text = T("Скачиваем…");
                 updateStatusText.Text = T("Скачиваем обновление…");
-                await StationUpdates.DownloadAndVerify(manifest.version, manifest);
+                var file = await StationUpdates.DownloadAsync(manifest, new Progress<int>(), lifetime.Token); await StationUpdates.VerifyInstallerAsync(file, manifest, lifetime.Token);
                 preparingUpdate = false;
                 updateBanner.Visible = false;
                 updateStatusText.Text = T("Обновление проверено. Устанавливаем…");
                 // The form closes right after Install, so the status line stays visible for at
                 // least 400 ms.
                 await Task.Delay(400);
-                StationUpdates.Install(manifest.version, manifest.sha256, Controllers.StationSigned.GetReceivedMsiPath(manifest.version), true);
+                await InstallUpdate(file);
                 Close();
             }
             catch (Exception error)
@@ -739,7 +734,9 @@ namespace CyveRel.Station
 
 
 
-        private async Task RefreshArchive()
+        private Task RefreshArchive() { return RefreshArchiveAsync(); }
+
+        private async Task RefreshArchiveLegacy()
         {
             if (loading || refreshingArchive) return;
             var selectionKey = ArchiveSelectionKey();
@@ -888,7 +885,9 @@ namespace CyveRel.Station
             }
         }
 
-        private async Task RefreshStorage(bool force = false)
+        private Task RefreshStorage(bool force = false) { return RefreshStorageAsync(force); }
+
+        private async Task RefreshStorageLegacy(bool force = false)
         {
             // force skips the in-flight guard. A stale result is then dropped by the id check.
             if (storageRefreshing && !force) return;
@@ -896,7 +895,7 @@ namespace CyveRel.Station
             try
             {
                 var id = ++storageRefreshId;
-                var result = await Controllers.StationStorage.StorageStatus(settings, settingsUrl.Text, settingsToken.Text, StorageDirectory(), API, Library.UriWithinOrigin);
+                var result = await Controllers.StationStorage.StorageStatus(settings, settingsUrl.Text, settingsToken.Text, StorageDirectory(), Library.UriWithinOrigin);
                 if (!IsDisposed && id == storageRefreshId)
                 {
                     storageStatus = result.status;
@@ -919,7 +918,9 @@ namespace CyveRel.Station
             }
         }
 
-        private async Task ClearScoped(string scope, string eventKey)
+        private Task ClearScoped(string scope, string eventKey) { return ClearCampaign(scope, eventKey); }
+
+        private async Task ClearScopedLegacy(string scope, string eventKey)
         {
             // With no filter selection, an empty CampaignOption is passed.
             var campaign = (CampaignOption)campaignFilter.SelectedItem ?? new CampaignOption();
@@ -943,7 +944,7 @@ namespace CyveRel.Station
         {
             // Picks the first spool job that can be cancelled and has no cancellation requested
             // yet.
-            var active = currentJobs.FirstOrDefault(item => item.kind == "spool" && item.actions.cancel && !item.cancellationRequested);
+            var active = currentJobs.FirstOrDefault(item => item.kind == "spool" && item.canCancelSpool && String.IsNullOrEmpty(item.spoolCancelRequestedAt));
             if (active == null || MessageBox.Show(this, T("Отправленное в Windows задание будет отменено, только если оно ещё остановлено в очереди."), StationTitle, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             try
             {
@@ -966,7 +967,7 @@ namespace CyveRel.Station
 
             // Destructive only when every selected job allows cleanup. Such a deletion also
             // removes journal entries and asks for a second confirmation.
-            var label = T("Будут удалены ") + CurrentSelection().Length + T(" локальных фотографий. Облачные задания не меняются."); var destructive = CurrentSelection().All(item => item.actions.cleanup);
+            var label = T("Будут удалены ") + CurrentSelection().Length + T(" локальных фотографий. Облачные задания не меняются."); var destructive = CurrentSelection().All(item => item.canDelete);
 
             // Deletion is refused unless every selected job is delivery_canceled.
             if (jobs.SelectedItems.Cast<ListViewItem>().Any(item => ((Job)item.Tag).status != "delivery_canceled"))
@@ -981,7 +982,7 @@ namespace CyveRel.Station
 
             // Only files inside the storage folder may be deleted, and only while that folder
             // exists. A null result stops the remaining deletions.
-            foreach (var item in selected) { SetBusy(true, T("Удаляем файлы ") + selected.ToList().IndexOf(item) + " / " + selected.Length + T("…")); var result = await Controllers.StationActions.DeleteSelection(item, destructive, file => Directory.Exists(StorageDirectory()) && Library.IsWithin(StorageDirectory(), file), API); if (result == null) return; storageStatus = null; }
+            foreach (var item in selected) { SetBusy(true, T("Удаляем файлы ") + selected.ToList().IndexOf(item) + " / " + selected.Length + T("…")); var result = await Controllers.StationActions.DeleteSelection(item, destructive, file => Directory.Exists(StorageDirectory()) && Library.IsWithin(StorageDirectory(), file)); if (result == null) return; storageStatus = null; }
 
             await RefreshArchive();
             await RefreshState(); SetBusy(false, T("Выбранная очередь удалена."));
@@ -1030,7 +1031,7 @@ namespace CyveRel.Station
                 if (selected.Length == 0) throw new InvalidOperationException("Сначала выберите задание.");
 
                 // Every selected job must allow a plain retry, or none are submitted.
-                if (CurrentSelection().Any(item => !item.actions.retry)) throw new InvalidOperationException(T("Обычную повторную печать можно запустить только для выбранных завершённых, непечатавшихся отказом заданий. Для отказа/частичной печати используйте её кнопку."));
+                if (CurrentSelection().Any(item => !item.canRetry)) throw new InvalidOperationException(T("Обычную повторную печать можно запустить только для выбранных завершённых, непечатавшихся отказом заданий. Для отказа/частичной печати используйте её кнопку."));
 
                 SetBusy(true, T("Создаём спокойные запросы повторной печати…"));
 
@@ -1115,7 +1116,7 @@ namespace CyveRel.Station
 
                 // Every selected job must allow confirmPrinted. This only updates the record and
                 // prints nothing.
-                if (selected.FirstOrDefault(item => !item.actions.confirmPrinted) != null) throw new InvalidOperationException("Напечатанным можно отметить только картиночное задание с повреждённой квитанцией отправки. Не используйте этот вариант после электронного отказа.");
+                if (selected.FirstOrDefault(item => !item.canMarkPrinted) != null) throw new InvalidOperationException("Напечатанным можно отметить только картиночное задание с повреждённой квитанцией отправки. Не используйте этот вариант после электронного отказа.");
 
                 if (MessageBox.Show(this, "Операция восстановит только электронную запись состояния и больше ничего не печатает.", StationTitle, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
 
@@ -1137,7 +1138,7 @@ namespace CyveRel.Station
 
             // Any bulk job, or more than one job, counts as a bulk batch. The copies field stays
             // editable only for a single non-bulk job with noTimer checked.
-            batchCancel.Reset(); var bulk = selected.Count > 1 || selected.Any(item => item.jobType == "bulk");
+            batchCancel.Reset(); var bulk = selected.Count > 1 || selected.Any(item => item.kind == "bulk");
 
             copies.Enabled = !bulk && noTimer.Checked;
 
@@ -1173,6 +1174,30 @@ namespace CyveRel.Station
             EnsureAutomaticPrinting();
 
         }
+
+        private const string StationTitle = "CyveRel";
+
+        private static string LocalizeException(Exception error) { return T(error.Message); }
+
+        private Job[] CurrentSelection() { return SelectedJobs(item => true).ToArray(); }
+
+        private Task RefreshState() { return RefreshJobs(); }
+
+        private Task LoadPrinters() { return RefreshPrinters(false); }
+
+        private Task RefreshStationStatus() { return RefreshConnection(); }
+
+        private void PrintTest(object sender, EventArgs args) { TestSheetClicked(sender, args); }
+
+        private void OpenPrintPaperPicker() { SelectSection(false); paper.Focus(); paper.DroppedDown = true; }
+
+        private void UpdateAutomaticPrintingControls() { UpdatePrintModeUi(); }
+
+        private int archiveRefreshId { get { return archiveRefreshVersion; } set { archiveRefreshVersion = value; } }
+
+        private bool suppressSync { get { return updatingCampaigns; } set { updatingCampaigns = value; } }
+
+        private bool suppressArchiveUpdate { get { return suppressSettingsEvents; } set { suppressSettingsEvents = value; } }
 
     }
 
