@@ -88,6 +88,7 @@ namespace CyveRel.Station {
             // Applies a size set before the handle existed.
             if (CardSize > 0) ApplySpacing();
         }
+        internal Image GridImage { get; set; }
     }
 
     /// <summary>The View choice with a grid of up to three by three cells.</summary>
