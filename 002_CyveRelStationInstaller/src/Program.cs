@@ -262,7 +262,7 @@ internal static class Program
             foreach (var item in new[] {
                     "CyveRel Station.exe",
                     "CyveRel.StationServer.exe",
-                    @"bin\CyveRel.PrintPrototype.exe" })
+                    Path.Combine("bin", "CyveRel.PrintPrototype.exe") })
                 if (!File.Exists(Path.Combine(stagingDir, item)))
                     throw new IOException("Неполный установочный пакет: " + item);
 
@@ -365,8 +365,7 @@ internal static class Program
     private static void CreateShortcut(string shortcutPath, string target)
     {
         // Late-bound WScript.Shell COM object. ",0" uses the first icon in the target executable.
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = target;
         shortcut.WorkingDirectory = InstallDir;
