@@ -50,7 +50,7 @@ namespace CyveRel.StationServer
 
         static Dictionary<string, object> Caption(int x, int y, string color)
         {
-            return new Dictionary<string, object> { { "TextSource", 8 }, { "Text", "" }, { "Position", x + "," + y }, { "FontFamily", "Arial" }, { "FontSize", 18 }, { "FontStyle", 0 }, { "FontColor", color } };
+            return new Dictionary<string, object> { { "TextSource", 8 }, { "Text", "" }, { "Position", x + "," + y }, { "FontFamily", "Arial" }, { "FontSize", 24 }, { "FontStyle", 0 }, { "FontColor", color } };
         }
 
         static Dictionary<string, object> Preset(string preset)
@@ -197,7 +197,7 @@ namespace CyveRel.StationServer
             return new Dictionary<string, object> {
                 { "Width", landscape ? 1800 : 1200 }, { "Height", landscape ? 1200 : 1800 }, { "BackgroundColor", "White" },
                 { "BakingPictures", new object[] { Picture(windows[0].X, windows[0].Y, windows[0].Width, windows[0].Height) } },
-                { "BakingTexts", new object[] { Caption(windows[1].X + 30, windows[1].Y + 40, ColorTranslator.ToHtml(theme.frame)) } }
+                { "BakingTexts", new object[] { Caption(windows[1].X + 30, windows[1].Y + 40, ColorTranslator.ToHtml(theme.frame.GetBrightness() < 0.5f ? theme.frame : theme.accent)) } }
             };
         }
 

@@ -140,6 +140,7 @@ namespace CyveRel.StationServer
             {
                 var job = Station.FindJob(id);
                 Station.Flags(job);
+                if (job.status == "rendering") throw new ApiError(409, Program.Busy);
                 if (!job.canDelete) throw new ApiError(409, "Можно удалить только задание, которое ещё не передано Windows.");
                 // The import records stay, so a deleted photo is never imported again.
                 Station.RemoveJob(job);
