@@ -71,9 +71,7 @@ bool ChooseAutoPrintPlan(AutoPrintPreview plan,out string eventKey,out string mo
   var newOnly=new RadioButton{Text=T("Только новые задания"),Checked=true,AutoSize=true,Dock=DockStyle.Fill,Margin=new Padding(0,1,0,3)};
   var backlog=new RadioButton{AutoSize=true,Dock=DockStyle.Fill,Margin=new Padding(0,1,0,3)};
   var autoHint=new Label{Dock=DockStyle.Fill,ForeColor=StationPalette.Muted,Margin=new Padding(0,5,0,0)};
-  // The count adds the pending and attempt-waiting jobs of the selected event, or is 0 with no
-  // selection.
-  Action update=delegate{AutoPrintEvent selected=eventPicker.SelectedItem as AutoPrintEvent;int waiting=selected==null?0:selected.includedPending+selected.includedAttemptWaiting;lbl.Text="Ожидают печати: "+waiting;backlog.Text="Включая накопленные задания ("+waiting+")";};
+  Action update=new AutoPrintEventBindings{events=eventPicker,count=lbl,backlog=backlog,autoHint=autoHint}.UpdateButtons;
   eventPicker.SelectedIndexChanged+=delegate{update();};update();
   grid.Controls.Add(newOnly,0,5);grid.Controls.Add(backlog,0,6);grid.Controls.Add(autoHint,0,7);
   // Any result other than OK returns false with eventKey and mode left null. The picker always has
@@ -107,7 +105,7 @@ void ShowFolderSourceDialog(FolderStatus state){
   var previewState=new StationButton{Name="folderPreviewState",Text=T("Обновляем превью…"),AutoSize=true,Compact=true,Dock=DockStyle.Fill};
   previewState.ForeColor=StationPalette.Muted;
   layoutColumn.Controls.Add(draftPreview,0,1);layoutColumn.Controls.Add(previewState,0,2);queueColumn.Controls.Add(layoutColumn,1,0);
-  bool busyWatch=false,watchEnabled=state.profile!=null&&state.profile.enabled;
+  bool watchEnabled=state.profile!=null&&state.profile.enabled;
   Label watchStatus=DialogLine("");
   watchStatus.Name="folderWatchStatus";watchStatus.Font=new Font("Segoe UI Semibold",9.5F);
   // The tag is cleared so FitStationDialogLines leaves this label at two lines plus 8 px instead
@@ -117,9 +115,8 @@ void ShowFolderSourceDialog(FolderStatus state){
   TableLayoutPanel statusRow=new TableLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,ColumnCount=2,Margin=Padding.Empty};
   statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
   statusRow.Controls.Add(watchStatus,0,0);statusRow.Controls.Add(toggleWatch,1,0);content.Controls.Add(statusRow,0,0);
-  // While busy, the button shows a wait text and a neutral colour and is disabled. Otherwise it
-  // offers Stop when watching is on and Enable when it is off.
-  Action updateWatch=delegate{bool enabled=busyWatch?!watchEnabled:watchEnabled;toggleWatch.Text=busyWatch?"Подождите…":enabled?"Остановить":"Включить";toggleWatch.BackColor=busyWatch?Color.FromArgb(0xF0,0xE7,0xD8):enabled?StationPalette.Burnt:StationPalette.Cocoa;toggleWatch.ForeColor=busyWatch?StationPalette.Cocoa:Color.White;toggleWatch.Enabled=!busyWatch;};
+  FolderSourceBindings folder=new FolderSourceBindings{dialogScope=new FolderDialogBindings{dialog=dialog},stateScope=new FolderStateBindings{owner=this,state=state},content=content,draftPreview=draftPreview,previewState=previewState,watchEnabled=watchEnabled,watchStatus=watchStatus,toggleWatch=toggleWatch};
+  Action updateWatch=folder.updateWatch=folder.UpdateWatch;
   updateWatch();
   TableLayoutPanel row=new TableLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,ColumnCount=2,Margin=Padding.Empty};row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
   TextBox directory=new TextBox{Dock=DockStyle.Fill,Text=state.profile==null?"":state.profile.directory,AccessibleName=T("Папка с фотографиями"),Margin=new Padding(0,7,6,7)};
@@ -136,7 +133,7 @@ void ShowFolderSourceDialog(FolderStatus state){
   Label sourceInfo=DialogLine("");sourceInfo.Name="folderLayoutSourceInfo";
   layoutGroup.Controls.Add(layoutLabel,0,0);layoutGroup.Controls.Add(layoutSource,0,1);layoutGroup.Controls.Add(sourceInfo,0,2);
   content.Controls.Add(layoutGroup,0,2);
-  string customLayout=state.profile==null?null:state.profile.templateLayout;
+  object customLayout=state.profile==null?null:state.profile.templateLayout;
   var preset=new StationComboBox{Dock=DockStyle.Fill,Compact=true,AccessibleName=T("Макет для фотографий из папки")};string[] presetValues=new string[]{"classic_portrait","full_portrait","classic_landscape"};
   // IndexOf gives -1 for an unknown or missing preset, which falls back to index 0. presetValues
   // must stay in the same order as the items.
@@ -154,21 +151,14 @@ void ShowFolderSourceDialog(FolderStatus state){
   layoutFields.Controls.Add(DialogLine(T("Расположение фото")),0,1);layoutFields.Controls.Add(photoLayer,1,1);
   // Each change bumps previewVersion, resets the retries and restarts the 450 ms timer. A burst of
   // edits therefore yields one tick, 450 ms after the last edit.
-  string overlayBase64=null;bool clearOverlay=false,choosingTheme=false;bool previewBusy=false;int previewVersion=0;Timer previewTimer=new Timer{Interval=450};int previewRetries=0;Action schedulePreview=delegate{previewVersion++;previewRetries=0;previewTimer.Stop();previewTimer.Start();};
+  Timer previewTimer=folder.previewTimer=new Timer{Interval=450};Action schedulePreview=folder.schedulePreview=folder.SchedulePreview;
   previewState.Click+=delegate{if(previewState.Text=="Обновить превью")schedulePreview();};
-  previewTimer.Tick+=delegate{
-   previewTimer.Stop();
-   // The timer is stopped first, so each schedule fires once. A tick during a busy preview or
-   // after disposal changes nothing.
-   if(previewBusy||dialog.IsDisposed)return;
-   previewState.Text=draftPreview.Image==null?T("Предпросмотр недоступен"):T("Обновлено");
-  };
+  previewTimer.Tick+=folder.PreviewTick;
   preset.SelectedIndexChanged+=delegate{schedulePreview();};
   photoLayer.SelectedIndexChanged+=delegate{schedulePreview();};
   caption.TextChanged+=delegate{schedulePreview();};
   dialog.Shown+=delegate{schedulePreview();};
-  // Captured delegates are dropped on close. The toggle handler tests updateWatch for null after
-  // its await because the dialog may close while that await is pending.
+  // Captured delegates are dropped on close.
   dialog.FormClosed+=delegate{updateWatch=null;schedulePreview=null;};
   FlowLayoutPanel overlayRow=new FlowLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,WrapContents=false,Margin=Padding.Empty};
   StationButton pick=new StationButton{Text=T("Рамка PNG…"),AutoSize=true,Compact=true};
@@ -176,16 +166,13 @@ void ShowFolderSourceDialog(FolderStatus state){
   StationButton chooseTheme=new StationButton{Text=T("Готовые макеты…"),AutoSize=true,Compact=true};
   // A saved overlay counts as present unless it is null or the boolean false.
   Label overlayName=DialogLine(state.profile!=null&&state.profile.overlay!=null&&!Equals(state.profile.overlay,false)?T("Своя рамка сохранена"):T("Без рамки"));
-  // A frame must be at most 3 MiB (3,145,728 bytes) and decode to exactly 1800×1200. State changes
-  // only after both checks pass, and any failure goes to showMessage. Base64 makes the stored text
-  // about a third larger, so 3 MiB becomes 4 MiB.
-  pick.Click+=delegate{using(OpenFileDialog picker=new OpenFileDialog()){picker.Filter="PNG CyveRel (*.png)|*.png";if(picker.ShowDialog(dialog)!=DialogResult.OK)return;try{byte[] bytes=File.ReadAllBytes(picker.FileName);if(bytes.Length>3*1024*1024)throw new InvalidOperationException("Рамка слишком большая.");using(MemoryStream source=new MemoryStream(bytes))using(Image image=Image.FromStream(source))if(image.Width!=1800||image.Height!=1200)throw new InvalidOperationException("Рамка должна быть PNG 1800×1200 с прозрачной областью для фото.");overlayBase64=Convert.ToBase64String(bytes);clearOverlay=false;choosingTheme=false;overlayName.Text=T("Своя рамка сохранена");viewTips.SetToolTip(pick,T("Перезаписать PNG"));schedulePreview();}catch(Exception e){showMessage(e.Message);}}};
+  pick.Click+=folder.ChooseOverlay;
   // clearOverlay marks an explicit removal, since overlayBase64 is null both for "no change" and
   // for "no frame".
-  clear.Click+=delegate{overlayBase64=null;clearOverlay=true;choosingTheme=false;overlayName.Text=T("Без рамки");viewTips.SetToolTip(pick,T("Выбрать PNG рамку"));schedulePreview();};
+  clear.Click+=folder.ClearOverlay;
   // The button stays disabled while the theme is prepared and is restored in finally, even on
   // failure.
-  chooseTheme.Click+=async delegate{string previous=chooseTheme.Text;chooseTheme.Text=T("Готовим фоновый предпросмотр…");chooseTheme.Enabled=false;try{await ChooseReadyTheme(dialog);}finally{chooseTheme.Text=previous;chooseTheme.Enabled=true;}schedulePreview();};
+  chooseTheme.Click+=folder.ChooseThemeClick;
   // An event layout hides the folder's own layout fields and the frame row. The preview is
   // rescheduled only for the folder layout. watchEnabled is re-read from the profile on every
   // switch.
@@ -199,29 +186,14 @@ void ShowFolderSourceDialog(FolderStatus state){
   // height, and it spans both columns.
   Label hint=new Label{Dock=DockStyle.Fill,ForeColor=StationPalette.Muted,Margin=new Padding(0,5,0,0),UseMnemonic=false,Text=T("Оригиналы не меняются. Автопечать — в очереди.")};viewTips.SetToolTip(directory,T("JPG/PNG/HEIC до 10 МБ. Новые фото добавляются в очередь с выбранным макетом."));if(!string.IsNullOrEmpty(state.error))hint.Text=state.error;hint.Tag="dialogLine";hint.AutoEllipsis=true;FitStationDialogLines(hint);queueColumn.Controls.Add(hint,0,1);queueColumn.SetColumnSpan(hint,2);
   StationButton save=new StationButton{Text=T("Сохранить"),AutoSize=true,Primary=true,Compact=true},importExisting=new StationButton{Text=T("Добавить старые фото…"),AutoSize=true,Compact=true},cancel=new StationButton{Text=T("Закрыть"),AutoSize=true,Compact=true,DialogResult=DialogResult.Cancel};
-  // While a ready theme is still being chosen, nothing is saved. While a preview is busy, it only
-  // reschedules the preview and returns. The buttons are re-enabled only if the dialog is still
-  // alive.
-  Func<bool,bool?,bool,Task> persist=async delegate(bool closeAfterSave,bool? enabledOverride,bool scanNow){
-   if(choosingTheme){showMessage("Фоновое превью ещё готовится или сначала выберите готовый макет.");return;}
-   if(previewBusy){schedulePreview();return;}
-   save.Enabled=false;importExisting.Enabled=false;
-   // The override reaches the profile only when a profile exists. Without one, only watchEnabled
-   // records it.
-   if(enabledOverride.HasValue&&state.profile!=null)state.profile.enabled=enabledOverride.Value;
-   if(enabledOverride.HasValue)watchEnabled=enabledOverride.Value;
-   if(closeAfterSave)dialog.DialogResult=DialogResult.OK;
-   if(!dialog.Disposing&&!dialog.IsDisposed){save.Enabled=true;importExisting.Enabled=true;}
-  };
-  save.Click+=delegate{persist(false,null,true);};
-  // Cancelling the picker changes nothing. Otherwise the chosen folder replaces the path before
-  // saving.
-  importExisting.Click+=async delegate{string selectedPath;using(FolderBrowserDialog picker=new FolderBrowserDialog()){picker.Description=T("Выберите папку с фотографиями");picker.SelectedPath=directory.Text;if(picker.ShowDialog(dialog)!=DialogResult.OK)return;selectedPath=picker.SelectedPath;}directory.Text=selectedPath;await persist(false,null,true);};
-  // busyWatch ignores further clicks until persist finishes. The requested state is the inverse of
-  // the current one.
-  toggleWatch.Click+=async delegate{if(busyWatch)return;busyWatch=true;bool enabled=!watchEnabled;updateWatch();await persist(false,enabled,false);busyWatch=false;if(updateWatch!=null)updateWatch();};
+  folder.directory=directory;folder.layoutSource=layoutSource;folder.sourceInfo=sourceInfo;folder.customLayout=customLayout;folder.preset=preset;folder.presetValues=presetValues;folder.caption=caption;folder.layoutFields=layoutFields;folder.photoLayer=photoLayer;folder.layerValues=layerValues;folder.overlayRow=overlayRow;folder.chooseTheme=chooseTheme;folder.overlayName=overlayName;folder.updateLayoutSource=updateLayoutSource;folder.hint=hint;
+  folder.save=save;folder.importExisting=importExisting;folder.cancel=cancel;folder.persist=folder.persistProfile;
+  save.Click+=folder.SaveClick;
+  importExisting.Click+=folder.ImportExistingClick;
+  toggleWatch.Click+=folder.ToggleWatchClick;
   // A pending preview tick is stopped before the form's controls are disposed.
   dialog.FormClosing+=delegate{previewTimer.Stop();};
+  dialog.FormClosing+=folder.DialogClosing;dialog.FormClosed+=folder.DialogClosed;
   footer.Controls.Add(save);footer.Controls.Add(importExisting);footer.Controls.Add(cancel);
   dialog.CancelButton=cancel;dialog.AutoScaleDimensions=new SizeF(96F,96F);dialog.ResumeLayout(true);
   dialog.ShowDialog(this);

@@ -11,6 +11,7 @@ internal sealed partial class StationForm : Form {
         public int importedCount { get; set; }
         public int pending { get; set; }
         public string error { get; set; }
+        public string[] allowedThemes { get; set; }
     }
     private sealed class ReadyTheme {
         public object layout { get; set; }
