@@ -78,238 +78,175 @@ internal sealed partial class StationForm : Form {
 
     private void BuildLayout() {
         SuspendLayout();
-        TableLayoutPanel root = new TableLayoutPanel { BackColor = T.Background, ColumnCount = 1, Dock = DockStyle.Fill, Padding = Dp(T.Padding), RowCount = 3 };
-        FlowLayoutPanel header = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = Dp(new Padding(0, 0, 0, T.Padding.Right)), WrapContents = false };
-        PictureBox symbol = new PictureBox { Image = Assets.Icon("icon-symbol.png", 48, 54), Margin = Dp(new Padding(0, 0, 8, 12)), Size = new Size(48, 54), SizeMode = PictureBoxSizeMode.Zoom };
-        PictureBox wordmark = new PictureBox { Image = Assets.Icon("icon-wordmark.png", 180, 60), Margin = Dp(new Padding(0, 0, 0, 12)), Size = new Size(180, 60), SizeMode = PictureBoxSizeMode.Zoom };
-        TableLayoutPanel sections = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill, Margin = Dp(new Padding(0, 0, 0, 16)), RowCount = 2 };
-        FlowLayoutPanel navigation = new FlowLayoutPanel { AutoSize = true, BackColor = T.SurfaceAlt, FlowDirection = FlowDirection.LeftToRight, Margin = Dp(new Padding(0, 0, 0, 16)), Padding = Dp(new Padding(4)), WrapContents = false };
-        photosNav = StationUi.SectionButton("Жетоны печати", "photos");
-        settingsNav = StationUi.SectionButton("Настройка печати", "settings");
+        TableLayoutPanel root = new TableLayoutPanel { BackColor = StationPalette.Canvas, ColumnCount = 1, Dock = DockStyle.Fill, Padding = new Padding(20), RowCount = 4,
+            RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F), new RowStyle(SizeType.AutoSize) } };
+        FlowLayoutPanel header = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0), WrapContents = false };
+        PictureBox symbol = new PictureBox { Image = brandSymbol, Margin = new Padding(0, 0, 8, 12), Size = new Size(48, 54), SizeMode = PictureBoxSizeMode.Zoom };
+        PictureBox wordmark = new PictureBox { Image = brandWordmark, Margin = new Padding(0, 0, 0, 12), Size = new Size(180, 60), SizeMode = PictureBoxSizeMode.Zoom };
+        header.Controls.Add(symbol); header.Controls.Add(wordmark);
+        TableLayoutPanel sections = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 2,
+            RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F) } };
+        FlowLayoutPanel navigation = new FlowLayoutPanel { AutoSize = true, BackColor = StationPalette.Segment, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 0, 0, 16), Padding = new Padding(4), WrapContents = false };
+        photosNav.Size = settingsNav.Size = new Size(145, 36);
+        photosNav.Text = T("Фотографии"); settingsNav.Text = T("Настройки");
         navigation.Controls.AddRange(new Control[] { photosNav, settingsNav });
-        FlowLayoutPanel sidebar = new FlowLayoutPanel { AutoScroll = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = Dp(new Padding(0, 0, 8, 0)), WrapContents = false };
-        StationCard connectionGroup = new StationCard { Dock = DockStyle.Top, Padding = Dp(new Padding(14, 12, 14, 12)), Title = "Связь с сервером" };
-        StationCard archiveGroup = new StationCard { Dock = DockStyle.Top, Padding = Dp(new Padding(14, 12, 14, 12)), Title = "Архив печати" };
-        Margin = Dp(new Padding(0, 0, 0, 12));
-        FlowLayoutPanel connectionControls = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-        FlowLayoutPanel archiveControls = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-        connectionControls.Controls.AddRange(new Control[] { StationUi.Label("Код станции"), code, StationUi.Label("Язык станции"), language });
-        FlowLayoutPanel connectionActions = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = Dp(new Padding(0, 10, 0, 0)), WrapContents = true };
-        connectionActions.Controls.Add(login);
-        connectionControls.Controls.Add(connectionActions);
-        connectionGroup.Controls.Add(connectionControls);
-        archiveControls.Controls.AddRange(new Control[] { savePhotosLocally, StationUi.Label("Папка сохранения"), StationUi.UnscaledControlRow(archiveDirectory, browse, 38), reportArchive });
-        archiveGroup.Controls.Add(archiveControls);
-        StationCard settingsGroup = new StationCard { Dock = DockStyle.Top, Padding = Dp(new Padding(14, 12, 14, 12)), Title = "Параметры печати" };
-        FlowLayoutPanel settingsControls = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-        Panel printerPaperRow = new Panel { Height = printer.Height, Margin = Dp(new Padding(0, 3, 0, 3)) };
-        Label printerLabel = StationUi.Label("Принтер");
-        printer.SetBounds(0, Dp(22), 200, printer.Height);
-        Label paperLabel = StationUi.Label("Размер бумаги");
-        paper.SetBounds(208, Dp(22), 200, paper.Height);
-        printerPaperRow.Controls.AddRange(new Control[] { printerLabel, paperLabel, printer, paper });
-        scaleMode.DisplayMember = nameof(ScaleOption.Text); scaleMode.ValueMember = nameof(ScaleOption.Value); scaleMode.Items.AddRange(new[] { new ScaleOption("По размеру страницы", 0), new ScaleOption("На всю страницу", 3), new ScaleOption("Разумный размер", 1), new ScaleOption("Без изменения размера", 2) });
-        settingsControls.Controls.AddRange(new Control[] { StationUi.Label("Масштаб печати"), scaleMode, printerPaperRow, copies });
-        settingsGroup.Controls.Add(settingsControls);
+        Panel pages = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0) };
+        photosTab.Dock = settingsTab.Dock = DockStyle.Fill;
+        pages.Controls.AddRange(new Control[] { photosTab, settingsTab });
+        sections.Controls.Add(navigation, 0, 0); sections.Controls.Add(pages, 0, 1);
 
-        StationCard clearGroup = new StationCard { Dock = DockStyle.Top, Padding = Dp(new Padding(14, 12, 14, 12)), Title = "Очистка" };
-        FlowLayoutPanel clearControls = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-        FlowLayoutPanel cleanupActions = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = Dp(new Padding(0, 10, 0, 0)), WrapContents = true };
-        cleanupActions.Controls.AddRange(new Control[] { clearPath, clearUnavailable, apply });
-        clearGroup.Controls.Add(cleanupActions);
-        clearControls.Controls.AddRange(new Control[] { cleanupPrintedFiles, cleanupEvent, cleanupActions });
-        clearGroup.Controls.Add(clearControls);
-        sidebar.Controls.AddRange(new Control[] { connectionGroup, archiveGroup, settingsGroup, clearGroup });
-        // leftSettings and rightSettings stay null until further down. arrangeSettings returns at
-        // once until a VisibleChanged handler sets settingsLayoutReady, so handlers fired before
-        // then can't reach the null panels.
-        bool settingsLayoutReady = false, arrangingSettings = false;
-        Panel leftSettings = null, rightSettings = null;
-        // Lays out the four settings cards as two columns, or as one when the sidebar is narrow.
-        // Setting widths and heights here raises the SizeChanged and Layout events hooked below,
-        // and arrangingSettings stops that recursion. Widths must be set before heights are
-        // measured, and heights before the cards are stacked.
-        Action arrangeSettings = delegate {
-            if (!settingsLayoutReady || arrangingSettings) return;
-            arrangingSettings = true;
-            try {
-            int gap = Math.Max(8, leftSettings.Margin.Right);
-            // The scroll bar width is always reserved, so the column width doesn't change when the
-            // auto-scrolling sidebar shows or hides its bar.
-            int availableWidth = Math.Max(1, sidebar.ClientSize.Width - sidebar.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
-            // At a 9 pt font a column needs ceil(380 * 9 / 10) = 342 px. Two columns then need 342
-            // * 2 + gap, which is 700 px with a 16 px gap.
-            int minimumColumnWidth = (int)Math.Ceiling(380 * Font.Size / 10.0);
-            bool twoColumns = availableWidth >= minimumColumnWidth * 2 + gap;
-            // With two columns and 900 px available and a 16 px gap, each column is (900 - 16) / 2
-            // = 442. Math.Max keeps the width at least 1 when the sidebar is narrower than the
-            // gap.
-            int columnWidth = Math.Max(1, twoColumns ? (availableWidth - gap) / 2 : availableWidth - gap);
-            leftSettings.Width = rightSettings.Width = columnWidth;
-            foreach (StationCard card in new[] { connectionGroup, settingsGroup, clearGroup, archiveGroup }) {
-                StationCard current = card;
-                current.Width = columnWidth;
-                current.PerformLayout();
-            }
-            foreach (FlowLayoutPanel controlGroup in new[] { connectionControls, settingsControls, clearControls, archiveControls })
-                foreach (Control control in controlGroup.Controls)
-                    if (control is Label label) StationForm.BoundFlowLabel(label, controlGroup);
-            StationForm.FitFlowWidth(savePhotosLocally, archiveControls);
-            StationForm.FitFlowWidth(archivePathHost, archiveControls);
-            archivePathHost.Height = archiveDirectory.PreferredHeight + archivePathHost.Padding.Vertical;
-            archivePathHost.PerformLayout();
-            StationForm.FitFlowWidth(code, connectionControls);
-            StationForm.FitFlowWidth(language, connectionControls);
-            StationForm.FitFlowWidth(cleanupPrintedFiles, clearControls);
-            StationForm.FitFlowWidth(cleanupEvent, clearControls);
-            StationForm.FitFlowWidth(scaleMode, settingsControls);
-            StationForm.FitFlowWidth(printerPaperRow, settingsControls);
-            int rowGap = gap;
-            // Printer and paper sit side by side only when the row is at least 450 * Font.Size /
-            // 10 wide, which is 405 px at 9 pt. Otherwise paper stacks under printer.
-            bool horizontalFields = printerPaperRow.Width >= 450 * Font.Size / 10.0;
-            int rowColumnWidth = horizontalFields ? (printerPaperRow.Width - rowGap) / 2 : printerPaperRow.Width;
-            int rowLabelHeight = Math.Max(printerLabel.PreferredHeight, paperLabel.PreferredHeight);
-            int rowControlHeight = Math.Max(printer.Height, paper.Height);
-            printerLabel.Location = Point.Empty;
-            printer.SetBounds(0, rowLabelHeight + 4, rowColumnWidth, printer.Height);
-            int paperX = horizontalFields ? rowColumnWidth + rowGap : 0;
-            // In the stacked form the paper label starts 8 px below the printer box.
-            int paperLabelY = horizontalFields ? 0 : printer.Bottom + 8;
-            paperLabel.Location = new Point(paperX, paperLabelY);
-            paper.SetBounds(paperX, paperLabelY + rowLabelHeight + 4, rowColumnWidth, paper.Height);
-            // The row's height follows whichever box ends lower, so the flow panel makes room for
-            // both layouts.
-            printerPaperRow.Height = Math.Max(printer.Bottom, paper.Bottom);
-            foreach (FlowLayoutPanel flow in new[] { connectionActions, cleanupActions }) {
-                FlowLayoutPanel controlGroup = ReferenceEquals(flow, connectionActions) ? connectionControls : clearControls;
-                // The button rows get the width left inside their card. A MaximumSize height of 0
-                // leaves the height unbounded, so WrapContents breaks the buttons onto new lines
-                // instead of widening the card.
-                int actionWidth = Math.Max(1, controlGroup.ClientSize.Width - controlGroup.Padding.Horizontal - flow.Margin.Horizontal);
-                flow.MaximumSize = new Size(actionWidth, 0);
-                flow.Width = actionWidth;
-                flow.PerformLayout();
-            }
-            foreach (StationCard card in new[] { connectionGroup, settingsGroup, clearGroup, archiveGroup }) {
-                StationCard current = card;
-                FlowLayoutPanel controls = (FlowLayoutPanel)current.Controls[0];
-                controls.PerformLayout();
-                // Measured at the fixed current width with height 0, so the preferred height
-                // includes wrapped rows. The 4 px is added on top of the card padding.
-                current.Height = controls.GetPreferredSize(new Size(controls.ClientSize.Width, 0)).Height + current.Padding.Vertical + 4;
-                current.PerformLayout();
-            }
-            // Connection is stacked above archive in the left panel, and settings above clear in
-            // the right panel. Each panel's height is the bottom of its lower card.
-            connectionGroup.Location = Point.Empty;
-            archiveGroup.Location = new Point(0, connectionGroup.Bottom + gap);
-            settingsGroup.Location = Point.Empty;
-            clearGroup.Location = new Point(0, settingsGroup.Bottom + gap);
-            leftSettings.Height = archiveGroup.Bottom;
-            rightSettings.Height = clearGroup.Bottom;
-            } finally { arrangingSettings = false; }
-        };
-        sidebar.Resize += delegate { arrangeSettings(); };
-        sidebar.Layout += (sender, args) => arrangeSettings();
-        connectionControls.SizeChanged += delegate { arrangeSettings(); };
-        cleanupActions.SizeChanged += delegate { arrangeSettings(); };
-        settingsControls.SizeChanged += delegate { arrangeSettings(); };
-        savePhotosLocally.CheckedChanged += delegate { arrangeSettings(); };
-        archiveDirectory.TextChanged += delegate { arrangeSettings(); };
-        archiveDirectory.FontChanged += delegate { arrangeSettings(); };
-        archiveDirectory.SizeChanged += delegate { arrangeSettings(); };
-        cleanupPrintedFiles.CheckedChanged += delegate { arrangeSettings(); };
-        cleanupEvent.CheckedChanged += delegate { arrangeSettings(); };
-        clearPath.CheckedChanged += delegate { arrangeSettings(); };
-        clearUnavailable.CheckedChanged += delegate { arrangeSettings(); };
-        printer.TextChanged += delegate { arrangeSettings(); };
-        paper.TextChanged += delegate { arrangeSettings(); };
-        printerPaperRow.SizeChanged += delegate { arrangeSettings(); };
-        connectionGroup.PerformLayout();
-        archiveGroup.PerformLayout();
-        settingsGroup.PerformLayout();
-        clearGroup.PerformLayout();
-        // A control has one parent, so adding the cards here takes them out of the sidebar.
-        leftSettings = new Panel {
-            Margin = Dp(new Padding(0, 0, 16, 0)),
-            Width = 380
-        };
-        rightSettings = new Panel {
-            Margin = Dp(new Padding(16, 0, 0, 0)),
-            Width = 380
-        };
-        leftSettings.Controls.AddRange(new Control[] { archiveGroup, connectionGroup });
-        rightSettings.Controls.AddRange(new Control[] { clearGroup, settingsGroup });
-        printPanel = new TableLayoutPanel {
-            AutoScroll = true,
-            ColumnCount = 2,
-            ColumnStyles = {
-                new ColumnStyle(SizeType.Absolute, 380f * 96f / 96f),
-                new ColumnStyle(SizeType.Absolute, 380f * 96f / 96f)
-            },
-            Dock = DockStyle.Fill,
-            Padding = Dp(new Padding(8, 8, 8, 8)),
-            RowCount = 1
-        };
-        printPanel.Controls.Add(leftSettings, 0, 0);
-        printPanel.Controls.Add(rightSettings, 1, 0);
-        Label queueTitle = new Label { AutoSize = true, Font = new Font("Segoe UI Semibold", 15F), ForeColor = T.Text, Text = "Задания на печать" };
-        FlowLayoutPanel toolbar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = Dp(new Padding(0, 0, 0, 12)), WrapContents = true };
-        filterButtons[0] = StationUi.FilterButton("Ожидающие бэйджи"); filterButtons[0].Click += FilterTilesClick;
-        filterButtons[1] = StationUi.FilterButton("Отменённые бэйджи"); filterButtons[1].Click += FilterTilesClick;
-        filterButtons[2] = StationUi.FilterButton("Ошибки"); filterButtons[2].Click += FilterTilesClick;
-        filterButtons[3] = StationUi.FilterButton("Готово"); filterButtons[3].Click += FilterTilesClick;
-        filterButtons[4] = StationUi.FilterButton("В процессе"); filterButtons[4].Click += FilterTilesClick;
-        campaignFilter.DisplayMember = nameof(CampaignOption.Label); campaignFilter.ValueMember = nameof(CampaignOption.Value); campaignFilter.Items.Add(new CampaignOption("Все кампании", "")); campaignFilter.SelectedIndex = 0; campaignFilter.Width = 195; campaignFilter.SelectedIndexChanged += FilterChanged; sortOrder.DisplayMember = nameof(SortOption.Label); sortOrder.ValueMember = nameof(SortOption.Value); sortOrder.Items.AddRange(new[] { new SortOption("Порядок печати", ""), new SortOption("Дата", "date") }); sortOrder.SelectedIndex = 0; sortOrder.Width = 195; sortOrder.SelectedIndexChanged += FilterChanged;
-        viewButtons[0] = StationUi.ViewModeButton(System.Drawing.Image.FromFile(Assets.Asset("grid.svg"))); viewButtons[0].Click += ViewModeClick;
-        viewButtons[1] = StationUi.ViewModeButton(System.Drawing.Image.FromFile(Assets.Asset("compact.svg"))); viewButtons[1].Click += ViewModeClick;
-        sync.Text = "Скачать новые задания"; sync.AutoSize = true;
-        printMode.DisplayMember = nameof(PrintModeOption.Text); printMode.Items.AddRange(new[] { new PrintModeOption("Печатать вручную", false), new PrintModeOption("Печатать само", true) }); printMode.Width = 130;
-        archiveActions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, MinimumSize = new Size(300, 0), WrapContents = false };
-        archiveActions.Controls.AddRange(new Control[] { selectReportRows, selectAllReport, clearReportSelection, deleteSelectedReportRows, refreshArchive });
-        archivePanel = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, Padding = Dp(new Padding(8)), RowCount = 2 };
-        archiveGridHost = new Panel { Dock = DockStyle.Fill, MinimumSize = new Size(300, 0) };
-        archivePanel.Controls.Add(archiveActions, 0, 0); archivePanel.Controls.Add(archiveGridHost, 0, 1);
-        galleryView = new VirtualTileView { Dock = DockStyle.Fill, TileSize = new Size(164, 184) }; galleryView.SelectionChanged += delegate { UpdateSelectionUi(); };
-        StationCard galleryCard = new StationCard { Dock = DockStyle.Left, Margin = Dp(new Padding(0, 0, 6, 0)), Padding = Dp(new Padding(16)), Width = 444 };
-        galleryCard.Controls.Add(galleryView);
-        selectedPreview = new Panel { BackColor = Color.Black, Dock = DockStyle.Fill };
-        StationForm.InitialiseDoubleBuffer(selectedPreview);
-        previewIndex = new Label { BackColor = Color.FromArgb(190, 0, 0, 0), Font = new Font("Segoe UI Semibold", 12F), ForeColor = Color.White, Location = Dp(new Point(16, 16)), Padding = Dp(new Padding(10, 5, 10, 5)), TextAlign = ContentAlignment.MiddleLeft };
-        selectedPreview.Controls.Add(previewIndex); previewIndex.BringToFront();
-        Panel previewHost = new Panel { Dock = DockStyle.Fill, Padding = Dp(new Padding(0, 20, 20, 20)) };
-        previewHost.Controls.Add(selectedPreview);
-        StationCard previewCard = new StationCard { Dock = DockStyle.Fill, Padding = Dp(new Padding(20)) };
-        previewCard.Controls.Add(previewHost);
+        // The banner stays hidden until SetAvailableUpdate finds a newer version.
+        updateBanner.AutoSize = true; updateBanner.BackColor = Color.FromArgb(255, 237, 182); updateBanner.ColumnCount = 2; updateBanner.Dock = DockStyle.Fill;
+        updateBanner.Margin = new Padding(0, 0, 0, 12); updateBanner.Padding = new Padding(12, 6, 12, 6); updateBanner.RowCount = 1; updateBanner.Visible = false;
+        updateBanner.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); updateBanner.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        updateBannerText.Anchor = AnchorStyles.Left; installUpdate.Text = T("Обновить");
+        updateBanner.Controls.Add(updateBannerText, 0, 0); updateBanner.Controls.Add(installUpdate, 1, 0);
 
-        SplitContainer content = new SplitContainer { BackColor = T.Background, Dock = DockStyle.Fill, Panel1MinSize = 548, TabIndex = 4 };
-        StationForm.InitialiseSplitterPadding(content, Dp(6));
-        content.Panel1.Padding = Dp(new Padding(0, 0, 6, 0));
-        galleryConnection = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, FlowDirection = FlowDirection.LeftToRight, Margin = Dp(new Padding(3, 0, 0, 10)), WrapContents = false };
-        galleryConnection.Controls.AddRange(new Control[] { galleryConnectionLamp, galleryConnectionText, syncTimes });
-        galleryCard.Controls.Add(galleryConnection);
+        // Photos: queue state, filters and views, queue actions, auto-print state, then the
+        // gallery beside the preview.
+        TableLayoutPanel photosLayout = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 6,
+            RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F) } };
+        FlowLayoutPanel queueState = new FlowLayoutPanel { AccessibleName = T("Состояние очереди"), AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0), WrapContents = true };
+        Label queueTitle = new Label { AutoSize = true, Font = new Font("Segoe UI Semibold", 15F), Margin = new Padding(0, 0, 16, 4), Text = T("Очередь печати") };
+        galleryConnection.AutoSize = true; galleryConnection.Font = new Font("Segoe UI Semibold", 10F); galleryConnection.Margin = new Padding(3, 0, 0, 10);
+        galleryConnection.Text = T("Проверяем подключение к CyveRel…");
+        galleryWarning.MaximumSize = new Size(640, 0); galleryWarning.Visible = false;
+        queueState.Controls.AddRange(new Control[] { queueTitle, galleryConnection, galleryWarning });
+        FlowLayoutPanel toolbar = new FlowLayoutPanel { AccessibleName = T("Фильтры и действия очереди"), AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 0, 0, 12), WrapContents = true };
+        // RenderJobs writes the filter captions with their counts.
+        for (int index = 0; index < filterButtons.Length; index++) filterButtons[index] = new StationButton { AutoSize = true, Compact = true };
+        // The view index is the display mode: 0 small (three cells), 1 medium, 2 large (one cell).
+        string[] sizes = new string[] { T("Мелкие миниатюры"), T("Средние миниатюры"), T("Крупные миниатюры") };
+        for (int index = 0; index < viewButtons.Length; index++) {
+            viewButtons[index] = new StationViewButton { AccessibleName = sizes[index], GridSize = 3 - index, Size = new Size(38, 36) };
+            viewTips.SetToolTip(viewButtons[index], sizes[index]);
+        }
+        campaignFilter.AccessibleName = T("Фильтр по мероприятию"); campaignFilter.Width = 195;
+        sortOrder.AccessibleName = T("Порядок фотографий"); sortOrder.Width = 195;
+        sortOrder.Items.AddRange(new object[] { T("Сначала новые"), T("Сначала старые"), T("По статусу") }); sortOrder.SelectedIndex = 0;
+        selectAll.AutoSize = clearSelection.AutoSize = true;
+        selectAll.Text = T("Выбрать все"); clearSelection.Text = T("Снять выбор");
+        toolbar.Controls.AddRange(filterButtons);
+        toolbar.Controls.AddRange(new Control[] { campaignFilter, sortOrder });
+        toolbar.Controls.AddRange(viewButtons);
+        toolbar.Controls.AddRange(new Control[] { selectAll, clearSelection });
+        FlowLayoutPanel queueActions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 0, 0, 8), WrapContents = true };
+        sync.AccessibleName = T("Получить новые фотографии"); sync.AutoSize = refresh.AutoSize = toggleAutoPrint.AutoSize = true;
+        sync.Text = T("Скачать новые задания"); refresh.Text = T("Обновить состояние"); choosePrinter.Text = T("Выбрать принтер");
+        viewTips.SetToolTip(choosePrinter, T("Принтер не выбран — откройте настройки"));
+        printMode.AutoSize = true; printMode.MaximumSize = new Size(560, 0);
+        queueActions.Controls.AddRange(new Control[] { sync, refresh, toggleAutoPrint, folderSource, launchGuide, choosePrinter, printMode });
+        autoPrintProgress.AccessibleName = T("Автопечать"); autoPrintProgress.Margin = new Padding(3, 0, 3, 8); autoPrintProgress.Visible = false;
+        FlowLayoutPanel galleryOriginals = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 0, 0, 8), WrapContents = true };
+        galleryArchive.MaximumSize = new Size(640, 0); galleryOriginalsProgress.Margin = new Padding(12, 4, 3, 3); galleryOriginalsProgress.Visible = false;
+        galleryOriginals.Controls.AddRange(new Control[] { galleryArchive, galleryOriginalsProgress });
 
-        content.Panel1.Controls.Add(galleryCard); content.Panel2.Controls.Add(previewCard);
-        target = new TextBox(); printer = new StationComboBox(); paper = new StationComboBox(); scaleMode = new StationComboBox(); showAll = new CheckBox { AutoSize = true, Text = StationForm.T("Все задания") }; serverBase = new TextBox(); sync = StationUi.Button("Скачать новые задания"); print = StationUi.PrimaryButton("Печать"); test = StationUi.Button("Тестовая печать"); login = StationUi.PrimaryButton("Войти"); showCode = StationUi.Button("Показать код 8 часов"); checkForUpdates = StationUi.Button("Проверить обновления"); apply = StationUi.Button("Настроить"); clearUnavailable = StationUi.Button("Удалить недоступные задания"); refreshCampaigns = StationUi.Button("Обновить"); refreshArchive = StationUi.Button("Обновить"); copies = new NumericUpDown { Minimum = 1, Maximum = 99, Value = 1, Width = 70, TabIndex = 19 }; cleanupPrintedFiles = new CheckBox { AutoSize = true, Text = StationForm.T("Удалять все задания на печать после печати"), TabIndex = 21 }; cleanupEvent = new CheckBox { AutoSize = true, Text = StationForm.T("Удалять задания события"), TabIndex = 22 }; savePhotosLocally = new CheckBox { AutoSize = true, Text = StationForm.T("Сохранять в архив печати"), TabIndex = 13 }; archiveDirectory = new TextBox { Text = ArchiveDefaultDirectory() }; archivePathHost = new Panel { AutoSize = true, BackColor = T.Surface, BorderStyle = BorderStyle.FixedSingle, Cursor = Cursors.IBeam, Margin = Dp(new Padding(0, 0, 0, 6)), Padding = Dp(new Padding(7, 4, 7, 4)) }; archiveDirectory.BackColor = T.Surface; archiveDirectory.BorderStyle = BorderStyle.None; archivePathHost.Controls.Add(archiveDirectory); browse = StationUi.Button("Выбрать"); reportArchive = StationUi.Button("Архив отправленных отчётов"); galleryConnectionLamp = new LampControl { Label = StationForm.T("Подключение к интернету") }; galleryConnectionText = new Label { Font = new Font("Segoe UI Semibold", 10F), Text = StationForm.T("Подключение неизвестно") }; syncTimes = new Label { Font = new Font("Segoe UI", 9F), ForeColor = T.Muted, Margin = new Padding(18, 0, 0, 0), Text = " / " }; printMode.SelectionChangeCommitted += delegate { PrintModeChanged(false); }; code = new TextBox(); language = new StationComboBox { Items = { StationForm.T("Русский"), StationForm.T("English"), StationForm.T("ภาษาไทย") } }; target.ReadOnly = serverBase.ReadOnly = true; paper.Text = printer.Text = depth.Text = temperature.Text = uptime.Text = pressure.Text = disk.Text = gasReady.Text = flameActive.Text = failureCode.Text = hardwareMessage.Text = hardwareUpdated.Text = stationNetwork.Text = stationCode.Text = cloudSync.Text = dbUpdated.Text = jobsUpdated.Text = updateMessage.Text = cameraName.Text = cameraIp.Text = cameraVoltage.Text = cameraSetMode.Text = photoCounter.Text = cameraError.Text = "";
-        print.Enabled = false; scaleMode.DropDownStyle = ComboBoxStyle.DropDownList; scaleMode.SelectedIndex = 0; header.Controls.Add(symbol); header.Controls.Add(wordmark);
-        navigation.Margin = Dp(new Padding(0, 0, 0, T.Padding.Right)); sections.Controls.Add(navigation, 0, 0);
-        sidebar.Margin = Dp(new Padding(0, 0, 0, T.Padding.Right));
-        sections.Controls.Add(sidebar, 0, 1); root.Controls.Add(header, 0, 0); root.Controls.Add(sections, 0, 1);
-        // Layout stays off until something becomes visible. Measuring before then would use sizes
-        // from hidden controls.
-        settingsLayoutReady = false;
-        EventHandler measureSettings = (sender, args) => {
-            settingsLayoutReady = true;
-            arrangeSettings();
-        };
-        printPanel.VisibleChanged += measureSettings;
-        leftSettings.VisibleChanged += measureSettings;
-        rightSettings.VisibleChanged += measureSettings;
-        foreach (StationCard card in new[] { connectionGroup, settingsGroup, clearGroup, archiveGroup })
-            card.VisibleChanged += measureSettings;
-        foreach (FlowLayoutPanel controls in new[] { connectionControls, clearControls, settingsControls })
-            controls.VisibleChanged += measureSettings;
+        SplitContainer content = new SplitContainer { AccessibleDescription = T("Ширина: перетащите вертикальный разделитель слева"), BackColor = StationPalette.Canvas,
+            Dock = DockStyle.Fill, Margin = new Padding(0), Size = new Size(1240, 560), SplitterWidth = 6 };
+        mainSplit = content;
+        StationCard galleryCard = new StationCard { Dock = DockStyle.Fill, Padding = new Padding(16) };
+        thumbnails.ColorDepth = ColorDepth.Depth32Bit;
+        jobs.AccessibleName = T("Фотографии в очереди печати"); jobs.AccessibleDescription = T("Выберите фото — откроется предпросмотр и кнопка печати.");
+        jobs.BorderStyle = BorderStyle.None; jobs.Dock = DockStyle.Fill; jobs.HideSelection = false; jobs.LargeImageList = thumbnails;
+        jobs.MultiSelect = true; jobs.OwnerDraw = true; jobs.ShowItemToolTips = true; jobs.View = View.LargeIcon;
+        jobs.Columns.Add(T("Фотография"), 220); jobs.Columns.Add(T("Статус"), 160);
+        emptyGallery.BackColor = Color.White; emptyGallery.Dock = DockStyle.Fill; emptyGallery.ForeColor = StationPalette.Muted; emptyGallery.TextAlign = ContentAlignment.MiddleCenter;
+        galleryCard.Controls.Add(jobs); galleryCard.Controls.Add(emptyGallery);
+        content.Panel1.Controls.Add(galleryCard);
+        // Row 0 is the offset the preview card is dragged down by (SetPreviewOffset).
+        previewPlacement.ColumnCount = 1; previewPlacement.Dock = DockStyle.Fill; previewPlacement.Margin = new Padding(0); previewPlacement.RowCount = 2;
+        previewPlacement.RowStyles.Add(new RowStyle(SizeType.Absolute, 0F)); previewPlacement.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        StationCard previewCard = new StationCard { AccessibleDescription = T("Перетащите верхнюю границу вверх или вниз, чтобы переместить панель"), AccessibleName = T("Предпросмотр отпечатка"),
+            Dock = DockStyle.Fill, Margin = new Padding(6, 0, 0, 0), Padding = new Padding(20) };
+        viewTips.SetToolTip(previewCard, T("Перемещайте панель за верхнюю границу"));
+        TableLayoutPanel previewLayout = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, RowCount = 6,
+            RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize) } };
+        Panel previewHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 20, 20, 20) };
+        preview.AccessibleName = T("Предпросмотр выбранного отпечатка"); preview.BackColor = StationPalette.Canvas; preview.Dock = DockStyle.Fill; preview.SizeMode = PictureBoxSizeMode.Zoom;
+        previewHost.Controls.Add(preview);
+        selectedStatus.AutoSize = true; selectedStatus.Font = new Font("Segoe UI Semibold", 11F);
+        selectedHint.AutoSize = true; selectedHint.ForeColor = StationPalette.Muted; selectedHint.MaximumSize = new Size(480, 0);
+        emptyPreviewHint.ForeColor = StationPalette.Muted; emptyPreviewHint.MaximumSize = new Size(480, 0);
+        emptyPreviewHint.Text = T("Нажмите на миниатюру слева, чтобы увидеть готовый отпечаток.");
+        FlowLayoutPanel previewActions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 8, 0, 0), WrapContents = true };
+        print.AutoSize = markPrinted.AutoSize = deleteJob.AutoSize = cancelSpool.AutoSize = true;
+        cancelSpool.Text = T("Отменить задание Windows…"); retryLicense.Text = T("Повторить подготовку"); openLicenseCabinet.Text = T("Открыть кабинет CyveRel");
+        previewActions.Controls.AddRange(new Control[] { print, markPrinted, deleteJob, cancelSpool, retryLicense, openLicenseCabinet });
+        previewLayout.Controls.Add(Caption(T("Предпросмотр отпечатка")), 0, 0); previewLayout.Controls.Add(previewHost, 0, 1);
+        previewLayout.Controls.Add(selectedStatus, 0, 2); previewLayout.Controls.Add(selectedHint, 0, 3);
+        previewLayout.Controls.Add(emptyPreviewHint, 0, 4); previewLayout.Controls.Add(previewActions, 0, 5);
+        previewCard.Controls.Add(previewLayout);
+        previewPlacement.Controls.Add(previewCard, 0, 1);
+        content.Panel2.Controls.Add(previewPlacement);
+        photosLayout.Controls.Add(queueState, 0, 0); photosLayout.Controls.Add(toolbar, 0, 1); photosLayout.Controls.Add(queueActions, 0, 2);
+        photosLayout.Controls.Add(autoPrintProgress, 0, 3); photosLayout.Controls.Add(galleryOriginals, 0, 4); photosLayout.Controls.Add(content, 0, 5);
+        photosTab.Controls.Add(photosLayout);
+
+        // Settings: connection and printer in the first row, local copies and cleanup in the
+        // second, language, updates and diagnostics below.
+        connection.AutoSize = true; connection.MaximumSize = new Size(440, 0); connection.Text = T("Проверяем подключение…");
+        connectionWarning.MaximumSize = new Size(440, 0); connectionWarning.Visible = false;
+        connectionCodeLabel.AutoSize = true; connectionCodeLabel.Margin = new Padding(0, 8, 0, 2); connectionCodeLabel.Text = T("Одноразовый код подключения станции");
+        code.AccessibleName = T("Новый код станции"); code.Width = 320;
+        connect.AutoSize = true; connect.Text = T("Подключить"); openCabinet.Text = T("Открыть кабинет CyveRel"); openCabinet.Visible = false;
+        StationCard connectionCard = SettingsCard(T("Подключение к CyveRel"), connection, connectionWarning, connectionCodeLabel, code, SettingsRow(connect, changeStation, openCabinet));
+        printer.AccessibleName = T("Принтер"); paper.AccessibleName = T("Формат бумаги"); printer.Width = paper.Width = scaleMode.Width = 320;
+        printerState.AutoSize = true; printerState.ForeColor = StationPalette.Muted;
+        printerWarning.AutoSize = true; printerWarning.ForeColor = Color.FromArgb(153, 101, 32); printerWarning.MaximumSize = new Size(440, 0); printerWarning.Visible = false;
+        scaleMode.AccessibleName = T("Масштаб");
+        scaleMode.Items.AddRange(new object[] { T("Вписать в область печати"), T("По размеру файла, 300 DPI") }); scaleMode.SelectedIndex = 0;
+        foreach (NumericUpDown offset in new[] { offsetX, offsetY }) { offset.Maximum = 10; offset.Minimum = -10; offset.Width = 70; }
+        offsetX.AccessibleName = T("Смещение по горизонтали в миллиметрах"); offsetY.AccessibleName = T("Смещение по вертикали в миллиметрах");
+        Label offsetXLabel = new Label { AutoSize = true, Margin = new Padding(0, 6, 4, 0), Text = T("X, мм") };
+        Label offsetYLabel = new Label { AutoSize = true, Margin = new Padding(12, 6, 4, 0), Text = T("Y, мм") };
+        settingsHint.AutoSize = true; settingsHint.ForeColor = StationPalette.Muted; settingsHint.MaximumSize = new Size(440, 0);
+        settingsHint.Text = T("Изменения сохраняются автоматически и выключают автопечать. Тип бумаги, качество и печать без полей задаются в драйвере Windows.");
+        settingsNotice.MaximumSize = new Size(440, 0); settingsNotice.Visible = false;
+        testSheet.AutoSize = openQueue.AutoSize = diagnostics.AutoSize = openArchive.AutoSize = clearEvent.AutoSize = true;
+        testSheet.Text = T("Создать тестовый отпечаток"); openQueue.Text = T("Открыть очередь Windows");
+        StationCard printerCard = SettingsCard(T("Принтер"), printer, printerState, printerWarning, Caption(T("Формат бумаги")), paper,
+            Caption(T("Масштаб отпечатка")), scaleMode, Caption(T("Смещение отпечатка")), SettingsRow(offsetXLabel, offsetX, offsetYLabel, offsetY),
+            settingsHint, settingsNotice, SettingsRow(testSheet, openQueue));
+        savePhotosLocally.Text = T("Сохранять фотографии на этом компьютере"); savePhotosLocally.Width = 440;
+        archiveText.MaximumSize = archiveError.MaximumSize = new Size(440, 0);
+        archiveDirectory.Dock = DockStyle.Fill; archivePathHost.Width = 440; archivePathHost.Controls.Add(archiveDirectory);
+        openArchive.Text = T("Открыть папку");
+        StationCard archiveCard = SettingsCard(T("Копии на компьютере"), savePhotosLocally,
+            SettingsHint(T("Уже сохранённые оригиналы и отпечатки останутся на этом ПК после очистки облака. Для скачивания оставшихся фотографий держите PrintStation запущенной.")),
+            archiveText, originalsProgress, archiveError, Caption(T("Папка локальных копий")), archivePathHost, openArchive);
+        storageText.AutoSize = true; storageText.ForeColor = StationPalette.Muted; storageText.MaximumSize = new Size(440, 0);
+        cleanupPrintedFiles.Text = T("Удалять рабочие файлы после подтверждения печати"); cleanupPrintedFiles.Width = 440;
+        cleanupEvent.AccessibleName = T("Мероприятие для очистки"); cleanupEvent.Width = 320;
+        clearEvent.Text = T("Удалить фотографии мероприятия…"); cleanupMore.Text = T("Другие действия");
+        cleanupMenu.Items.AddRange(new ToolStripItem[] { cleanupCompletedMenu, cleanupStationMenu });
+        StationMenus.Apply(cleanupMenu);
+        StationCard cleanupCard = SettingsCard(T("Очистка станции"), storageText, cleanupPrintedFiles,
+            SettingsHint(T("Действует на новые подтверждения «Напечатано». Локальные копии и исходные файлы Автопринтера сохраняются.")),
+            Caption(T("Мероприятие для очистки")), cleanupEvent,
+            SettingsHint(T("Удаление фотографий и заданий выбранного мероприятия только из этой станции. Облако и папка локальных копий сохранятся.")),
+            SettingsRow(clearEvent, cleanupMore));
+        language.AccessibleName = T("Язык интерфейса"); language.Width = 220;
+        language.Items.AddRange(new object[] { "Русский", "English" }); language.SelectedIndex = StationLanguage.Current == "en" ? 1 : 0;
+        updateStatusText.MaximumSize = new Size(440, 0); updateStatusText.Text = T("Версия PrintStation: ") + "0.2.78";
+        checkUpdates.Text = T("Проверить обновления"); diagnostics.Text = T("Сохранить диагностику…");
+        StationCard systemCard = SettingsCard(T("Язык интерфейса"), language, updateStatusText, SettingsRow(checkUpdates, diagnostics));
+        TableLayoutPanel settingsGrid = new TableLayoutPanel { AutoScroll = true, ColumnCount = 2, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 3,
+            ColumnStyles = { new ColumnStyle(SizeType.Percent, 50F), new ColumnStyle(SizeType.Percent, 50F) },
+            RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize) } };
+        settingsGrid.Controls.Add(connectionCard, 0, 0); settingsGrid.Controls.Add(printerCard, 1, 0);
+        settingsGrid.Controls.Add(archiveCard, 0, 1); settingsGrid.Controls.Add(cleanupCard, 1, 1);
+        settingsGrid.Controls.Add(systemCard, 0, 2);
+        settingsTab.Controls.Add(settingsGrid);
+
+        message.AutoSize = true; message.Dock = DockStyle.Fill; message.Margin = new Padding(0, 8, 0, 0); message.Text = T("Запускаем станцию…");
+        root.Controls.Add(header, 0, 0); root.Controls.Add(updateBanner, 0, 1); root.Controls.Add(sections, 0, 2); root.Controls.Add(message, 0, 3);
+        Controls.Add(root);
+
+        menuPrint.Image = StationMenus.Icon("print"); menuMarkPrinted.Image = StationMenus.Icon("check"); menuDelete.Image = StationMenus.Icon("delete");
+        jobMenu.Items.AddRange(new ToolStripItem[] { menuPrint, menuMarkPrinted, menuReprint, menuRetry, new ToolStripSeparator(), menuCancelSpool, menuDelete });
+        StationMenus.Apply(jobMenu);
+        jobs.ContextMenuStrip = jobMenu;
+
         content.SplitterMoved += delegate(object sender, SplitterEventArgs args) {
             // Only splitter moves made outside arrangingPreviewSplit are stored as the ratio. The
             // width check avoids dividing by zero when the container has no size.
@@ -403,31 +340,12 @@ internal sealed partial class StationForm : Form {
             ResumeLayout(true);
             }} finally { arrangingCompact = false; }
         };
-        FormClosedEventHandler localiseOnClose = delegate { Localize(); };
-        FormClosingEventHandler stopMaintenanceOnClose = delegate { StopMaintenanceLoop(); };
-        EventHandler resetPollOnActivate = delegate {
-            // When the window comes back to Normal after being hidden or minimized, the preview
-            // split is set again from the current display mode. Math.Min keeps the index inside
-            // displayModes.
-            if (WindowState == FormWindowState.Normal && previewLayoutInitialized && !wasVisible) SetPreviewSplitRatio(displayModes[Math.Min(selectedDisplayMode, displayModes.Length - 1)].ratio);
-            wasVisible = WindowState != FormWindowState.Minimized;
-            Interlocked.Exchange(ref pollTick, 1);
-        };
-        // BeginInvoke runs the reload after the combo box's own event handling has finished.
-        // Reloading inside that event would change the control that raised it.
-        EventHandler rebuildOnLanguageChange = (sender, args) => BeginInvoke((Action)(() => LanguageChanged(sender, args)));
+        previewCard.MouseUp += PreviewDragEnd;
         LayoutEventHandler compactLayoutOnChange = delegate { arrangeCompactLayout(); };
-        LayoutEventHandler stretchPreviewCell = delegate { StretchPreviewGrid(gridTile); };
-        language.SelectedIndexChanged += rebuildOnLanguageChange; language.SelectionChangeCommitted += rebuildOnLanguageChange; Setup(root);
-        // This returns at once unless a VisibleChanged handler has already set
-        // settingsLayoutReady.
-        arrangeSettings();
-        Layout += delegate { ApplyMinimizedResponse(); };
-        // On first show both layouts run again with the final form size and a live handle.
-        Shown += delegate { arrangeSettings(); arrangeCompactLayout(); };
-        FormClosed += localiseOnClose;
-        FormClosing += stopMaintenanceOnClose;
-        Activated += resetPollOnActivate;
+        // LanguageChanged runs the arrangement again once relabelled text widths are known.
+        applyCompactLayout = arrangeCompactLayout;
+        Resize += delegate { arrangeCompactLayout(); }; root.Resize += delegate { arrangeCompactLayout(); }; root.Layout += compactLayoutOnChange;
+        Shown += delegate { arrangeCompactLayout(); };
         int filterIndex = 0;
         foreach (StationButton filter in filterButtons) {
             // The loop counter is shared by every closure. Copying it gives each button its own
@@ -441,13 +359,90 @@ internal sealed partial class StationForm : Form {
         }
         viewButtons[0].Click += delegate { selectedDisplayMode = 0; ApplyDisplayMode(true); };
         viewButtons[1].Click += delegate { selectedDisplayMode = 1; ApplyDisplayMode(true); };
-        Resize += delegate { arrangeCompactLayout(); }; root.Resize += delegate { arrangeCompactLayout(); }; root.Layout += compactLayoutOnChange;
-        // Preview rendering for visible tiles is queued on scroll only when the display mode is
-        // not 1.
-        gridContent.Scroll += delegate { if (selectedDisplayMode != 1) QueueVisiblePreviewRender(); };
-        gridContent.MouseWheel += delegate { if (selectedDisplayMode != 1) QueueVisiblePreviewRender(); };
-        gridContent.Layout += stretchPreviewCell;
+        viewButtons[2].Click += delegate { selectedDisplayMode = 2; ApplyDisplayMode(true); };
+        campaignFilter.SelectedIndexChanged += delegate {
+            // UpdateCampaigns rebuilds the items under this flag; the list is rendered after it.
+            if (updatingCampaigns) return;
+            RenderJobs(); LoadThumbnails(currentJobs);
+        };
+        sortOrder.SelectedIndexChanged += delegate { RenderJobs(); LoadThumbnails(currentJobs); };
+        selectAll.Click += delegate { ChangeSelection(true); };
+        clearSelection.Click += delegate { ChangeSelection(false); };
+        photosNav.Click += delegate { SelectSection(true); };
+        settingsNav.Click += delegate { SelectSection(false); };
+        choosePrinter.Click += delegate { SelectSection(false); printer.Focus(); };
+        connect.Click += ConnectStation;
+        // SetBusy enables connect only for a typed code, so typing re-checks it.
+        code.TextChanged += delegate { connect.Enabled = !loading && !string.IsNullOrWhiteSpace(code.Text); };
+        changeStation.Click += delegate {
+            editingStationConnection = !editingStationConnection;
+            UpdateConnectionEditor();
+            if (editingStationConnection) code.Focus();
+        };
+        sync.Click += SyncClick;
+        refresh.Click += RefreshAll;
+        toggleAutoPrint.Click += ToggleAutoPrint;
+        folderSource.Click += OpenFolderSettings;
+        launchGuide.Click += LaunchGuideClick;
+        jobs.SelectedIndexChanged += SelectedIndexChanged;
+        jobs.MouseDown += JobMouseDown;
+        jobs.DrawItem += DrawJobCard;
+        print.Click += OnPrintSelected; menuPrint.Click += OnPrintSelected;
+        markPrinted.Click += ConfirmSelected; menuMarkPrinted.Click += ConfirmSelected;
+        deleteJob.Click += OnDeleteJobs; menuDelete.Click += OnDeleteJobs;
+        retryLicense.Click += OnRetry; menuRetry.Click += OnRetry;
+        menuReprint.Click += ReprintSelected;
+        cancelSpool.Click += OnCancelSpool; menuCancelSpool.Click += OnCancelSpool;
+        printer.SelectedIndexChanged += PrinterChanged;
+        paper.SelectedIndexChanged += PaperChanged;
+        scaleMode.SelectedIndexChanged += PrintModeChanged;
+        offsetX.ValueChanged += PrintModeChanged;
+        offsetY.ValueChanged += PrintModeChanged;
+        openQueue.Click += OpenQueueClick;
+        testSheet.Click += TestSheetClicked;
+        savePhotosLocally.CheckedChanged += OnSavePhotosLocallyChanged;
+        cleanupPrintedFiles.CheckedChanged += OnCleanupPrintedFilesChanged;
+        openArchive.Click += OnOpenArchiveClick;
+        clearEvent.Click += CleanupAllButtonClick;
+        cleanupMore.Click += delegate { UpdateCleanupMenu(); cleanupMenu.Show(cleanupMore, new Point(0, cleanupMore.Height)); };
+        cleanupCompletedMenu.Click += CleanupCompletedButtonClick;
+        cleanupStationMenu.Click += OnClearStation;
+        checkUpdates.Click += OnCheckUpdatesClick;
+        installUpdate.Click += OnInstallUpdateClick;
+        diagnostics.Click += SaveDiagnostics;
+        language.SelectedIndexChanged += delegate {
+            // LanguageChanged sets the index itself while relabelling.
+            if (changingLanguage || language.SelectedIndex < 0) return;
+            try { StationLanguage.Set(language.SelectedIndex == 1 ? "en" : "ru"); }
+            catch (InvalidOperationException error) { ShowError(error); language.SelectedIndex = StationLanguage.Current == "en" ? 1 : 0; }
+        };
+        Shown += async delegate { await LoadStation(); };
+
+        thumbnailSources["empty"] = CreateEmptyThumbnail();
+        selectedDisplayMode = ReadDisplayMode();
+        ApplyDisplayMode(false);
+        SelectSection(true);
+        UpdateConnectionEditor(); UpdatePrintModeUi(); UpdateCleanupMenu();
         ResumeLayout(false);
+    }
+
+    private static StationCard SettingsCard(string caption, params Control[] controls) {
+        FlowLayoutPanel body = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        body.Controls.Add(Caption(caption));
+        body.Controls.AddRange(controls);
+        StationCard card = new StationCard { AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 12, 12), Padding = new Padding(16, 8, 16, 14) };
+        card.Controls.Add(body);
+        return card;
+    }
+
+    private static FlowLayoutPanel SettingsRow(params Control[] controls) {
+        FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 6, 0, 0), WrapContents = true };
+        row.Controls.AddRange(controls);
+        return row;
+    }
+
+    private static Label SettingsHint(string text) {
+        return new Label { AutoSize = true, ForeColor = StationPalette.Muted, Margin = new Padding(3, 2, 3, 6), MaximumSize = new Size(440, 0), Text = text };
     }
 }
 }
