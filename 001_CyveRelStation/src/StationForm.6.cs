@@ -78,13 +78,13 @@ internal sealed partial class StationForm : Form {
 
     private void BuildLayout() {
         SuspendLayout();
-        TableLayoutPanel root = new TableLayoutPanel { BackColor = StationPalette.Canvas, ColumnCount = 1, Dock = DockStyle.Fill, Padding = new Padding(20), RowCount = 4,
+        TableLayoutPanel root = new TableLayoutPanel { BackColor = StationPalette.Canvas, ColumnCount = 1, ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F) }, Dock = DockStyle.Fill, Padding = new Padding(20), RowCount = 4,
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F), new RowStyle(SizeType.AutoSize) } };
         FlowLayoutPanel header = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0), WrapContents = false };
         PictureBox symbol = new PictureBox { Image = brandSymbol, Margin = new Padding(0, 0, 8, 12), Size = new Size(48, 54), SizeMode = PictureBoxSizeMode.Zoom };
         PictureBox wordmark = new PictureBox { Image = brandWordmark, Margin = new Padding(0, 0, 0, 12), Size = new Size(180, 60), SizeMode = PictureBoxSizeMode.Zoom };
         header.Controls.Add(symbol); header.Controls.Add(wordmark);
-        TableLayoutPanel sections = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 2,
+        TableLayoutPanel sections = new TableLayoutPanel { ColumnCount = 1, ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F) }, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 2,
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F) } };
         FlowLayoutPanel navigation = new FlowLayoutPanel { AutoSize = true, BackColor = StationPalette.Segment, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 0, 0, 16), Padding = new Padding(4), WrapContents = false };
         photosNav.Size = settingsNav.Size = new Size(145, 36);
@@ -104,7 +104,7 @@ internal sealed partial class StationForm : Form {
 
         // Photos: queue state, filters and views, queue actions, auto-print state, then the
         // gallery beside the preview.
-        TableLayoutPanel photosLayout = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 6,
+        TableLayoutPanel photosLayout = new TableLayoutPanel { ColumnCount = 1, ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F) }, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 6,
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F) } };
         FlowLayoutPanel queueState = new FlowLayoutPanel { AccessibleName = T("Состояние очереди"), AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0), WrapContents = true };
         Label queueTitle = new Label { AutoSize = true, Font = new Font("Segoe UI Semibold", 15F), Margin = new Padding(0, 0, 16, 4), Text = T("Очередь печати") };
@@ -151,15 +151,16 @@ internal sealed partial class StationForm : Form {
         jobs.MultiSelect = true; jobs.OwnerDraw = true; jobs.ShowItemToolTips = true; jobs.View = View.LargeIcon;
         jobs.Columns.Add(T("Фотография"), 220); jobs.Columns.Add(T("Статус"), 160);
         emptyGallery.BackColor = Color.White; emptyGallery.Dock = DockStyle.Fill; emptyGallery.ForeColor = StationPalette.Muted; emptyGallery.TextAlign = ContentAlignment.MiddleCenter;
-        galleryCard.Controls.Add(jobs); galleryCard.Controls.Add(emptyGallery);
+        // The empty-queue text is added first, so it lies over the gallery while shown.
+        galleryCard.Controls.Add(emptyGallery); galleryCard.Controls.Add(jobs);
         content.Panel1.Controls.Add(galleryCard);
         // Row 0 is the offset the preview card is dragged down by (SetPreviewOffset).
-        previewPlacement.ColumnCount = 1; previewPlacement.Dock = DockStyle.Fill; previewPlacement.Margin = new Padding(0); previewPlacement.RowCount = 2;
+        previewPlacement.ColumnCount = 1; previewPlacement.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F)); previewPlacement.Dock = DockStyle.Fill; previewPlacement.Margin = new Padding(0); previewPlacement.RowCount = 2;
         previewPlacement.RowStyles.Add(new RowStyle(SizeType.Absolute, 0F)); previewPlacement.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         StationCard previewCard = new StationCard { AccessibleDescription = T("Перетащите верхнюю границу вверх или вниз, чтобы переместить панель"), AccessibleName = T("Предпросмотр отпечатка"),
             Dock = DockStyle.Fill, Margin = new Padding(6, 0, 0, 0), Padding = new Padding(20) };
         viewTips.SetToolTip(previewCard, T("Перемещайте панель за верхнюю границу"));
-        TableLayoutPanel previewLayout = new TableLayoutPanel { ColumnCount = 1, Dock = DockStyle.Fill, RowCount = 6,
+        TableLayoutPanel previewLayout = new TableLayoutPanel { ColumnCount = 1, ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F) }, Dock = DockStyle.Fill, RowCount = 6,
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize) } };
         Panel previewHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 20, 20, 20) };
         preview.AccessibleName = T("Предпросмотр выбранного отпечатка"); preview.BackColor = StationPalette.Canvas; preview.Dock = DockStyle.Fill; preview.SizeMode = PictureBoxSizeMode.Zoom;
@@ -422,7 +423,7 @@ internal sealed partial class StationForm : Form {
         selectedDisplayMode = ReadDisplayMode();
         ApplyDisplayMode(false);
         SelectSection(true);
-        UpdateConnectionEditor(); UpdatePrintModeUi(); UpdateCleanupMenu();
+        UpdateCampaigns(); UpdateConnectionEditor(); UpdatePrintModeUi(); UpdateCleanupMenu();
         ResumeLayout(false);
     }
 
