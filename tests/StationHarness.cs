@@ -122,15 +122,13 @@ namespace CyveRel.Tests
             Call(Type("StationLanguage"), "Set", language);
             var form = (Form)Activator.CreateInstance(Type("StationForm"), Any, null, new object[] { server.Url }, null);
             form.Show();
-            Pump(() => Field<object>(form, "currentJobs") != null && Field<ComboBox>(form, "printer") == null || Loaded(form));
+            Pump(() => Loaded(form));
             return form;
         }
 
         private static bool Loaded(Form form)
         {
-            var printer = Field<object>(form, "printer");
-            var items = printer == null ? null : printer.GetType().GetProperty("Items").GetValue(printer) as System.Collections.ICollection;
-            return Field<object>(form, "currentJobs") != null && items != null && items.Count > 0;
+            return Field<object>(form, "currentJobs") != null && Field<System.Collections.ICollection>(Field<object>(form, "printer"), "Items").Count > 0;
         }
 
         internal static T Field<T>(object target, string name)
