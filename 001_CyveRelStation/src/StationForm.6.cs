@@ -236,13 +236,14 @@ internal sealed partial class StationForm : Form {
         updateStatusText.MaximumSize = new Size(440, 0); updateStatusText.Text = T("Версия PrintStation: ") + "0.2.78";
         checkUpdates.Text = T("Проверить обновления"); diagnostics.Text = T("Сохранить диагностику…");
         StationCard systemCard = SettingsCard(T("Язык интерфейса"), language, updateStatusText, SettingsRow(checkUpdates, diagnostics));
-        TableLayoutPanel settingsGrid = new TableLayoutPanel { AutoScroll = true, ColumnCount = 2, Dock = DockStyle.Fill, Margin = new Padding(0), RowCount = 3,
+        TableLayoutPanel settingsGrid = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = DockStyle.Top, Margin = new Padding(0), RowCount = 3,
             ColumnStyles = { new ColumnStyle(SizeType.Percent, 50F), new ColumnStyle(SizeType.Percent, 50F) },
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize) } };
         settingsGrid.Controls.Add(connectionCard, 0, 0); settingsGrid.Controls.Add(printerCard, 1, 0);
         settingsGrid.Controls.Add(archiveCard, 0, 1); settingsGrid.Controls.Add(cleanupCard, 1, 1);
         settingsGrid.Controls.Add(systemCard, 0, 2);
-        settingsTab.Controls.Add(settingsGrid);
+        // The tab scrolls the grid: a scrolling TableLayoutPanel shows no scroll bar under Mono.
+        settingsTab.AutoScroll = true; settingsTab.Controls.Add(settingsGrid);
 
         message.AutoSize = true; message.Dock = DockStyle.Fill; message.Margin = new Padding(0, 8, 0, 0); message.Text = T("Запускаем станцию…");
         root.Controls.Add(header, 0, 0); root.Controls.Add(updateBanner, 0, 1); root.Controls.Add(sections, 0, 2); root.Controls.Add(message, 0, 3);
