@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CyveRel.Tests
+{
+    /// <summary>
+    /// The main window against the server stand-in: the request helper, the settings save, the job list and
+    /// the mark-printed selection, reached through the controls the layout attached.
+    /// </summary>
+    public class LauncherTests
+    {
+        const string PhotoPrinter = "CyveRel Photo Printer";
+
+        static string Photo(string folder, string name, Color color)
+        {
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, name);
+            using (var image = new Bitmap(300, 200))
+            using (var graphics = Graphics.FromImage(image))
+            {
+                graphics.Clear(color);
+                image.Save(file, ImageFormat.Jpeg);
+            }
+            return file;
+        }
+
+        /// <summary>Two cloud events (two photos and one photo), connected and synced; waits until all are rendered.</summary>
+        static void SyncTwoEvents(StationServer server)
+        {
+            string made = Path.Combine(server.Root, "made");
+            server.AddCloudEvent("Wedding", "CODE-1", Photo(Path.Combine(made, "w"), "a.jpg", Color.Red), Photo(Path.Combine(made, "w"), "b.jpg", Color.Green));
+            server.AddCloudEvent("Party", null, Photo(Path.Combine(made, "p"), "c.jpg", Color.Blue));
+            server.Call("/api/cloud/connect", "POST", new Dictionary<string, object> { { "code", "CODE-1" } });
+            server.Call("/api/cloud/sync", "POST", new Dictionary<string, object>());
+            var wait = System.Diagnostics.Stopwatch.StartNew();
+            while (server.Jobs().Any(job => (string)job["status"] == "rendering"))
+            {
+                if (wait.Elapsed.TotalSeconds > 60) throw new TimeoutException("The stand-in did not render the jobs.");
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        static string Print(StationServer server, Dictionary<string, object> job)
+        {
+            string id = (string)job["id"];
+            server.Call("/api/jobs/" + id + "/print", "POST", new Dictionary<string, object> { { "printer", PhotoPrinter }, { "paper", "10x15" }, { "confirmPhysical", true } });
+            return id;
+        }
+
+        static Dictionary<string, object> Job(StationServer server, string id) { return server.Jobs().First(job => (string)job["id"] == id); }
+
+        /// <summary>Chooses an entry of one of the window's own drop-downs, as a click on it does.</summary>
+        static void Choose(Form form, string name, int index)
+        {
+            object box = Station.Field<object>(form, name);
+            box.GetType().GetProperty("SelectedIndex", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(box, index);
+        }
+
+        static ListView Jobs(Form form) { return Station.Field<ListView>(form, "jobs"); }
+
+        static string[] Shown(Form form) { return Jobs(form).Items.Cast<ListViewItem>().Select(item => item.Name).OrderBy(id => id).ToArray(); }
+
+        [Fact]
+        public void ARefusedActionShowsTheServersMessage()
+        {
+            using (var server = new StationServer())
+            {
+                SyncTwoEvents(server);
+                string id = Print(server, server.Jobs().First(job => (string)job["campaignName"] == "Party"));
+                Form form = Station.Open(server);
+                try
+                {
+                    // The job is confirmed elsewhere after the window loaded, so the window's copy still allows it.
+                    server.Call("/api/jobs/" + id + "/printed", "POST", new Dictionary<string, object> { { "confirmPrinted", true } });
+                    Jobs(form).Items[id].Selected = true;
+                    Station.Answer(dialog => { Station.Descendants(dialog).OfType<Button>().First(button => button.DialogResult == DialogResult.OK || button.Text == "OK").PerformClick(); return true; });
+                    // The click is posted, so its confirmation dialog opens while the UI thread is pumped and answered.
+                    form.BeginInvoke((Action)(() => Station.Click(form, "markPrinted")));
+                    var message = Station.Field<Label>(form, "message");
+                    Station.Pump(() => message.Text.Contains("Отметить напечатанным можно только отправленное на физический принтер задание."));
+                    Assert.StartsWith("Подтверждено отпечатков: 0 / 1", message.Text);
+
+                    var error = Assert.Throws<InvalidOperationException>(() => Station.Call(form, "Request", "/api/jobs/" + id + "/printed", "POST", new { confirmPrinted = true }));
+                    Assert.Equal("Отметить напечатанным можно только отправленное на физический принтер задание.", error.Message);
+                    Assert.Equal(409, error.Data["StatusCode"]);
+
+                    // Without the ready line's key the server refuses every call.
+                    Station.SetField(form, "key", "wrong");
+                    error = Assert.Throws<InvalidOperationException>(() => Station.Call(form, "Request", "/api/jobs", "GET", null));
+                    Assert.Equal(403, error.Data["StatusCode"]);
+                }
+                finally { Station.Close(form); }
+            }
+        }
+
+        [Fact]
+        public void ChangingAnOffsetSavesTheControlsAndAppliesTheReply()
+        {
+            using (var server = new StationServer())
+            {
+                Form form = Station.Open(server);
+                try
+                {
+                    Choose(form, "scaleMode", 1);
+                    Station.Pump(() => (string)server.Settings()["scaleMode"] == "actual");
+                    Station.Field<NumericUpDown>(form, "offsetX").Value = 3;
+                    Station.Pump(() => Convert.ToDecimal(server.Settings()["offsetXmm"]) == 3);
+                    var settings = server.Settings();
+                    Assert.Equal(PhotoPrinter, settings["printer"]);
+                    Assert.Equal("10x15", settings["paper"]);
+                    Assert.Equal(false, settings["autoPrint"]);
+                    Station.Pump(() => Convert.ToDecimal(Station.Field<object>(Station.Field<object>(form, "savedSettings"), "offsetXmm")) == 3);
+                    Assert.Equal("actual", Station.Field<object>(Station.Field<object>(form, "savedSettings"), "scaleMode"));
+                }
+                finally { Station.Close(form); }
+            }
+        }
+
+        [Fact]
+        public void TheJobListFiltersByStatusAndEvent()
+        {
+            using (var server = new StationServer())
+            {
+                SyncTwoEvents(server);
+                var all = server.Jobs();
+                var wedding = all.Where(job => (string)job["campaignName"] == "Wedding").Select(job => (string)job["id"]).OrderBy(id => id).ToArray();
+                string party = all.Where(job => (string)job["campaignName"] == "Party").Select(job => (string)job["id"]).Single();
+                string sent = Print(server, Job(server, wedding[0]));
+                Form form = Station.Open(server);
+                try
+                {
+                    var filters = Station.Field<Button[]>(form, "filterButtons");
+                    Assert.Equal(new[] { "Все 3", "Ждут печати 2", "Отправлены 1", "Напечатаны 0", "Ошибки 0" }, filters.Select(button => button.Text).ToArray());
+                    Assert.Equal(3, Jobs(form).Items.Count);
+                    filters[1].PerformClick();
+                    Assert.Equal(new[] { wedding[1], party }.OrderBy(id => id).ToArray(), Shown(form));
+                    filters[2].PerformClick();
+                    Assert.Equal(new[] { sent }, Shown(form));
+
+                    filters[0].PerformClick();
+                    var campaigns = Station.Field<System.Collections.ObjectModel.Collection<object>>(Station.Field<object>(form, "campaignFilter"), "Items");
+                    Choose(form, "campaignFilter", campaigns.ToList().FindIndex(option => option.ToString().StartsWith("Wedding", StringComparison.Ordinal)));
+                    Assert.Equal(wedding, Shown(form));
+                    Assert.Equal("Ждут печати 1", filters[1].Text);
+                    filters[1].PerformClick();
+                    Assert.Equal(new[] { wedding[1] }, Shown(form));
+                }
+                finally { Station.Close(form); }
+            }
+        }
+
+        [Fact]
+        public void MarkPrintedTakesOnlyTheJobsThatAllowIt()
+        {
+            using (var server = new StationServer())
+            {
+                SyncTwoEvents(server);
+                var all = server.Jobs();
+                string first = Print(server, all[0]), second = Print(server, all[1]);
+                string waiting = (string)all[2]["id"];
+                Form form = Station.Open(server);
+                try
+                {
+                    Station.Click(form, "selectAll");
+                    Assert.Equal(3, Jobs(form).SelectedItems.Count);
+                    string asked = null;
+                    Station.Answer(dialog =>
+                    {
+                        asked = Convert.ToString(dialog.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(dialog));
+                        var ok = Station.Descendants(dialog).OfType<Button>().First(button => button.DialogResult == DialogResult.OK || button.Text == "OK");
+                        ok.PerformClick();
+                        return true;
+                    });
+                    // The click is posted, so its confirmation dialog opens while the UI thread is pumped and answered.
+                    form.BeginInvoke((Action)(() => Station.Click(form, "markPrinted")));
+                    Station.Pump(() => (string)Job(server, first)["status"] == "printed" && (string)Job(server, second)["status"] == "printed");
+                    Assert.Equal("ready", Job(server, waiting)["status"]);
+                    Assert.Contains("Количество: 2", asked);
+                    Assert.Contains("Пропущено по статусу или PDF: 1", asked);
+                    var message = Station.Field<Label>(form, "message");
+                    Station.Pump(() => message.Text.StartsWith("Подтверждено отпечатков: 2", StringComparison.Ordinal));
+                }
+                finally { Station.Close(form); }
+            }
+        }
+    }
+}
