@@ -62,6 +62,14 @@ namespace CyveRel.Tests
             box.GetType().GetProperty("SelectedIndex", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(box, index);
         }
 
+        /// <summary>Opens the window and waits until its first load has finished (the actions refuse to run while it loads).</summary>
+        static Form Open(StationServer server)
+        {
+            Form form = Station.Open(server);
+            Station.Pump(() => !Station.Field<bool>(form, "loading"));
+            return form;
+        }
+
         static ListView Jobs(Form form) { return Station.Field<ListView>(form, "jobs"); }
 
         static string[] Shown(Form form) { return Jobs(form).Items.Cast<ListViewItem>().Select(item => item.Name).OrderBy(id => id).ToArray(); }
@@ -73,7 +81,7 @@ namespace CyveRel.Tests
             {
                 SyncTwoEvents(server);
                 string id = Print(server, server.Jobs().First(job => (string)job["campaignName"] == "Party"));
-                Form form = Station.Open(server);
+                Form form = Open(server);
                 try
                 {
                     // The job is confirmed elsewhere after the window loaded, so the window's copy still allows it.
@@ -104,7 +112,7 @@ namespace CyveRel.Tests
         {
             using (var server = new StationServer())
             {
-                Form form = Station.Open(server);
+                Form form = Open(server);
                 try
                 {
                     Choose(form, "scaleMode", 1);
@@ -132,7 +140,7 @@ namespace CyveRel.Tests
                 var wedding = all.Where(job => (string)job["campaignName"] == "Wedding").Select(job => (string)job["id"]).OrderBy(id => id).ToArray();
                 string party = all.Where(job => (string)job["campaignName"] == "Party").Select(job => (string)job["id"]).Single();
                 string sent = Print(server, Job(server, wedding[0]));
-                Form form = Station.Open(server);
+                Form form = Open(server);
                 try
                 {
                     var filters = Station.Field<Button[]>(form, "filterButtons");
@@ -164,7 +172,7 @@ namespace CyveRel.Tests
                 var all = server.Jobs();
                 string first = Print(server, all[0]), second = Print(server, all[1]);
                 string waiting = (string)all[2]["id"];
-                Form form = Station.Open(server);
+                Form form = Open(server);
                 try
                 {
                     Station.Click(form, "selectAll");
