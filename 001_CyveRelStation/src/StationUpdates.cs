@@ -34,8 +34,7 @@ namespace CyveRel.Station {
             return manifest != null && Version.TryParse(manifest.version, out offered) && offered > typeof(StationUpdates).Assembly.GetName().Version;
         }
         /// <summary>
-        /// Percent is measured against the manifest's byte count. The file is verified before its
-        /// path is returned.
+        /// Percent is measured against the manifest's byte count. The callers verify the file.
         /// </summary>
         internal static async Task<string> DownloadAsync(StationUpdateManifest manifest, IProgress<int> progress, CancellationToken cancellation) {
             Directory.CreateDirectory(UpdatesDirectory);
@@ -55,7 +54,6 @@ namespace CyveRel.Station {
                     if (percent != reported) progress.Report(reported = percent);
                 }
             }
-            await VerifyInstallerAsync(file, manifest, cancellation).ConfigureAwait(false);
             return file;
         }
         internal static async Task VerifyInstallerAsync(string file, StationUpdateManifest manifest, CancellationToken cancellation) {
