@@ -113,6 +113,8 @@ namespace CyveRel.Tests
         internal static readonly Assembly Launcher = Assembly.Load("CyveRel Station");
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         private static Func<Form, bool> answer;
+        private static System.Windows.Forms.Timer answering;
+        private static Thread answeringThread;
 
         internal static Type Type(string name) { return Launcher.GetType("CyveRel.Station." + name, true); }
 
@@ -172,20 +174,38 @@ namespace CyveRel.Tests
             else ((Button)control).PerformClick();
         }
 
-        /// <summary>Answers every dialog the window opens from now on: the button chosen by the function is clicked.</summary>
+        /// <summary>
+        /// Answers every dialog the window opens from now on: the button for the result is clicked (Mono's message
+        /// boxes name their buttons but leave DialogResult unset), else the OK button.
+        /// </summary>
         internal static void Answer(DialogResult result)
         {
-            answer = dialog =>
+            Answer(dialog =>
             {
                 var buttons = Descendants(dialog).OfType<Button>().ToList();
-                var button = buttons.FirstOrDefault(b => b.DialogResult == result) ?? buttons.FirstOrDefault(b => b.DialogResult == DialogResult.OK);
+                var button = buttons.FirstOrDefault(b => b.DialogResult == result || b.Text == result.ToString())
+                    ?? buttons.FirstOrDefault(b => b.DialogResult == DialogResult.OK || b.Text == "OK");
                 if (button == null) return false;
                 button.PerformClick();
                 return true;
-            };
+            });
         }
 
-        internal static void Answer(Func<Form, bool> handler) { answer = handler; }
+        /// <summary>Answers dialogs with the handler; its timer ticks in every message loop of this thread, modal ones too.</summary>
+        internal static void Answer(Func<Form, bool> handler)
+        {
+            answer = handler;
+            if (answering != null && answeringThread == Thread.CurrentThread) return;
+            answeringThread = Thread.CurrentThread;
+            answering = new System.Windows.Forms.Timer { Interval = 100 };
+            answering.Tick += delegate
+            {
+                if (answer == null) return;
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                    if (open.Modal && open.Visible && answer(open)) break;
+            };
+            answering.Start();
+        }
 
         internal static IEnumerable<Control> Descendants(Control control)
         {
@@ -196,34 +216,24 @@ namespace CyveRel.Tests
             }
         }
 
-        /// <summary>Runs the UI thread's messages until the condition holds; dialogs are answered on the way.</summary>
+        /// <summary>Runs the UI thread's messages until the condition holds.</summary>
         internal static void Pump(Func<bool> done, int seconds = 60)
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += delegate
+            var watch = Stopwatch.StartNew();
+            while (!done())
             {
-                if (answer == null) return;
-                foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
-                    if (open.Modal && open.Visible && answer(open)) break;
-            };
-            timer.Start();
-            try
-            {
-                var watch = Stopwatch.StartNew();
-                while (!done())
-                {
-                    if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException("The window did not reach the expected state.");
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+                if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException("The window did not reach the expected state.");
+                Application.DoEvents();
+                Thread.Sleep(20);
             }
-            finally { timer.Dispose(); }
         }
 
         /// <summary>Closes the window for good, as the launcher does on exit.</summary>
         internal static void Close(Form form)
         {
             answer = null;
+            if (answering != null) answering.Dispose();
+            answering = null;
             form.GetType().GetProperty("AllowClose", Any).SetValue(form, true);
             form.Close();
             form.Dispose();
