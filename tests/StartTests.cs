@@ -17,19 +17,32 @@ namespace CyveRel.Tests
     {
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-        /// <summary>Gives the server the context starts its own data and cloud folders under a temporary root.</summary>
+        /// <summary>
+        /// Gives the server the context starts its own data and cloud folders under a temporary root, and records and
+        /// closes every message box the launcher shows, so no modal loop holds a wait.
+        /// </summary>
         sealed class Launch : IDisposable
         {
             readonly string root = Path.Combine(Path.GetTempPath(), "cyverel-start-" + Guid.NewGuid().ToString("N"));
             internal readonly ApplicationContext Context;
+            internal readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
+            readonly Process server;
 
             internal Launch(bool startInTray)
             {
                 Directory.CreateDirectory(Path.Combine(root, "cloud"));
                 Environment.SetEnvironmentVariable("CYVEREL_STATION_DATA", Path.Combine(root, "data"));
                 Environment.SetEnvironmentVariable("CYVEREL_CLOUD_DIR", Path.Combine(root, "cloud"));
+                Station.Call(Station.Type("StationLanguage"), "Set", "ru");
+                Station.Answer(dialog =>
+                {
+                    Messages.Add(Convert.ToString(dialog.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(dialog)));
+                    Station.Descendants(dialog).OfType<Button>().First().PerformClick();
+                    return true;
+                });
                 Context = (ApplicationContext)Activator.CreateInstance(Station.Type("StationContext"), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
                     null, new object[] { startInTray, null, false }, null);
+                server = Server;
             }
 
             internal Process Server { get { return Station.Field<Process>(Context, "server"); } }
@@ -39,13 +52,20 @@ namespace CyveRel.Tests
 
             internal void WaitReady() { Station.Pump(() => Station.Field<string>(Context, "stationUrl") != null); }
 
+            /// <summary>Exits as the tray does (once the server is ready: before that there is no address to stop it at).</summary>
             public void Dispose()
             {
-                Process server = Station.Field<Process>(Context, "server");
-                bool running = !server.HasExited;
-                if (running) { Item("exitItem"); Station.Pump(() => Finished); }
-                Context.Dispose();
-                try { Directory.Delete(root, true); } catch (IOException) { }
+                try
+                {
+                    if (!Finished && !server.HasExited) { WaitReady(); Item("exitItem"); Station.Pump(() => Finished); }
+                }
+                finally
+                {
+                    Station.Answer(_ => false);
+                    if (!server.HasExited) server.Kill();
+                    Context.Dispose();
+                    try { Directory.Delete(root, true); } catch (IOException) { }
+                }
             }
         }
 
@@ -58,7 +78,6 @@ namespace CyveRel.Tests
         [Fact]
         public void StartOpensTheLoadedWindowFromTheReadyLine()
         {
-            Station.Call(Station.Type("StationLanguage"), "Set", "ru");
             using (var launch = new Launch(false))
             {
                 Station.Pump(() => Loaded(launch.Window));
@@ -78,9 +97,8 @@ namespace CyveRel.Tests
         {
             using (var launch = new Launch(true))
             {
+                // The ready callback that sets the address opens the window too, unless the start was in the tray.
                 launch.WaitReady();
-                var settle = Stopwatch.StartNew();
-                Station.Pump(() => settle.ElapsedMilliseconds > 1500);
                 Assert.Null(launch.Window);
                 launch.Item("openItem");
                 Station.Pump(() => Loaded(launch.Window));
@@ -120,6 +138,7 @@ namespace CyveRel.Tests
                 Assert.Equal(0, server.ExitCode);
                 Assert.True(window.IsDisposed);
                 Assert.False(Station.Field<NotifyIcon>(launch.Context, "tray").Visible);
+                Assert.Empty(launch.Messages);
             }
         }
 
@@ -129,19 +148,11 @@ namespace CyveRel.Tests
             using (var launch = new Launch(false))
             {
                 Station.Pump(() => Loaded(launch.Window));
-                string shown = null;
-                Station.Answer(dialog =>
-                {
-                    shown = dialog.Text;
-                    Station.Descendants(dialog).OfType<Button>().First().PerformClick();
-                    return true;
-                });
                 launch.Server.Kill();
                 Station.Pump(() => launch.Finished);
-                Station.Answer(_ => false);
                 Assert.Null(launch.Window);
                 Assert.Equal("stopped", Station.Field<string>(launch.Context, "trayState"));
-                Assert.Equal("CyveRel", shown);
+                Assert.Equal(new[] { "Станция печати остановилась. Запустите CyveRel снова." }, launch.Messages);
             }
         }
 
