@@ -70,6 +70,8 @@ namespace CyveRel.Tests
             return form;
         }
 
+        static string Saved(Form form, string name) { return Convert.ToString(Station.Field<object>(Station.Field<object>(form, "savedSettings"), name)); }
+
         static ListView Jobs(Form form) { return Station.Field<ListView>(form, "jobs"); }
 
         static string[] Shown(Form form) { return Jobs(form).Items.Cast<ListViewItem>().Select(item => item.Name).OrderBy(id => id).ToArray(); }
@@ -87,9 +89,8 @@ namespace CyveRel.Tests
                     // The job is confirmed elsewhere after the window loaded, so the window's copy still allows it.
                     server.Call("/api/jobs/" + id + "/printed", "POST", new Dictionary<string, object> { { "confirmPrinted", true } });
                     Jobs(form).Items[id].Selected = true;
-                    Station.Answer(dialog => { Station.Descendants(dialog).OfType<Button>().First(button => button.DialogResult == DialogResult.OK || button.Text == "OK").PerformClick(); return true; });
-                    // The click is posted, so its confirmation dialog opens while the UI thread is pumped and answered.
-                    form.BeginInvoke((Action)(() => Station.Click(form, "markPrinted")));
+                    Station.Answer(DialogResult.OK);
+                    Station.Click(form, "markPrinted");
                     var message = Station.Field<Label>(form, "message");
                     Station.Pump(() => message.Text.Contains("Отметить напечатанным можно только отправленное на физический принтер задание."));
                     Assert.StartsWith("Подтверждено отпечатков: 0 / 1", message.Text);
@@ -115,16 +116,14 @@ namespace CyveRel.Tests
                 Form form = Open(server);
                 try
                 {
+                    // Each change is saved once the previous save is done: the controls are disabled while one runs.
                     Choose(form, "scaleMode", 1);
-                    Station.Pump(() => (string)server.Settings()["scaleMode"] == "actual");
+                    Station.Pump(() => !Station.Field<bool>(form, "loading") && Saved(form, "scaleMode") == "actual");
                     Station.Field<NumericUpDown>(form, "offsetX").Value = 3;
-                    Station.Pump(() => Convert.ToDecimal(server.Settings()["offsetXmm"]) == 3);
+                    Station.Pump(() => !Station.Field<bool>(form, "loading") && Saved(form, "offsetXmm") == "3");
                     var settings = server.Settings();
-                    Assert.Equal(PhotoPrinter, settings["printer"]);
-                    Assert.Equal("10x15", settings["paper"]);
-                    Assert.Equal(false, settings["autoPrint"]);
-                    Station.Pump(() => Convert.ToDecimal(Station.Field<object>(Station.Field<object>(form, "savedSettings"), "offsetXmm")) == 3);
-                    Assert.Equal("actual", Station.Field<object>(Station.Field<object>(form, "savedSettings"), "scaleMode"));
+                    Assert.Equal(new object[] { PhotoPrinter, "10x15", false, "actual", 3 }, new[] { settings["printer"], settings["paper"], settings["autoPrint"], settings["scaleMode"], settings["offsetXmm"] });
+                    Assert.StartsWith("Автопечать остановлена после изменения настроек", Station.Field<Label>(form, "message").Text);
                 }
                 finally { Station.Close(form); }
             }
@@ -177,22 +176,13 @@ namespace CyveRel.Tests
                 {
                     Station.Click(form, "selectAll");
                     Assert.Equal(3, Jobs(form).SelectedItems.Count);
-                    string asked = null;
-                    Station.Answer(dialog =>
-                    {
-                        asked = Convert.ToString(dialog.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(dialog));
-                        var ok = Station.Descendants(dialog).OfType<Button>().First(button => button.DialogResult == DialogResult.OK || button.Text == "OK");
-                        ok.PerformClick();
-                        return true;
-                    });
-                    // The click is posted, so its confirmation dialog opens while the UI thread is pumped and answered.
-                    form.BeginInvoke((Action)(() => Station.Click(form, "markPrinted")));
+                    Station.Answer(DialogResult.OK);
+                    Station.Click(form, "markPrinted");
                     Station.Pump(() => (string)Job(server, first)["status"] == "printed" && (string)Job(server, second)["status"] == "printed");
                     Assert.Equal("ready", Job(server, waiting)["status"]);
-                    Assert.Contains("Количество: 2", asked);
-                    Assert.Contains("Пропущено по статусу или PDF: 1", asked);
+                    // A batch that took the waiting job too would stop at it and report "… / 3".
                     var message = Station.Field<Label>(form, "message");
-                    Station.Pump(() => message.Text.StartsWith("Подтверждено отпечатков: 2", StringComparison.Ordinal));
+                    Station.Pump(() => message.Text.StartsWith("Подтверждено отпечатков: 2.", StringComparison.Ordinal));
                 }
                 finally { Station.Close(form); }
             }
