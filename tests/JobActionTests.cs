@@ -56,7 +56,7 @@ namespace CyveRel.Tests
         /// <summary>Opens the window and waits until its first load has finished.</summary>
         internal static Form Open(StationServer server)
         {
-            var form = Open(server);
+            var form = Station.Open(server);
             Station.Pump(() => !Station.Field<bool>(form, "loading"));
             return form;
         }
