@@ -41,7 +41,9 @@ namespace CyveRel.Station {
     /// width + 48 and at least 54 high. MaximumSize caps the result but never below MinimumSize.
     /// </summary>
     public override Size GetPreferredSize(Size proposedSize){
-      using(var graphics=CreateGraphics()){
+      // Until the button has a window it is measured on the screen: a window made here, before its parent has one,
+      // stays outside the parent under Mono when the button is hidden as the parent shows, and it never appears.
+      using(var graphics=IsHandleCreated?CreateGraphics():Graphics.FromHwnd(IntPtr.Zero)){
         float scale=graphics.DpiX/96f;
         var content=TextRenderer.MeasureText(graphics,Text,Font,Size.Empty,TextFormatFlags.SingleLine|TextFormatFlags.NoPadding);
         int width=Math.Max(MinimumSize.Width,content.Width+(int)Math.Ceiling((Compact?20f:32f)*scale));
