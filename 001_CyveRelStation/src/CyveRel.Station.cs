@@ -141,7 +141,7 @@ namespace CyveRel.Station
         private readonly StationSectionButton settingsNav;
         private readonly TableLayoutPanel previewPlacement;
         private SplitContainer mainSplit;
-        private double previewSplitRatio = 0.65;
+        private double previewSplitRatio = 0.55;
         private bool arrangingPreviewSplit;
         private bool previewLayoutInitialized;
         private bool draggingPreview;

@@ -167,7 +167,7 @@ internal sealed partial class StationForm : Form {
         viewTips.SetToolTip(previewCard, T("Перемещайте панель за верхнюю границу"));
         TableLayoutPanel previewLayout = new TableLayoutPanel { ColumnCount = 1, ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F) }, Dock = DockStyle.Fill, RowCount = 6,
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100F), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize) } };
-        Panel previewHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 20, 20, 20) };
+        Panel previewHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 8, 20, 8) };
         preview.AccessibleName = T("Предпросмотр выбранного отпечатка"); preview.BackColor = StationPalette.Canvas; preview.Dock = DockStyle.Fill; preview.SizeMode = PictureBoxSizeMode.Zoom;
         previewHost.Controls.Add(preview);
         selectedStatus.AutoSize = true; selectedStatus.Font = new Font("Segoe UI Semibold", 11F);
@@ -317,7 +317,7 @@ internal sealed partial class StationForm : Form {
             }
             galleryCard.Padding = new Padding((int)((compact ? 10 : 16) * displayScale));
             previewCard.Padding = new Padding((int)((compact ? 10 : 20) * displayScale));
-            previewHost.Padding = new Padding(0, (int)((compact ? 4 : 20) * displayScale), (int)((compact ? 4 : 20) * displayScale), (int)((compact ? 4 : 20) * displayScale));
+            previewHost.Padding = new Padding(0, (int)((compact ? 4 : 8) * displayScale), (int)((compact ? 4 : 20) * displayScale), (int)((compact ? 4 : 8) * displayScale));
             if (Math.Abs(queueTitle.Font.Size - (compact ? 12F : 15F)) > 0.01F)
                 queueTitle.Font = new Font("Segoe UI Semibold", compact ? 12F : 15F);
             if (Math.Abs(galleryConnection.Font.Size - (compact ? 9F : 10F)) > 0.01F)
