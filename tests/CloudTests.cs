@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,6 +32,19 @@ namespace CyveRel.Tests
 
         static string Text(Form form, string name) { return Station.Field<Control>(form, name).Text; }
 
+        /// <summary>
+        /// The control shows in the window: it and its containers are visible and each native window sits in its parent's
+        /// (Mono leaves a window made before its parent's outside it when the control is hidden at that time).
+        /// </summary>
+        internal static bool OnScreen(Control control)
+        {
+            var parentOf = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")
+                .GetMethod("GetParent", BindingFlags.Static | BindingFlags.NonPublic, null, new[] { typeof(IntPtr), typeof(bool) }, null);
+            for (; control.Parent != null; control = control.Parent)
+                if (!control.Visible || (IntPtr)parentOf.Invoke(null, new object[] { control.Handle, false }) != control.Parent.Handle) return false;
+            return true;
+        }
+
         [Fact]
         public void WrongCodeIsRefusedThenTheCodeConnectsAndTheConnectionCanBeChanged()
         {
@@ -55,11 +69,11 @@ namespace CyveRel.Tests
                     Assert.Contains("Аккаунт: Студия Север · studio@example.org", Text(form, "connection"));
                     Assert.Equal("Станция привязана к CyveRel · Студия Север · studio@example.org · Синхронизация: ещё не выполнена", Text(form, "galleryConnection"));
                     Assert.False(code.Visible);
-                    Assert.True(Station.Field<Control>(form, "changeStation").Visible);
+                    Assert.True(OnScreen(Station.Field<Control>(form, "changeStation")));
 
                     // Changing the connection opens the code box again; a used code is refused.
                     Station.Click(form, "changeStation");
-                    Assert.True(code.Visible && Station.Field<Control>(form, "connect").Visible);
+                    Assert.True(OnScreen(code) && OnScreen(Station.Field<Control>(form, "connect")));
                     code.Text = "ABC123";
                     Station.Click(form, "connect");
                     Station.Pump(() => Text(form, "message") == "Код станции истёк или уже использован.");

@@ -159,7 +159,7 @@ namespace CyveRel.Tests
                     Station.Answer(DialogResult.Yes);
                     Select(form, id);
                     ClickAndWait(form, "print", "Передано Windows: 1.");
-                    Assert.True(Station.Field<Control>(form, "cancelSpool").Visible);
+                    Assert.True(CloudTests.OnScreen(Station.Field<Control>(form, "cancelSpool")));
 
                     ClickAndWait(form, "cancelSpool", "Отмена запрошена.");
                     var job = Job(server, id);
