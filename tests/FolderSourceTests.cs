@@ -11,7 +11,7 @@ using Xunit;
 namespace CyveRel.Tests
 {
     // The folder dialog ("Автопринтер — папка") is modal: it is driven from inside, one step per tick of the
-    // harness's answer timer, while the window's folderSource button has it open.
+    // harness's answer timer (each act posted, so a window it opens does not stop the timer), while the window's folderSource button has it open.
     public sealed class FolderSourceTests : IDisposable
     {
         const string Title = "Автопринтер — папка";
@@ -53,7 +53,7 @@ namespace CyveRel.Tests
         static void Select(Form dialog, string accessibleName, int index)
         {
             var combo = Find<Control>(dialog, c => c.AccessibleName == accessibleName && c.GetType().Name == "StationComboBox");
-            combo.GetType().GetProperty("SelectedIndex").SetValue(combo, index);
+            combo.GetType().GetProperty("SelectedIndex", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(combo, index);
         }
 
         /// <summary>Opens the dialog with the folderSource button and runs the steps in turn on the open
@@ -62,12 +62,17 @@ namespace CyveRel.Tests
         {
             if (window == null) window = Station.Open(server);
             int next = 0;
-            Station.Answer(form => next < steps.Length && steps[next](form) && ++next > 0);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            bool gaveUp = false;
+            // A step that never comes closes the open windows after 90 s, so the test fails instead of waiting in them.
+            Station.Answer(form => watch.Elapsed.TotalSeconds > 90 ? gaveUp = Give(form) : next < steps.Length && steps[next](form) && ++next > 0);
             Station.Pump(() => !Station.Field<bool>(window, "loading"));
             Station.Click(window, "folderSource");
-            try { Station.Pump(() => next == steps.Length && !Application.OpenForms.Cast<Form>().Any(f => f.Text == Title), 20); }
-            catch (TimeoutException) { throw new Exception("step " + next + " forms: " + string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f => f.Text + " modal=" + f.Modal + " visible=" + f.Visible))); }
+            Station.Pump(() => (next == steps.Length || gaveUp) && !Application.OpenForms.Cast<Form>().Any(f => f.Text == Title), 120);
+            Assert.True(next == steps.Length && !gaveUp, "The dialog did not reach step " + (next + 1) + " or did not close.");
         }
+
+        static bool Give(Form form) { form.Close(); return true; }
 
         static Func<Form, bool> On(string title, Action<Form> act)
         {
@@ -77,7 +82,8 @@ namespace CyveRel.Tests
         /// <summary>A step that acts once the condition holds on an open modal window.</summary>
         static Func<Form, bool> When(Func<Form, bool> ready, Action<Form> act)
         {
-            return form => { if (!ready(form)) return false; act(form); return true; };
+            // The act is posted: a modal window it opens would otherwise stop the answer timer, whose tick runs it.
+            return form => { if (!ready(form)) return false; form.BeginInvoke((Action)(() => act(form))); return true; };
         }
 
         /// <summary>The message box the dialog asks before adding old photos: OK.</summary>
