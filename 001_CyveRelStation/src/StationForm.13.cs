@@ -313,6 +313,7 @@ namespace CyveRel.Station {
                 EventHandler handler=DropDownClosed;
                 if(handler!=null)handler(this,EventArgs.Empty);
             };
+            popup.Closed+=ReleaseKeyboardCapture;
             // Keeps the popup's right edge on screen, and its left edge wins if the popup is wider
             // than the screen.
             int x=Math.Max(screen.Left,Math.Min(top.X,screen.Right-popup.Width));
@@ -330,6 +331,15 @@ namespace CyveRel.Station {
             ClosePopup();
             if (chosen>=0 && chosen<Items.Count) SelectedIndex=chosen;
             Focus(); // commit-then-focus: the keyboard lands back in the field
+        }
+        /// <summary>
+        /// Mono keeps a closed drop-down as the application's keyboard capture and reads its handle
+        /// on the next click or key, which throws once ClosePopup has disposed it. The framework has
+        /// no such member, so on Windows nothing changes.
+        /// </summary>
+        private static void ReleaseKeyboardCapture(object sender, ToolStripDropDownClosedEventArgs e) {
+            System.Reflection.PropertyInfo capture=typeof(Application).GetProperty("KeyboardCapture",System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.NonPublic);
+            if (capture!=null && ReferenceEquals(capture.GetValue(null,null),sender)) capture.SetValue(null,null,null);
         }
         private void ClosePopup() {
             // Close raises Closed, which raises DropDownClosed, and a handler there may open a new
