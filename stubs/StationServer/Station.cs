@@ -33,6 +33,7 @@ namespace CyveRel.StationServer
             Directory.CreateDirectory(JobsDir);
             string stateFile = Path.Combine(DataDir, "state.json");
             S = File.Exists(stateFile) ? Program.Json().Deserialize<State>(File.ReadAllText(stateFile, Program.Utf8)) : new State();
+            bool fresh = S.settings == null;
             if (S.settings == null) S.settings = new Settings { printer = "", paper = "", savePhotosLocally = true, scaleMode = "fit" };
             if (S.jobs == null) S.jobs = new List<Job>();
             if (S.work == null) S.work = new Dictionary<string, JobWork>();
@@ -66,6 +67,9 @@ namespace CyveRel.StationServer
                 if (string.IsNullOrEmpty(printer.output)) printer.output = Path.Combine(DataDir, "printers", printer.name);
                 if (printer.papers == null) printer.papers = new List<PaperEntry>();
             }
+            // A new station starts on the first printer and its first paper: the window shows them for an
+            // empty choice, and auto-print is previewed with the saved ones.
+            if (fresh && Printers.Count > 0 && Printers[0].papers.Count > 0) { S.settings.printer = Printers[0].name; S.settings.paper = Printers[0].papers[0].name; }
             Save();
         }
 
