@@ -874,15 +874,25 @@ namespace CyveRel.Station
                 if (String.IsNullOrWhiteSpace(directory) || !Path.IsPathRooted(directory) || !Directory.Exists(directory))
                     throw new DirectoryNotFoundException();
                 // The using releases the Process handle straight away. Explorer is not waited for.
-                using (Process.Start(new ProcessStartInfo {
+                using (Process.Start(ShellOpen(new ProcessStartInfo {
                     FileName = Path.GetFullPath(directory), UseShellExecute = true,
                     Verb = "open", WindowStyle = ProcessWindowStyle.Normal
-                })) { }
+                }))) { }
             }
             catch (Exception error)
             {
                 throw new IOException("Не удалось открыть папку локальных копий в Проводнике Windows. Папку можно открыть по указанному пути.", error);
             }
+        }
+
+        /// <summary>
+        /// Mono on Linux never reaches its own xdg-open fallback for a shell start of a folder, so
+        /// there the folder is handed to xdg-open directly. Windows keeps the shell start.
+        /// </summary>
+        private static ProcessStartInfo ShellOpen(ProcessStartInfo info)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix) return info;
+            return new ProcessStartInfo("xdg-open", "\"" + info.FileName + "\"") { UseShellExecute = false };
         }
 
         private Task RefreshStorage(bool force = false) { return RefreshStorageAsync(force); }
