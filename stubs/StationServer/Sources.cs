@@ -312,20 +312,24 @@ namespace CyveRel.StationServer
             if (!File.Exists(target)) File.Copy(file, target);
         }
 
-        /// <summary>Callers hold Gate.</summary>
+        static int Photos(string directory)
+        {
+            if (!System.IO.Directory.Exists(directory)) return 0;
+            return new DirectoryInfo(directory).GetFiles("*", SearchOption.AllDirectories).Count(file => Station.PhotoExtensions.Contains(file.Extension.ToLowerInvariant()));
+        }
+
+        /// <summary>
+        /// Originals are counted in the archive folder and in the cloud cabinet, so copies already
+        /// saved stay counted after jobs are deleted or the station is cleared. Callers hold Gate.
+        /// </summary>
         internal static Dictionary<string, object> Status(string eventKey)
         {
-            var jobs = Station.S.jobs.Where(job => job.source == "pb4" && (string.IsNullOrEmpty(eventKey) || job.eventKey == eventKey)).ToList();
-            string eventName = string.IsNullOrEmpty(eventKey) ? "" : jobs.Select(job => job.campaignName).FirstOrDefault() ?? "";
-            int saved = 0;
-            foreach (var job in jobs)
-            {
-                var work = Station.S.work[job.id];
-                if (work.origin != null && File.Exists(Path.Combine(Directory, job.campaignName ?? "", Path.GetFileName(work.origin)))) saved++;
-            }
+            bool station = string.IsNullOrEmpty(eventKey), cloudEvent = !station && eventKey.StartsWith("cloud:", StringComparison.Ordinal);
+            string eventName = station ? "" : cloudEvent ? eventKey.Substring("cloud:".Length) : Station.S.jobs.Where(job => job.eventKey == eventKey).Select(job => job.campaignName).FirstOrDefault() ?? "";
+            int? total = Station.S.cloud.connected && (station || cloudEvent) ? Photos(station ? Station.CloudDir : Path.Combine(Station.CloudDir, eventName)) : (int?)null;
             return new Dictionary<string, object> {
-                { "enabled", Station.S.settings.savePhotosLocally.GetValueOrDefault(true) }, { "directory", Directory }, { "saved", saved }, { "total", jobs.Count },
-                { "prints", jobs.Count(job => job.status == "printed") }, { "error", "" }, { "scope", string.IsNullOrEmpty(eventKey) ? "station" : "event" },
+                { "enabled", Station.S.settings.savePhotosLocally.GetValueOrDefault(true) }, { "directory", Directory }, { "saved", Photos(station ? Directory : Path.Combine(Directory, eventName)) }, { "total", total },
+                { "prints", Station.S.jobs.Count(job => job.status == "printed" && (station || job.eventKey == eventKey)) }, { "error", "" }, { "scope", station ? "station" : "event" },
                 { "eventName", eventName }, { "downloading", false }
             };
         }
