@@ -188,7 +188,7 @@ namespace CyveRel.StationServer
 
         internal static bool IsBusy()
         {
-            lock (Gate) return active > 0 || S.jobs.Any(job => job.status == "submitting");
+            lock (Gate) return active > 0 || S.jobs.Any(job => job.status == "submitting" || job.status == "rendering");
         }
 
         internal static void Enter() { Interlocked.Increment(ref active); }
