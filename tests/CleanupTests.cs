@@ -57,7 +57,7 @@ namespace CyveRel.Tests
                     // One event: the Party's jobs go.
                     var events = Station.Field<object>(form, "cleanupEvent");
                     var items = Station.Field<System.Collections.IList>(events, "Items").Cast<object>().ToList();
-                    Input.Choose(events, items.FindIndex(item => item.GetType().GetField("Key").GetValue(item) as string == "cloud:Party"));
+                    Input.Choose(events, items.FindIndex(item => Station.Field<string>(item, "Key") == "cloud:Party"));
                     Station.Click(form, "clearEvent");
                     Station.Pump(() => server.Jobs().All(job => (string)job["eventKey"] == "cloud:Wedding"));
                     Idle(form);
