@@ -34,7 +34,7 @@ namespace CyveRel.Tests
                 server.AddCloudEvent("Wedding", "CODE-1", Input.Photo(folder, "w1.jpg", Color.Plum), Input.Photo(folder, "w2.jpg", Color.Peru));
                 server.AddCloudEvent("Party", null, Input.Photo(folder, "p1.jpg", Color.Teal));
                 Input.Download(server, "CODE-1");
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     // New and waiting jobs of the Wedding: both print, the Party's job waits.
@@ -44,12 +44,12 @@ namespace CyveRel.Tests
                     Assert.All(server.Jobs().Where(job => (string)job["eventKey"] == "cloud:Party"), job => Assert.Equal("ready", (string)job["status"]));
                     Assert.Equal("include_backlog", (string)((System.Collections.Generic.Dictionary<string, object>)server.Settings()["autoPrintPolicy"])["mode"]);
                     Station.Call(form, "RefreshAutoPrintStatus");
-                    Assert.Contains("Новые и накопленные: Wedding", Input.Text(form, "autoPrintProgress"));
-                    Assert.Equal("Выключить автопечать", Input.Text(form, "toggleAutoPrint"));
+                    Assert.Contains("Новые и накопленные: Wedding", Station.Text(form, "autoPrintProgress"));
+                    Assert.Equal("Выключить автопечать", Station.Text(form, "toggleAutoPrint"));
 
                     Station.Click(form, "toggleAutoPrint");
                     Station.Pump(() => !(bool)server.Settings()["autoPrint"] && !Station.Field<bool>(form, "modeChanging"));
-                    Assert.Equal("Включить автопечать", Input.Text(form, "toggleAutoPrint"));
+                    Assert.Equal("Включить автопечать", Station.Text(form, "toggleAutoPrint"));
                     Assert.False(Station.Field<Control>(form, "autoPrintProgress").Visible);
 
                     // Only new jobs of the Party: its waiting job is left out and counted.
@@ -57,7 +57,7 @@ namespace CyveRel.Tests
                     Station.Click(form, "toggleAutoPrint");
                     Station.Pump(() => (bool)server.Settings()["autoPrint"] && !Station.Field<bool>(form, "loading"));
                     Station.Call(form, "RefreshAutoPrintStatus");
-                    Assert.Contains("Party: только новые. Старые 1 не печатаются.", Input.Text(form, "autoPrintProgress"));
+                    Assert.Contains("Party: только новые. Старые 1 не печатаются.", Station.Text(form, "autoPrintProgress"));
                     System.Threading.Thread.Sleep(2000);
                     Assert.Equal("ready", (string)server.Jobs().Single(job => (string)job["eventKey"] == "cloud:Party")["status"]);
                 }

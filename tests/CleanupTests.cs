@@ -29,7 +29,7 @@ namespace CyveRel.Tests
                 server.AddCloudEvent("Wedding", "CODE-1", Input.Photo(folder, "w1.jpg", Color.Plum), Input.Photo(folder, "w2.jpg", Color.Peru));
                 server.AddCloudEvent("Party", null, Input.Photo(folder, "p1.jpg", Color.Teal));
                 Input.Download(server, "CODE-1");
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Answer(DialogResult.OK);
@@ -68,8 +68,8 @@ namespace CyveRel.Tests
                     Menu(form, "cleanupStationMenu");
                     Station.Pump(() => server.Jobs().Length == 0 && !Station.Field<bool>(form, "loading"));
                     Assert.False((bool)server.Settings()["autoPrint"]);
-                    Assert.Equal("Включить автопечать", Input.Text(form, "toggleAutoPrint"));
-                    Assert.Equal("Станция очищена. Автопечать выключена. Подключение и настройки сохранены.", Input.Text(form, "message"));
+                    Assert.Equal("Включить автопечать", Station.Text(form, "toggleAutoPrint"));
+                    Assert.Equal("Станция очищена. Автопечать выключена. Подключение и настройки сохранены.", Station.Text(form, "message"));
                 }
                 finally { Station.Close(form); }
             }

@@ -30,8 +30,6 @@ namespace CyveRel.Tests
             return file;
         }
 
-        static string Text(Form form, string name) { return Station.Field<Control>(form, name).Text; }
-
         /// <summary>
         /// The control shows in the window: it and its containers are visible and each native window sits in its parent's
         /// (Mono leaves a window made before its parent's outside it when the control is hidden at that time).
@@ -52,22 +50,22 @@ namespace CyveRel.Tests
             {
                 File.WriteAllText(Path.Combine(server.Cloud, "account.json"), "{\"accountName\":\"Студия Север\",\"accountEmail\":\"studio@example.org\"}");
                 server.AddCloudEvent("Wedding", "ABC123");
-                var form = JobActionTests.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Click(form, "settingsNav");
                     var code = Station.Field<TextBox>(form, "code");
                     code.Text = "WRONG1";
                     Station.Click(form, "connect");
-                    Station.Pump(() => Text(form, "message") == "Некорректный код станции.");
+                    Station.Pump(() => Station.Text(form, "message") == "Некорректный код станции.");
                     Assert.Equal("WRONG1", code.Text);
                     Assert.Contains("\"connected\":false", server.Call("/api/cloud/status"));
 
                     code.Text = " ABC123 ";
                     Station.Click(form, "connect");
-                    Station.Pump(() => Text(form, "message") == "CyveRel подключён.");
-                    Assert.Contains("Аккаунт: Студия Север · studio@example.org", Text(form, "connection"));
-                    Assert.Equal("Станция привязана к CyveRel · Студия Север · studio@example.org · Синхронизация: ещё не выполнена", Text(form, "galleryConnection"));
+                    Station.Pump(() => Station.Text(form, "message") == "CyveRel подключён.");
+                    Assert.Contains("Аккаунт: Студия Север · studio@example.org", Station.Text(form, "connection"));
+                    Assert.Equal("Станция привязана к CyveRel · Студия Север · studio@example.org · Синхронизация: ещё не выполнена", Station.Text(form, "galleryConnection"));
                     Assert.False(code.Visible);
                     Assert.True(OnScreen(Station.Field<Control>(form, "changeStation")));
 
@@ -76,7 +74,7 @@ namespace CyveRel.Tests
                     Assert.True(OnScreen(code) && OnScreen(Station.Field<Control>(form, "connect")));
                     code.Text = "ABC123";
                     Station.Click(form, "connect");
-                    Station.Pump(() => Text(form, "message") == "Код станции истёк или уже использован.");
+                    Station.Pump(() => Station.Text(form, "message") == "Код станции истёк или уже использован.");
                     Station.Click(form, "changeStation");
                     Assert.False(code.Visible);
                 }
@@ -92,16 +90,16 @@ namespace CyveRel.Tests
                 string photos = Path.Combine(server.Root, "photos");
                 server.AddCloudEvent("Wedding", "ABC123", Photo(photos, "a.jpg", Color.Red), Photo(photos, "b.jpg", Color.Green));
                 server.Call("/api/cloud/connect", "POST", new { code = "ABC123" });
-                var form = JobActionTests.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     var jobs = Station.Field<ListView>(form, "jobs");
                     Assert.Empty(jobs.Items);
                     Station.Click(form, "sync");
-                    Station.Pump(() => Text(form, "message") == "Очередь обновлена.");
+                    Station.Pump(() => Station.Text(form, "message") == "Очередь обновлена.");
                     Assert.Equal(2, jobs.Items.Count);
                     Assert.All(server.Jobs(), job => Assert.Equal("cloud:Wedding", job["eventKey"]));
-                    Assert.Contains("Синхронизация: ", Text(form, "galleryConnection"));
+                    Assert.Contains("Синхронизация: ", Station.Text(form, "galleryConnection"));
 
                     // The layouts are rendered by the server; the refresh then brings thumbnails.
                     Station.Pump(() => server.Jobs().All(job => (string)job["status"] == "ready"), 120);
@@ -113,7 +111,7 @@ namespace CyveRel.Tests
                     var preview = Station.Field<PictureBox>(form, "preview");
                     Station.Pump(() => preview.Image != null);
                     Assert.True(preview.Image.Height > preview.Image.Width);
-                    Assert.Equal("Ждёт печати", Text(form, "selectedStatus"));
+                    Assert.Equal("Ждёт печати", Station.Text(form, "selectedStatus"));
 
                     // Photos already downloaded are not downloaded again.
                     Station.Click(form, "sync");

@@ -35,8 +35,6 @@ namespace CyveRel.Tests
 
         static Dictionary<string, object> Job(StationServer server, string id) { return server.Jobs().FirstOrDefault(job => (string)job["id"] == id); }
 
-        static string Text(Form form, string name) { return Station.Field<Control>(form, name).Text; }
-
         /// <summary>Selects the one row of the job, as a click on its thumbnail does.</summary>
         static void Select(Form form, string id)
         {
@@ -50,15 +48,7 @@ namespace CyveRel.Tests
         static void ClickAndWait(Form form, string control, string message)
         {
             Station.Click(form, control);
-            Station.Pump(() => Text(form, "message").StartsWith(message, StringComparison.Ordinal) && !Station.Field<bool>(form, "loading"));
-        }
-
-        /// <summary>Opens the window and waits until its first load has finished.</summary>
-        internal static Form Open(StationServer server)
-        {
-            var form = Station.Open(server);
-            Station.Pump(() => !Station.Field<bool>(form, "loading"));
-            return form;
+            Station.Pump(() => Station.Text(form, "message").StartsWith(message, StringComparison.Ordinal) && !Station.Field<bool>(form, "loading"));
         }
 
         static string Printer(Form form)
@@ -75,7 +65,7 @@ namespace CyveRel.Tests
             using (var server = ServerWithJobs(1))
             {
                 string id = (string)server.Jobs()[0]["id"];
-                var form = Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Answer(DialogResult.Yes);
@@ -84,11 +74,11 @@ namespace CyveRel.Tests
                     ClickAndWait(form, "print", "Передано Windows: 1.");
                     Assert.Equal("submitted_to_spooler", Job(server, id)["status"]);
                     Assert.Single(Output(server, "photo"));
-                    Assert.Equal("Отправлено", Text(form, "selectedStatus"));
+                    Assert.Equal("Отправлено", Station.Text(form, "selectedStatus"));
 
                     ClickAndWait(form, "markPrinted", "Подтверждено отпечатков: 1.");
                     Assert.Equal("printed", Job(server, id)["status"]);
-                    Assert.Equal("Напечатано", Text(form, "selectedStatus"));
+                    Assert.Equal("Напечатано", Station.Text(form, "selectedStatus"));
                 }
                 finally { Station.Close(form); }
             }
@@ -100,7 +90,7 @@ namespace CyveRel.Tests
             using (var server = ServerWithJobs(1))
             {
                 string id = (string)server.Jobs()[0]["id"];
-                var form = Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Answer(DialogResult.Yes);
@@ -130,7 +120,7 @@ namespace CyveRel.Tests
             using (var server = ServerWithJobs(2))
             {
                 string id = (string)server.Jobs()[0]["id"];
-                var form = Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Answer(DialogResult.Yes);
@@ -153,7 +143,7 @@ namespace CyveRel.Tests
             using (var server = ServerWithJobs(1))
             {
                 string id = (string)server.Jobs()[0]["id"];
-                var form = Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Answer(DialogResult.Yes);
@@ -166,7 +156,7 @@ namespace CyveRel.Tests
                     Assert.Equal("canceled", job["spoolCancelState"]);
                     Assert.Equal("needs_attention", job["status"]);
                     Assert.Empty(Output(server, "photo"));
-                    Assert.Equal("Проверьте задание", Text(form, "selectedStatus"));
+                    Assert.Equal("Проверьте задание", Station.Text(form, "selectedStatus"));
                     Assert.False(Station.Field<ToolStripItem>(form, "menuCancelSpool").Enabled);
 
                     // The job that needs attention is prepared again and comes back ready.
@@ -184,7 +174,7 @@ namespace CyveRel.Tests
             using (var server = ServerWithJobs(1))
             {
                 string id = (string)server.Jobs()[0]["id"];
-                var form = Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Station.Answer(DialogResult.Yes);

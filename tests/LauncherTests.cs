@@ -17,25 +17,12 @@ namespace CyveRel.Tests
     {
         const string PhotoPrinter = "CyveRel Photo Printer";
 
-        static string Photo(string folder, string name, Color color)
-        {
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, name);
-            using (var image = new Bitmap(300, 200))
-            using (var graphics = Graphics.FromImage(image))
-            {
-                graphics.Clear(color);
-                image.Save(file, ImageFormat.Jpeg);
-            }
-            return file;
-        }
-
         /// <summary>Two cloud events (two photos and one photo), connected and synced; waits until all are rendered.</summary>
         static void SyncTwoEvents(StationServer server)
         {
             string made = Path.Combine(server.Root, "made");
-            server.AddCloudEvent("Wedding", "CODE-1", Photo(Path.Combine(made, "w"), "a.jpg", Color.Red), Photo(Path.Combine(made, "w"), "b.jpg", Color.Green));
-            server.AddCloudEvent("Party", null, Photo(Path.Combine(made, "p"), "c.jpg", Color.Blue));
+            server.AddCloudEvent("Wedding", "CODE-1", Input.Photo(Path.Combine(made, "w"), "a.jpg", Color.Red), Input.Photo(Path.Combine(made, "w"), "b.jpg", Color.Green));
+            server.AddCloudEvent("Party", null, Input.Photo(Path.Combine(made, "p"), "c.jpg", Color.Blue));
             server.Call("/api/cloud/connect", "POST", new Dictionary<string, object> { { "code", "CODE-1" } });
             server.Call("/api/cloud/sync", "POST", new Dictionary<string, object>());
             var wait = System.Diagnostics.Stopwatch.StartNew();
@@ -55,21 +42,6 @@ namespace CyveRel.Tests
 
         static Dictionary<string, object> Job(StationServer server, string id) { return server.Jobs().First(job => (string)job["id"] == id); }
 
-        /// <summary>Chooses an entry of one of the window's own drop-downs, as a click on it does.</summary>
-        static void Choose(Form form, string name, int index)
-        {
-            object box = Station.Field<object>(form, name);
-            box.GetType().GetProperty("SelectedIndex", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(box, index);
-        }
-
-        /// <summary>Opens the window and waits until its first load has finished (the actions refuse to run while it loads).</summary>
-        static Form Open(StationServer server)
-        {
-            Form form = Station.Open(server);
-            Station.Pump(() => !Station.Field<bool>(form, "loading"));
-            return form;
-        }
-
         static string Saved(Form form, string name) { return Convert.ToString(Station.Field<object>(Station.Field<object>(form, "savedSettings"), name)); }
 
         static ListView Jobs(Form form) { return Station.Field<ListView>(form, "jobs"); }
@@ -83,7 +55,7 @@ namespace CyveRel.Tests
             {
                 SyncTwoEvents(server);
                 string id = Print(server, server.Jobs().First(job => (string)job["campaignName"] == "Party"));
-                Form form = Open(server);
+                Form form = Station.Open(server);
                 try
                 {
                     // The job is confirmed elsewhere after the window loaded, so the window's copy still allows it.
@@ -113,11 +85,11 @@ namespace CyveRel.Tests
         {
             using (var server = new StationServer())
             {
-                Form form = Open(server);
+                Form form = Station.Open(server);
                 try
                 {
                     // Each change is saved once the previous save is done: the controls are disabled while one runs.
-                    Choose(form, "scaleMode", 1);
+                    Input.Choose(Station.Field<object>(form, "scaleMode"), 1);
                     Station.Pump(() => !Station.Field<bool>(form, "loading") && Saved(form, "scaleMode") == "actual");
                     Station.Field<NumericUpDown>(form, "offsetX").Value = 3;
                     Station.Pump(() => !Station.Field<bool>(form, "loading") && Saved(form, "offsetXmm") == "3");
@@ -139,7 +111,7 @@ namespace CyveRel.Tests
                 var wedding = all.Where(job => (string)job["campaignName"] == "Wedding").Select(job => (string)job["id"]).OrderBy(id => id).ToArray();
                 string party = all.Where(job => (string)job["campaignName"] == "Party").Select(job => (string)job["id"]).Single();
                 string sent = Print(server, Job(server, wedding[0]));
-                Form form = Open(server);
+                Form form = Station.Open(server);
                 try
                 {
                     var filters = Station.Field<Button[]>(form, "filterButtons");
@@ -152,7 +124,7 @@ namespace CyveRel.Tests
 
                     filters[0].PerformClick();
                     var campaigns = Station.Field<System.Collections.ObjectModel.Collection<object>>(Station.Field<object>(form, "campaignFilter"), "Items");
-                    Choose(form, "campaignFilter", campaigns.ToList().FindIndex(option => option.ToString().StartsWith("Wedding", StringComparison.Ordinal)));
+                    Input.Choose(Station.Field<object>(form, "campaignFilter"), campaigns.ToList().FindIndex(option => option.ToString().StartsWith("Wedding", StringComparison.Ordinal)));
                     Assert.Equal(wedding, Shown(form));
                     Assert.Equal("Ждут печати 1", filters[1].Text);
                     filters[1].PerformClick();
@@ -171,7 +143,7 @@ namespace CyveRel.Tests
                 var all = server.Jobs();
                 string first = Print(server, all[0]), second = Print(server, all[1]);
                 string waiting = (string)all[2]["id"];
-                Form form = Open(server);
+                Form form = Station.Open(server);
                 try
                 {
                     Station.Click(form, "selectAll");

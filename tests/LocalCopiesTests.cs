@@ -22,15 +22,15 @@ namespace CyveRel.Tests
                 System.Diagnostics.Process.Start("chmod", "+x '" + Path.Combine(bin, "xdg-open") + "'").WaitForExit();
                 string path = Environment.GetEnvironmentVariable("PATH");
                 Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 try
                 {
-                    Assert.Contains("Оригиналов на ПК: 1", Input.Text(form, "archiveText"));
-                    Assert.Contains("Фотографии и история: ", Input.Text(form, "storageText"));
-                    Assert.Contains(" · Свободно: ", Input.Text(form, "storageText"));
+                    Assert.Contains("Оригиналов на ПК: 1", Station.Text(form, "archiveText"));
+                    Assert.Contains("Фотографии и история: ", Station.Text(form, "storageText"));
+                    Assert.Contains(" · Свободно: ", Station.Text(form, "storageText"));
 
                     Station.Field<CheckBox>(form, "savePhotosLocally").Checked = false;
-                    Station.Pump(() => Input.Text(form, "archiveText").Contains("Сохранение новых копий выключено."));
+                    Station.Pump(() => Station.Text(form, "archiveText").Contains("Сохранение новых копий выключено."));
                     Assert.False((bool)server.Settings()["savePhotosLocally"]);
 
                     Input.Settings(form);
@@ -39,7 +39,7 @@ namespace CyveRel.Tests
                     string folder = Path.Combine(server.Pictures, "CyveRel");
                     Assert.Equal(folder, File.ReadAllText(opened).Trim());
                     Assert.True(Directory.Exists(folder));
-                    Assert.Equal("Запрос на открытие папки передан Проводнику Windows.", Input.Text(form, "message"));
+                    Assert.Equal("Запрос на открытие папки передан Проводнику Windows.", Station.Text(form, "message"));
                 }
                 finally { Station.Close(form); Environment.SetEnvironmentVariable("PATH", path); }
             }

@@ -40,20 +40,10 @@ namespace CyveRel.Tests
             dropdown.GetType().GetProperty("SelectedIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dropdown, index);
         }
 
-        internal static string Text(Form form, string name) { return Station.Field<Control>(form, name).Text; }
-
         /// <summary>Opens the settings section, as the "Настройки" tab does, so its buttons can be pressed.</summary>
         internal static void Settings(Form form)
         {
             Station.Call(form, "SelectSection", false);
-        }
-
-        /// <summary>Opens the window and waits until its first load has finished, as a user waits for the busy state to end.</summary>
-        internal static Form Open(StationServer server)
-        {
-            var form = Station.Open(server);
-            Station.Pump(() => !Station.Field<bool>(form, "loading"));
-            return form;
         }
     }
 
@@ -67,7 +57,7 @@ namespace CyveRel.Tests
                 string photo = Input.Photo(Path.Combine(server.Root, "in"), "a.jpg", Color.SteelBlue);
                 server.AddCloudEvent("Wedding", "CODE-1", photo);
                 Input.Download(server, "CODE-1");
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     // Auto-print runs for the event, then the paper, the scale and an offset are changed in the settings section.
@@ -77,7 +67,7 @@ namespace CyveRel.Tests
                     Station.Pump(() => (string)server.Settings()["paper"] == "13x18" && !Station.Field<bool>(form, "loading"));
                     Assert.False((bool)server.Settings()["autoPrint"]);
                     Assert.Null(server.Settings()["autoPrintPolicy"]);
-                    Assert.Equal(Input.Text(form, "settingsNotice"), Input.Text(form, "message"));
+                    Assert.Equal(Station.Text(form, "settingsNotice"), Station.Text(form, "message"));
 
                     Input.Choose(Station.Field<object>(form, "scaleMode"), 1);
                     Station.Pump(() => (string)server.Settings()["scaleMode"] == "actual" && !Station.Field<bool>(form, "loading"));
@@ -96,7 +86,7 @@ namespace CyveRel.Tests
         {
             using (var server = new StationServer())
             {
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     Input.Settings(form);
@@ -116,7 +106,7 @@ namespace CyveRel.Tests
         {
             using (var server = new StationServer())
             {
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 string target = Path.Combine(server.Root, "diagnostics.json");
                 try
                 {
@@ -135,7 +125,7 @@ namespace CyveRel.Tests
                     Station.Pump(() => File.Exists(target) && !Station.Field<bool>(form, "loading"));
                     var saved = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(target));
                     Assert.Contains("settings", saved.Keys);
-                    Assert.Equal("Диагностика сохранена.", Input.Text(form, "message"));
+                    Assert.Equal("Диагностика сохранена.", Station.Text(form, "message"));
                 }
                 finally { Station.Close(form); }
             }

@@ -118,13 +118,16 @@ namespace CyveRel.Tests
 
         internal static Type Type(string name) { return Launcher.GetType("CyveRel.Station." + name, true); }
 
-        /// <summary>Opens the main window for the server and waits until it has loaded its jobs and printers.</summary>
+        /// <summary>
+        /// Opens the main window for the server and waits until it has loaded its jobs and printers and its first load has
+        /// finished (the actions refuse to run while it loads).
+        /// </summary>
         internal static Form Open(StationServer server, string language = "ru")
         {
             Call(Type("StationLanguage"), "Set", language);
             var form = (Form)Activator.CreateInstance(Type("StationForm"), Any, null, new object[] { server.Url }, null);
             form.Show();
-            Pump(() => Loaded(form));
+            Pump(() => Loaded(form) && !Field<bool>(form, "loading"));
             return form;
         }
 
@@ -132,6 +135,8 @@ namespace CyveRel.Tests
         {
             return Field<object>(form, "currentJobs") != null && Field<System.Collections.ICollection>(Field<object>(form, "printer"), "Items").Count > 0;
         }
+
+        internal static string Text(Form form, string name) { return Field<Control>(form, name).Text; }
 
         internal static T Field<T>(object target, string name)
         {

@@ -39,7 +39,7 @@ namespace CyveRel.Tests
         {
             using (var server = new StationServer())
             {
-                var form = Input.Open(server);
+                var form = Station.Open(server);
                 try
                 {
                     bool? preparedDuringInstall = null;
@@ -53,7 +53,7 @@ namespace CyveRel.Tests
                     Install(form);
                     Assert.True(preparedDuringInstall);
                     Assert.Contains("\"updatePrepared\":false", server.Call("/api/diagnostics"));
-                    Assert.Equal("Не удалось безопасно запустить обновление. Станция продолжает работу; повторите позже.", Input.Text(form, "updateBannerText"));
+                    Assert.Equal("Не удалось безопасно запустить обновление. Станция продолжает работу; повторите позже.", Station.Text(form, "updateBannerText"));
 
                     // Downloaded photos still waiting for their layouts keep the station busy: prepare answers 409.
                     preparedDuringInstall = null;
@@ -62,7 +62,7 @@ namespace CyveRel.Tests
                     server.Call("/api/cloud/connect", "POST", new Dictionary<string, object> { { "code", "CODE-1" } });
                     server.Call("/api/cloud/sync", "POST", new Dictionary<string, object>());
                     Install(form);
-                    Assert.Equal("Дождитесь завершения текущих операций и нажмите «Обновить» ещё раз.", Input.Text(form, "updateBannerText"));
+                    Assert.Equal("Дождитесь завершения текущих операций и нажмите «Обновить» ещё раз.", Station.Text(form, "updateBannerText"));
                     Assert.Null(preparedDuringInstall);
                     Assert.Contains("\"updatePrepared\":false", server.Call("/api/diagnostics"));
                 }

@@ -100,25 +100,23 @@ namespace CyveRel.Tests
             }
         }
 
-        static string Text(Form form, string label) { return Station.Field<Control>(form, label).Text; }
-
         [Fact]
         public void WindowCheckShowsFailureNewerAndCurrentVersion()
         {
             WithStation((context, form) =>
             {
                 Station.Click(form, "checkUpdates");
-                Station.Pump(() => Text(form, "updateStatusText") == "Не удалось проверить обновления. Повторите позже.");
+                Station.Pump(() => Station.Text(form, "updateStatusText") == "Не удалось проверить обновления. Повторите позже.");
                 var installer = new byte[] { 1, 2, 3 };
                 var folder = Path.Combine(Path.GetTempPath(), "cyverel-update-" + Guid.NewGuid().ToString("N"));
                 SetManifestUrl(UpdateFolder(folder, "0.2.79", installer, installer));
                 Station.Click(form, "checkUpdates");
                 Station.Pump(() => Station.Field<Control>(form, "updateBanner").Visible);
-                Assert.Equal("Доступна версия 0.2.79", Text(form, "updateBannerText"));
+                Assert.Equal("Доступна версия 0.2.79", Station.Text(form, "updateBannerText"));
                 Assert.True(Station.Field<Control>(form, "installUpdate").Enabled);
                 UpdateFolder(folder, "0.2.77", installer, installer);
                 Station.Click(form, "checkUpdates");
-                Station.Pump(() => Text(form, "updateStatusText") == "Установлена последняя версия PrintStation: 0.2.78");
+                Station.Pump(() => Station.Text(form, "updateStatusText") == "Установлена последняя версия PrintStation: 0.2.78");
                 Assert.False(Station.Field<Control>(form, "updateBanner").Visible);
                 Directory.Delete(folder, true);
             });
@@ -134,7 +132,7 @@ namespace CyveRel.Tests
                 Station.Click(form, "checkUpdates");
                 Station.Pump(() => Station.Field<Control>(form, "updateBanner").Visible);
                 Station.Click(form, "installUpdate");
-                Station.Pump(() => Text(form, "updateBannerText") == "Не удалось загрузить или проверить обновление. Станция продолжает работу; повторите позже." && Station.Field<Control>(form, "checkUpdates").Enabled);
+                Station.Pump(() => Station.Text(form, "updateBannerText") == "Не удалось загрузить или проверить обновление. Станция продолжает работу; повторите позже." && Station.Field<Control>(form, "checkUpdates").Enabled);
                 Assert.False((bool)Station.Field<object>(context, "exiting"));
                 Assert.Contains("\"updatePrepared\":false", Diagnostics(Station.Field<string>(context, "stationUrl")));
                 Directory.Delete(folder, true);
