@@ -206,6 +206,26 @@ namespace CyveRel.Tests
                 }
         }
 
+        [Fact]
+        public void Remove_waits_for_the_first_uninstaller_that_is_not_its_child_and_then_uninstalls()
+        {
+            Assert.True((bool)Call("Install", true));
+            // The first uninstaller is the helper's sibling, not its child: here a shell's child that
+            // ends two seconds later (the shell reaps it).
+            using (var shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 2 >/dev/null & echo $!; wait\"")
+                       { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var first = shell.StandardOutput.ReadLine();
+                // "Удалить программу…?" and "CyveRel удалён…" are answered with OK; an error box too.
+                Station.Answer(System.Windows.Forms.DialogResult.OK);
+                Assert.Equal(0, Call("Main", new object[] { new[] { "/remove", first } }));
+                Station.Answer(form => false);
+            }
+            Assert.False(Directory.Exists(installDir));
+            Assert.Null(ReadKey());
+            Assert.False(File.Exists(Path.Combine(desktop, "CyveRel PrintStation.lnk")));
+        }
+
         private static FieldInfo Field(string name) => Installer.GetField(name, BindingFlags.Static | BindingFlags.NonPublic);
 
         private static object Call(string name, params object[] args)

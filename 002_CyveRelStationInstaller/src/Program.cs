@@ -134,7 +134,7 @@ internal static class Program
                 try
                 {
                     using var parent = Process.GetProcessById(parentId);
-                    if (!parent.WaitForExit(30000))
+                    if (!WaitForExit(parent, 30000))
                         throw new IOException("Предыдущий процесс удаления ещё работает.");
                 }
                 catch (ArgumentException) { }
@@ -202,9 +202,21 @@ internal static class Program
             var expected = Path.GetFullPath(Path.Combine(InstallDir, "CyveRel Station.exe"));
             if (!string.Equals(Path.GetFullPath(path), expected, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Обновление должно быть запущено из установленного CyveRel PrintStation.");
-            if (!parent.WaitForExit(90000))
+            if (!WaitForExit(parent, 90000))
                 throw new IOException("CyveRel PrintStation ещё завершает работу. Повторите обновление после его закрытия.");
         }
+    }
+
+    /// <summary>
+    /// Waits up to the timeout for the process to end, as Process.WaitForExit(int) does on Windows.
+    /// Mono returns false at once for a process that is not its own child, so HasExited is polled.
+    /// </summary>
+    private static bool WaitForExit(Process process, int milliseconds)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!process.HasExited && watch.ElapsedMilliseconds < milliseconds)
+            System.Threading.Thread.Sleep(100);
+        return process.HasExited;
     }
 
     private static bool Install(bool updating)
