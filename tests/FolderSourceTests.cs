@@ -86,6 +86,15 @@ namespace CyveRel.Tests
             return form => { if (!ready(form)) return false; form.BeginInvoke((Action)(() => act(form))); return true; };
         }
 
+        /// <summary>Steps that set the photo folder, choose the ready layout "Выпускной", then act on the dialog.</summary>
+        Func<Form, bool>[] ReadyLayoutThen(Action<Form> act)
+        {
+            return new[] {
+                On(Title, dialog => { Text(dialog, "Папка с фотографиями").Text = photos; Button(dialog, "Готовые макеты…").PerformClick(); }),
+                On("Готовые макеты", picker => Button(picker, "Выпускной").PerformClick()),
+                When(form => form.Text == Title && Button(form, "Готовый макет выбран") != null, act) };
+        }
+
         /// <summary>The message box the dialog asks before adding old photos: OK.</summary>
         static bool Confirm(Form form)
         {
@@ -108,10 +117,7 @@ namespace CyveRel.Tests
         public void SaveStoresTheDialogsFolderLayoutCaptionLayerAndReadyFrame()
         {
             Photo("a.jpg", Color.SteelBlue);
-            Dialog(
-                On(Title, dialog => { Text(dialog, "Папка с фотографиями").Text = photos; Button(dialog, "Готовые макеты…").PerformClick(); }),
-                On("Готовые макеты", picker => Button(picker, "Выпускной").PerformClick()),
-                When(form => form.Text == Title && Button(form, "Готовый макет выбран") != null, dialog => { Text(dialog, "Подпись на отпечатке").Text = "Выпуск 2026"; Select(dialog, "Расположение фото", 1); Button(dialog, "Сохранить").PerformClick(); }));
+            Dialog(ReadyLayoutThen(dialog => { Text(dialog, "Подпись на отпечатке").Text = "Выпуск 2026"; Select(dialog, "Расположение фото", 1); Button(dialog, "Сохранить").PerformClick(); }));
 
             var profile = (Dictionary<string, object>)Status()["profile"];
             Assert.Equal(Path.GetFullPath(photos), profile["directory"]);
@@ -153,6 +159,32 @@ namespace CyveRel.Tests
             Assert.Equal(images[0].Size, images[1].Size);
             Assert.False(Enumerable.Range(0, images[0].Height).All(y => Enumerable.Range(0, images[0].Width).All(x => images[0].GetPixel(x, y) == images[1].GetPixel(x, y))), "the caption changes the preview");
             Assert.True(images[2].Width > images[2].Height, "classic_landscape renders across");
+        }
+
+        [Fact]
+        public void AnotherPresetAfterAReadyLayoutDropsItFromPreviewSaveAndPrints()
+        {
+            Photo("a.jpg", Color.SteelBlue);
+            Dialog(ReadyLayoutThen(dialog => Button(dialog, "Сохранить").PerformClick()));
+            Assert.NotNull(((Dictionary<string, object>)Status()["profile"])["templateLayout"]);
+
+            // Reopened with the saved ready layout: "Альбомный с подписью", then the preview must turn landscape before saving.
+            Func<Form, bool> landscapePreview = form =>
+            {
+                var image = form.Text == Title ? Find<PictureBox>(form, p => p.Name == "folderDraftPreview").Image : null;
+                return image != null && image.Width > image.Height && Find<Button>(form, b => b.Name == "folderPreviewState").Text == "Обновить превью";
+            };
+            Dialog(
+                On(Title, dialog => Select(dialog, "Макет для фотографий из папки", 2)),
+                When(landscapePreview, dialog => Button(dialog, "Сохранить").PerformClick()));
+            var profile = (Dictionary<string, object>)Status()["profile"];
+            Assert.Equal("classic_landscape", profile["templatePreset"]);
+            Assert.Null(profile["templateLayout"]);
+
+            Dialog(On(Title, dialog => Button(dialog, "Добавить старые фото…").PerformClick()), Confirm);
+            Station.Pump(() => server.Jobs().Any(job => (string)job["status"] == "ready"));
+            using (var sheet = Image.FromFile(Path.Combine(server.Data, "jobs", (string)server.Jobs().Single()["id"], "sheet.png")))
+                Assert.True(sheet.Width > sheet.Height, "the photo is printed in the landscape preset, not the ready layout");
         }
 
         [Fact]

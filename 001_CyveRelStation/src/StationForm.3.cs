@@ -154,7 +154,7 @@ void ShowFolderSourceDialog(FolderStatus state){
   Timer previewTimer=folder.previewTimer=new Timer{Interval=450};Action schedulePreview=folder.schedulePreview=folder.SchedulePreview;
   previewState.Click+=delegate{if(previewState.Text=="Обновить превью")schedulePreview();};
   previewTimer.Tick+=folder.PreviewTick;
-  preset.SelectedIndexChanged+=delegate{schedulePreview();};
+  preset.SelectedIndexChanged+=folder.PresetChanged;
   photoLayer.SelectedIndexChanged+=delegate{schedulePreview();};
   caption.TextChanged+=delegate{schedulePreview();};
   dialog.Shown+=delegate{schedulePreview();};

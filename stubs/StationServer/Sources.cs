@@ -187,7 +187,8 @@ namespace CyveRel.StationServer
                 lock (Station.Gate)
                 {
                     var profile = Station.S.settings.folderProfile ?? new FolderProfile { templatePreset = "classic_portrait", templateCaption = "CyveRel", directory = "" };
-                    object layout = data.ContainsKey("templateLayout") ? data["templateLayout"] : profile.templateLayout;
+                    // The dialog sends the layout it holds (the saved one, until another preset drops it).
+                    object layout = data.ContainsKey("templateLayout") ? data["templateLayout"] : null;
                     if (Args.Str(data, "layoutSource") == "event") template = Media.BuildTemplate("classic_portrait", string.IsNullOrEmpty(profile.directory) ? "CyveRel" : CampaignName(profile), "", null);
                     else template = Media.BuildTemplate(Args.Str(data, "templatePreset") ?? profile.templatePreset, data.ContainsKey("templateCaption") ? Args.Str(data, "templateCaption") : profile.templateCaption,
                         Args.Str(data, "templatePhotoLayer") ?? profile.templatePhotoLayer, layout);
