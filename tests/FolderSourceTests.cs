@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
@@ -31,15 +30,7 @@ namespace CyveRel.Tests
             server.Dispose();
         }
 
-        void Photo(string name, Color color)
-        {
-            using (var bitmap = new Bitmap(600, 800))
-            using (var graphics = Graphics.FromImage(bitmap))
-            {
-                graphics.Clear(color);
-                bitmap.Save(Path.Combine(photos, name), ImageFormat.Jpeg);
-            }
-        }
+        void Photo(string name, Color color) { Input.Photo(photos, name, color); }
 
         static T Find<T>(Form dialog, Func<T, bool> match) where T : Control
         {
@@ -52,8 +43,14 @@ namespace CyveRel.Tests
 
         static void Select(Form dialog, string accessibleName, int index)
         {
-            var combo = Find<Control>(dialog, c => c.AccessibleName == accessibleName && c.GetType().Name == "StationComboBox");
-            combo.GetType().GetProperty("SelectedIndex", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(combo, index);
+            Input.Choose(Find<Control>(dialog, c => c.AccessibleName == accessibleName && c.GetType().Name == "StationComboBox"), index);
+        }
+
+        /// <summary>The dialog's preview once it reports it ready ("Обновить превью"), else null.</summary>
+        static Image ReadyPreview(Form form)
+        {
+            if (form.Text != Title || Find<Button>(form, b => b.Name == "folderPreviewState").Text != "Обновить превью") return null;
+            return Find<PictureBox>(form, p => p.Name == "folderDraftPreview").Image;
         }
 
         /// <summary>Opens the dialog with the folderSource button and runs the steps in turn on the open
@@ -140,9 +137,8 @@ namespace CyveRel.Tests
             // Takes a copy of each new preview once the dialog reports it ready.
             Func<Form, bool> rendered = form =>
             {
-                if (form.Text != Title) return false;
-                var image = Find<PictureBox>(form, p => p.Name == "folderDraftPreview").Image;
-                if (image == null || image == shown || Find<Button>(form, b => b.Name == "folderPreviewState").Text != "Обновить превью") return false;
+                var image = ReadyPreview(form);
+                if (image == null || image == shown) return false;
                 shown = image;
                 images.Add(new Bitmap(image));
                 return true;
@@ -169,14 +165,9 @@ namespace CyveRel.Tests
             Assert.NotNull(((Dictionary<string, object>)Status()["profile"])["templateLayout"]);
 
             // Reopened with the saved ready layout: "Альбомный с подписью", then the preview must turn landscape before saving.
-            Func<Form, bool> landscapePreview = form =>
-            {
-                var image = form.Text == Title ? Find<PictureBox>(form, p => p.Name == "folderDraftPreview").Image : null;
-                return image != null && image.Width > image.Height && Find<Button>(form, b => b.Name == "folderPreviewState").Text == "Обновить превью";
-            };
             Dialog(
                 On(Title, dialog => Select(dialog, "Макет для фотографий из папки", 2)),
-                When(landscapePreview, dialog => Button(dialog, "Сохранить").PerformClick()));
+                When(form => { var image = ReadyPreview(form); return image != null && image.Width > image.Height; }, dialog => Button(dialog, "Сохранить").PerformClick()));
             var profile = (Dictionary<string, object>)Status()["profile"];
             Assert.Equal("classic_landscape", profile["templatePreset"]);
             Assert.Null(profile["templateLayout"]);
