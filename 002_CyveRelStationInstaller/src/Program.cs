@@ -451,6 +451,7 @@ internal static class Program
                     string path;
                     try { path = process.MainModule.FileName; }
                     catch (InvalidOperationException) { continue; }
+                    catch (System.ComponentModel.Win32Exception) { continue; }
                     if (Path.GetFullPath(path)
                             .StartsWith(InstallDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("Компонент печати ещё работает. Дождитесь его завершения и повторите операцию.");
