@@ -2,6 +2,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CyveRel.Tests
@@ -62,6 +63,47 @@ namespace CyveRel.Tests
                     Assert.Equal("ready", (string)server.Jobs().Single(job => (string)job["eventKey"] == "cloud:Party")["status"]);
                 }
                 finally { Station.Close(form); }
+            }
+        }
+
+        [Fact]
+        public void GuideOffersAutoPrintOnceTheTestPrintOfThePhotoPrinterIsVerified()
+        {
+            const string VerifiedKey = "Software\\CyveRel\\PrintStation";
+            object saved;
+            using (var key = Registry.CurrentUser.CreateSubKey(VerifiedKey)) saved = key.GetValue("VerifiedPrintProfile");
+            using (var server = new StationServer())
+            {
+                string folder = Path.Combine(server.Root, "in");
+                server.AddCloudEvent("Wedding", "CODE-1", Input.Photo(folder, "w1.jpg", Color.Plum));
+                Input.Download(server, "CODE-1");
+                var form = Station.Open(server);
+                try
+                {
+                    using (var key = Registry.CurrentUser.CreateSubKey(VerifiedKey)) key.SetValue("VerifiedPrintProfile", server.Settings()["printer"] + "||" + server.Settings()["paper"]);
+                    // The guide is walked to its event page, the event is picked, and its last page is read.
+                    bool? offered = null;
+                    Station.Answer(dialog =>
+                    {
+                        var next = Station.Descendants(dialog).OfType<Button>().First(button => button.Text == "Далее");
+                        for (int page = 0; page < 3; page++) next.PerformClick();
+                        var events = Station.Descendants(dialog).First(control => control.GetType().Name == "StationComboBox");
+                        Input.Choose(events, Station.Field<System.Collections.IList>(events, "Items").Cast<object>().ToList().FindIndex(item => item.ToString().StartsWith("Wedding")));
+                        next.PerformClick();
+                        offered = Station.Descendants(dialog).OfType<Button>().Single(button => button.Text == "Настроить автопечать…").Enabled;
+                        dialog.Close();
+                        return true;
+                    });
+                    Station.Click(form, "launchGuide");
+                    Station.Pump(() => offered.HasValue);
+                    Assert.True(offered.Value);
+                }
+                finally
+                {
+                    Station.Close(form);
+                    using (var key = Registry.CurrentUser.CreateSubKey(VerifiedKey))
+                        if (saved == null) key.DeleteValue("VerifiedPrintProfile", false); else key.SetValue("VerifiedPrintProfile", saved);
+                }
             }
         }
     }

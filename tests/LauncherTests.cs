@@ -75,6 +75,14 @@ namespace CyveRel.Tests
                     Station.SetField(form, "key", "wrong");
                     error = Assert.Throws<InvalidOperationException>(() => Station.Call(form, "Request", "/api/jobs", "GET", null));
                     Assert.Equal(403, error.Data["StatusCode"]);
+
+                    // A server that answers nothing reads as unavailable, and a print sent to it as an unknown result.
+                    server.Call("/api/shutdown", "POST", new Dictionary<string, object>());
+                    Station.Pump(() => server.HasExited);
+                    error = Assert.Throws<InvalidOperationException>(() => Station.Call(form, "Request", "/api/jobs", "GET", null));
+                    Assert.Equal("Станция CyveRel временно недоступна.", error.Message);
+                    error = Assert.Throws<InvalidOperationException>(() => Station.Call(form, "Request", "/api/jobs/" + id + "/print", "POST", new { }));
+                    Assert.StartsWith("Результат печати неизвестен.", error.Message);
                 }
                 finally { Station.Close(form); }
             }

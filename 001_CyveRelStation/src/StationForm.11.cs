@@ -37,7 +37,7 @@ internal sealed partial class StationForm : Form
         // Runs after the catch, so it covers both a false result and an exception once prepare was
         // sent. Without it the service would stay in its prepared state while the station keeps
         // running.
-        if (prepared && !started && !IsDisposed) { try { await Request("/api/update/cancel", "POST", new { }); } catch (Exception) { updateBannerText.Text = T("Не удалось возобновить станцию после отмены обновления. Перезапустите PrintStation."); } }
+        if (prepared && !started && !IsDisposed) { try { await Request("/api/update/cancel", "POST", new { }); } catch (Exception) { if (!IsDisposed) updateBannerText.Text = T("Не удалось возобновить станцию после отмены обновления. Перезапустите PrintStation."); } }
         // The flags are reset even after disposal, and the install button is enabled only while an
         // update is still known.
         preparingUpdate = downloadingUpdate = false; if (!IsDisposed) { SetBusy(false); checkUpdates.Enabled = !checkingUpdate; installUpdate.Enabled = availableUpdate != null; }

@@ -11,14 +11,15 @@ internal sealed partial class StationForm:Form{
 /// footer flows right to left, so the first button added ends up rightmost.
 /// </summary>
 Form CreateStationDialog(string title,out StationCard body,out FlowLayoutPanel footer){
- Font viewFont=new Font("Segoe UI",9.5F);
+ Font viewFont=new Font("Segoe UI",9.5F),titleFont=new Font("Segoe UI Semibold",12);
  Form dialog=new Form();dialog.SuspendLayout();dialog.Font=viewFont;dialog.AutoScaleMode=AutoScaleMode.Dpi;dialog.Text=T(title);dialog.Icon=brandIcon;dialog.StartPosition=FormStartPosition.CenterParent;dialog.ClientSize=new Size(570,420);dialog.FormBorderStyle=FormBorderStyle.FixedDialog;dialog.MaximizeBox=dialog.MinimizeBox=false;dialog.ShowInTaskbar=false;
  dialog.BackColor=StationPalette.Canvas;dialog.ForeColor=StationPalette.Chocolate;
  TableLayoutPanel root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3,Padding=new Padding(12)};root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.AutoSize));root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
  TableLayoutPanel header=new TableLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,ColumnCount=2,Margin=new Padding(0,0,0,8)};header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,38));header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
- header.Controls.Add(new PictureBox{Image=brandSymbol,SizeMode=PictureBoxSizeMode.Zoom,Size=new Size(30,34),Margin=Padding.Empty},0,0);header.Controls.Add(new Label{Text=T(title),AutoSize=true,Dock=DockStyle.Fill,Font=new Font("Segoe UI Semibold",12),TextAlign=ContentAlignment.MiddleLeft,Margin=new Padding(0,6,0,0)},1,0);
+ header.Controls.Add(new PictureBox{Image=brandSymbol,SizeMode=PictureBoxSizeMode.Zoom,Size=new Size(30,34),Margin=Padding.Empty},0,0);header.Controls.Add(new Label{Text=T(title),AutoSize=true,Dock=DockStyle.Fill,Font=titleFont,TextAlign=ContentAlignment.MiddleLeft,Margin=new Padding(0,6,0,0)},1,0);
  root.Controls.Add(header,0,0);body=new StationCard{Dock=DockStyle.Fill,Padding=new Padding(10),Margin=Padding.Empty};root.Controls.Add(body,0,1);
  footer=new FlowLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,WrapContents=false,FlowDirection=FlowDirection.RightToLeft,Margin=new Padding(0,8,0,0)};root.Controls.Add(footer,0,2);dialog.Controls.Add(root);
+ dialog.Disposed+=delegate{viewFont.Dispose();titleFont.Dispose();};
  // Fitting waits for Load, after scaling is applied, and uses the screen of this form.
  dialog.Load+=delegate{FitStationDialog(dialog,Screen.FromControl(this).WorkingArea);};return dialog;
 }
@@ -152,7 +153,7 @@ void ShowFolderSourceDialog(FolderStatus state){
   // Each change bumps previewVersion, resets the retries and restarts the 450 ms timer. A burst of
   // edits therefore yields one tick, 450 ms after the last edit.
   Timer previewTimer=folder.previewTimer=new Timer{Interval=450};Action schedulePreview=folder.schedulePreview=folder.SchedulePreview;
-  previewState.Click+=delegate{if(previewState.Text=="Обновить превью")schedulePreview();};
+  previewState.Click+=delegate{if(previewState.Text==T("Обновить превью"))schedulePreview();};
   previewTimer.Tick+=folder.PreviewTick;
   preset.SelectedIndexChanged+=folder.PresetChanged;
   photoLayer.SelectedIndexChanged+=delegate{schedulePreview();};

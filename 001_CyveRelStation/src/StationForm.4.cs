@@ -248,6 +248,8 @@ namespace CyveRel.Station
 
                 Action selectEvent = delegate {
 
+                    if (eventChoice.SelectedItem != null) campaignFilter.SelectedItem = eventChoice.SelectedItem;
+
                     Activate();
 
                     WindowState = FormWindowState.Maximized;
@@ -260,13 +262,14 @@ namespace CyveRel.Station
 
                 Action showPage = null;
 
-                // Each page button first runs its own handler, then sets OK, which closes the
-                // guide. Only the step-4 button is drawn as primary.
+                // Each page button first sets OK, which closes the guide, then runs its own
+                // handler, which may set None to keep the guide open. Only the step-4 button is
+                // drawn as primary.
                 Action<string, EventHandler> action = delegate (string text, EventHandler click) {
 
                     var item = new StationButton { Text = text, Primary = step == 4, AutoSize = true, Margin = new Padding(0, 4, 0, 4) };
 
-                    item.Click += click; item.Click += delegate { card.DialogResult = DialogResult.OK; };
+                    item.Click += delegate { card.DialogResult = DialogResult.OK; }; item.Click += click;
 
                     guideActions.Controls.Add(item);
 
@@ -332,7 +335,7 @@ namespace CyveRel.Station
 
                     }
 
-                    if (step == 4) guideActions.Controls.Add(eventChoice);
+                    if (step == 4) { guideActions.Controls.Add(eventChoice); action(T("Перейти к мероприятиям и печати"), delegate { selectEvent(); }); }
 
                 };
 
@@ -819,6 +822,7 @@ namespace CyveRel.Station
                 }
                 await RefreshArchive();
             }
+            catch (Exception error) { message.Text = settingsNotice.Text = LocalizeException(error); settingsNotice.Visible = true; }
             finally { savePhotosLocally.Enabled = true; }
         }
 
@@ -1018,9 +1022,11 @@ namespace CyveRel.Station
                 // queued.
                 if (result.message != "") { SetBusy(false, result.message); return; }
 
+                var selection = CurrentSelection().ToList();
+
                 jobs.SelectedItems.Clear();
 
-                RunBatch(runOnce ? "one" : "selected", CurrentSelection().ToList(), null, T("возобновлена"));
+                RunBatch(runOnce ? "one" : "selected", selection, null, T("возобновлена"));
 
             }
 

@@ -188,7 +188,7 @@ namespace CyveRel.Station
 
                     return Encoding.UTF8.GetString(await ReadResponse(response, token));
                 }
-                catch (InvalidOperationException exception)
+                catch (InvalidOperationException exception) when (!(exception is WebException))
                 {
                     // A server message thrown above propagates unchanged; it is wrapped only when
                     // cancellation was requested.

@@ -741,7 +741,7 @@ internal sealed partial class StationForm : Form {
     private async Task RefreshJobsLegacy() {
         int generation = modelGeneration;
         try {
-            string query = "?view=station~campaign=" + Uri.EscapeDataString(campaignFilter.SelectedItem == null ? "all" : Convert.ToString(campaignFilter.SelectedItem)) + "~sort=" + Uri.EscapeDataString(sortOrder.SelectedItem == null ? "editor" : Convert.ToString(sortOrder.SelectedItem));
+            string query = "?view=station&campaign=" + Uri.EscapeDataString(campaignFilter.SelectedItem == null ? "all" : Convert.ToString(campaignFilter.SelectedItem)) + "&sort=" + Uri.EscapeDataString(sortOrder.SelectedItem == null ? "editor" : Convert.ToString(sortOrder.SelectedItem));
             var raw = await Request("/api/jobs" + query);
             // Results for an older model generation are discarded.
             if (generation != modelGeneration) return;
