@@ -80,7 +80,8 @@ namespace CyveRel.Tests
                 var form = Station.Open(server);
                 try
                 {
-                    using (var key = Registry.CurrentUser.CreateSubKey(VerifiedKey)) key.SetValue("VerifiedPrintProfile", server.Settings()["printer"] + "||" + server.Settings()["paper"]);
+                    var settings = server.Settings();
+                    using (var key = Registry.CurrentUser.CreateSubKey(VerifiedKey)) key.SetValue("VerifiedPrintProfile", settings["printer"] + "||" + settings["paper"]);
                     // The guide is walked to its event page, the event is picked, and its last page is read.
                     bool? offered = null;
                     Station.Answer(dialog =>
@@ -94,9 +95,9 @@ namespace CyveRel.Tests
                         dialog.Close();
                         return true;
                     });
+                    // The click returns once the modal guide is closed.
                     Station.Click(form, "launchGuide");
-                    Station.Pump(() => offered.HasValue);
-                    Assert.True(offered.Value);
+                    Assert.True(offered);
                 }
                 finally
                 {
