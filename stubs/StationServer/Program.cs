@@ -1,5 +1,5 @@
 // Stand-in for the local server CyveRel.StationServer.exe, written from the launcher's calls only
-// (001_CyveRelStation/src). It is not the product's server: it serves the routes the launcher's core
+// (CyveRelStation/src). It is not the product's server: it serves the routes the launcher's core
 // calls, keeps its state as JSON in a data folder, renders layouts with bin/CyveRel.PrintPrototype.exe,
 // and stands in for printers and the cloud cabinet with local folders.
 using System;
