@@ -1,5 +1,5 @@
-// The smallest typed members for the unattached variants in StationForm.4.cs (the Controllers
-// family) and StationForm.2.cs: names those variants call that have no equivalent in the core.
+// The smallest typed members for the unattached variants in StationForm.Handlers.cs (the Controllers
+// family) and StationForm.Jobs.cs: names those variants call that have no equivalent in the core.
 // Nothing attaches these variants; the members only let them compile and do nothing real.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the local server CyveRel.StationServer.exe, written from the launcher's calls only.
-// The lower-case members are the JSON names the launcher's data classes (StationForm.5.cs/.6.cs) read.
+// The lower-case members are the JSON names the launcher's data classes (StationForm.Model.cs, StationForm.Layout.cs) read.
 using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
