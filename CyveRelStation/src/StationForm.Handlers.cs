@@ -416,11 +416,11 @@ namespace CyveRel.Station
 
             {
 
-                var base_url = settingsUrl.Text.Trim().TrimEnd('/');
+                var baseUrl = settingsUrl.Text.Trim().TrimEnd('/');
 
-                if (!Regex.IsMatch(base_url, "^https://[^\\s]+$")) throw new InvalidOperationException("Укажите адрес https:// из настроек съемки.");
+                if (!Regex.IsMatch(baseUrl, "^https://[^\\s]+$")) throw new InvalidOperationException("Укажите адрес https:// из настроек съемки.");
 
-                var uri = new Uri(base_url + "/api/print-station/campaigns");
+                var uri = new Uri(baseUrl + "/api/print-station/campaigns");
 
                 // ConnectSelectedIp is called only for hosts under this suffix, because &&
                 // short-circuits. If it returns false, the other client is used.
@@ -430,7 +430,7 @@ namespace CyveRel.Station
 
                 // Raised while the filter list is rebuilt. finally clears it even when loading or
                 // refreshing fails.
-                suppressSync = true;
+                updatingCampaigns = true;
 
                 campaignFilter.Items.Clear(); campaignFilter.Items.Add(new CampaignOption { Key = "", Label = "Все съемки" });
 
@@ -448,7 +448,7 @@ namespace CyveRel.Station
                 // chosen.
                 campaignFilter.SelectedIndex = Math.Max(0, selected);
 
-                suppressSync = false;
+                updatingCampaigns = false;
 
                 await RefreshState(); await RefreshStorage();
 
@@ -458,7 +458,7 @@ namespace CyveRel.Station
 
             catch (Exception error) { SetBusy(false, LocalizeException(error)); }
 
-            finally { suppressSync = false; }
+            finally { updatingCampaigns = false; }
 
         }
 
@@ -670,18 +670,18 @@ namespace CyveRel.Station
             // hidden.
             if (archiveStatus == null) { archiveText.Text = galleryArchive.Text = T("Проверяем локальные копии…"); originalsProgress.Visible = galleryOriginalsProgress.Visible = false; return; }
 
-            var event_scope = archiveStatus.scope == "event";
+            var eventScope = archiveStatus.scope == "event";
 
-            var scope = event_scope
+            var scope = eventScope
 
                 ? T("Мероприятие: ") + (archiveStatus.eventName ?? "")
 
                 : T("Все мероприятия в папке CyveRel на этом ПК");
 
             // An unknown cloud total is shown as "…".
-            var text = scope + "\n" + T("Оригиналов на ПК: ") + archiveStatus.saved + (event_scope ? " / " + (archiveStatus.total.HasValue ? archiveStatus.total.Value.ToString() : "…") + T(" в облаке") : "") + "\n" + T("Отпечатков на ПК: ") + archiveStatus.prints;
+            var text = scope + "\n" + T("Оригиналов на ПК: ") + archiveStatus.saved + (eventScope ? " / " + (archiveStatus.total.HasValue ? archiveStatus.total.Value.ToString() : "…") + T(" в облаке") : "") + "\n" + T("Отпечатков на ПК: ") + archiveStatus.prints;
 
-            if (!event_scope) text += "\n" + T("В облаке подключённого аккаунта: ") + (archiveStatus.total.HasValue ? archiveStatus.total.Value.ToString() : "…");
+            if (!eventScope) text += "\n" + T("В облаке подключённого аккаунта: ") + (archiveStatus.total.HasValue ? archiveStatus.total.Value.ToString() : "…");
 
             // Remaining photos never go negative. With a total of 120 and 90 saved, 30 remain.
             // With 130 saved, 0 remain. An unknown total also counts as 0.
@@ -689,11 +689,11 @@ namespace CyveRel.Station
 
             // Checks in priority order: archiving off, then an error, then an unknown total or
             // all-events scope, then photos still missing, then all saved, then an empty cloud.
-            var media_action = !archiveStatus.enabled ? T("Сохранение оригиналов выключено. Включите его в настройках, чтобы иметь копии после удаления облака.")
+            var mediaAction = !archiveStatus.enabled ? T("Сохранение оригиналов выключено. Включите его в настройках, чтобы иметь копии после удаления облака.")
 
                 : !String.IsNullOrEmpty(archiveStatus.error) ? T("Не удалось сохранить все оригиналы. Проверьте ошибку в настройках локальных копий.")
 
-                : !archiveStatus.total.HasValue || !event_scope ? T("Проверяем количество оригиналов текущего мероприятия…")
+                : !archiveStatus.total.HasValue || !eventScope ? T("Проверяем количество оригиналов текущего мероприятия…")
 
                 : remaining > 0 ? T("Оригиналы: ") + archiveStatus.saved + " / " + archiveStatus.total.Value + ". " + T("Не выключайте компьютер: осталось ") + remaining + T(" фотографий. Окно можно закрыть — загрузка продолжится в фоне.")
 
@@ -701,11 +701,11 @@ namespace CyveRel.Station
 
                 : T("В облаке нет оригиналов для загрузки. Локальные копии сохранены.");
 
-            galleryArchive.Text = (event_scope && !String.IsNullOrEmpty(archiveStatus.eventName) ? archiveStatus.eventName + " · " : "") + media_action;
+            galleryArchive.Text = (eventScope && !String.IsNullOrEmpty(archiveStatus.eventName) ? archiveStatus.eventName + " · " : "") + mediaAction;
 
             text += "\n" + (archiveStatus.enabled ? String.IsNullOrEmpty(archiveStatus.error)
 
-                ? event_scope ? (archiveStatus.total.HasValue ? remaining > 0 ? T("Не выключайте компьютер: осталось ") + remaining + T(" фото.") : archiveStatus.total.Value == 0 ? T("В облаке нет оригиналов для загрузки.") : T("Все оригиналы сохранены.") : T("Проверяем количество оригиналов…")) : T("Проверяем количество оригиналов…")
+                ? eventScope ? (archiveStatus.total.HasValue ? remaining > 0 ? T("Не выключайте компьютер: осталось ") + remaining + T(" фото.") : archiveStatus.total.Value == 0 ? T("В облаке нет оригиналов для загрузки.") : T("Все оригиналы сохранены.") : T("Проверяем количество оригиналов…")) : T("Проверяем количество оригиналов…")
 
                 : T("Ошибка сохранения: проверьте сообщение ниже.") : T("Сохранение новых копий выключено."));
 
@@ -713,7 +713,7 @@ namespace CyveRel.Station
 
             foreach (var progress in new[] { originalsProgress, galleryOriginalsProgress }) {
 
-                progress.Visible = archiveStatus.enabled && event_scope && archiveStatus.total.HasValue && archiveStatus.total.Value > 0;
+                progress.Visible = archiveStatus.enabled && eventScope && archiveStatus.total.HasValue && archiveStatus.total.Value > 0;
 
                 // The maximum is at least 1, and the value is clamped into [0, Maximum], because
                 // ProgressBar throws for a value outside its range.
@@ -748,16 +748,16 @@ namespace CyveRel.Station
             {
                 // Each run takes a new id. A result is applied only if no newer run started during
                 // the await.
-                var id = ++archiveRefreshId;
+                var id = ++archiveRefreshVersion;
                 var status = await Controllers.StationArchive.ArchiveStatus(settings, (CampaignOption)campaignFilter.SelectedItem);
-                if (IsDisposed || id != archiveRefreshId)
+                if (IsDisposed || id != archiveRefreshVersion)
                     return;
                 if (ArchiveSelectionKey() != selectionKey)
                 {
-                    suppressArchiveUpdate = true;
-                    archiveRefreshId++;
+                    suppressSettingsEvents = true;
+                    archiveRefreshVersion++;
                     try { await RefreshArchive(); }
-                    finally { suppressArchiveUpdate = false; }
+                    finally { suppressSettingsEvents = false; }
                     return;
                 }
                 archiveStatus = status;
@@ -801,7 +801,7 @@ namespace CyveRel.Station
         private async void SavePhotosLocallyChanged(object sender, EventArgs args)
         {
             // Set while the checkbox is flipped back in code, so that flip does not save again.
-            if (suppressArchiveUpdate) return;
+            if (suppressSettingsEvents) return;
             // Disabled for the duration of the save so the box cannot be toggled again mid-save.
             savePhotosLocally.Enabled = false;
             try
@@ -816,9 +816,9 @@ namespace CyveRel.Station
                 // stored setting.
                 if (saved == null)
                 {
-                    suppressArchiveUpdate = true;
+                    suppressSettingsEvents = true;
                     savePhotosLocally.Checked = !savePhotosLocally.Checked;
-                    suppressArchiveUpdate = false;
+                    suppressSettingsEvents = false;
                 }
                 await RefreshArchive();
             }
@@ -828,7 +828,7 @@ namespace CyveRel.Station
 
         private async void CleanupPrintedFilesChanged(object sender, EventArgs args)
         {
-            if (suppressArchiveUpdate) return;
+            if (suppressSettingsEvents) return;
             cleanupPrintedFiles.Enabled = false;
             try
             {
@@ -840,7 +840,7 @@ namespace CyveRel.Station
                 // Clearing storageStatus shows the checking text until the next storage refresh
                 // reports new figures.
                 if (saved != null) { settings = saved; storageStatus = null; UpdateStorageText(); }
-                else { suppressArchiveUpdate = true; cleanupPrintedFiles.Checked = !cleanupPrintedFiles.Checked; suppressArchiveUpdate = false; }
+                else { suppressSettingsEvents = true; cleanupPrintedFiles.Checked = !cleanupPrintedFiles.Checked; suppressSettingsEvents = false; }
             }
             catch (Exception error) { message.Text = settingsNotice.Text = LocalizeException(error); settingsNotice.Visible = true; }
             finally { cleanupPrintedFiles.Enabled = true; }
@@ -1208,12 +1208,6 @@ namespace CyveRel.Station
         private void OpenPrintPaperPicker() { SelectSection(false); paper.Focus(); paper.DroppedDown = true; }
 
         private void UpdateAutomaticPrintingControls() { UpdatePrintModeUi(); }
-
-        private int archiveRefreshId { get { return archiveRefreshVersion; } set { archiveRefreshVersion = value; } }
-
-        private bool suppressSync { get { return updatingCampaigns; } set { updatingCampaigns = value; } }
-
-        private bool suppressArchiveUpdate { get { return suppressSettingsEvents; } set { suppressSettingsEvents = value; } }
 
     }
 
