@@ -326,11 +326,11 @@ internal sealed partial class StationForm : Form {
             galleryConnection.Margin = new Padding(3, 0, 0, (int)((compact ? 4 : 10) * displayScale));
             toolbar.Margin = new Padding(0, 0, 0, (int)((compact ? 4 : 12) * displayScale));
             foreach (Control control in toolbar.Controls) {
-                if (control is StationButton filter) {
-                    filter.Compact = compact || Array.IndexOf(filterButtons, filter) >= 0;
-                    if (Math.Abs(filter.Font.Size - 9F) > 0.01F) filter.Font = new Font("Segoe UI", 9F);
-                    filter.MinimumSize = Size.Empty;
-                    filter.Margin = new Padding(0, 0, (int)(3 * displayScale), (int)(3 * displayScale));
+                if (control is StationButton button) {
+                    button.Compact = compact || Array.IndexOf(filterButtons, button) >= 0;
+                    if (Math.Abs(button.Font.Size - 9F) > 0.01F) button.Font = new Font("Segoe UI", 9F);
+                    button.MinimumSize = Size.Empty;
+                    button.Margin = new Padding(0, 0, (int)(3 * displayScale), (int)(3 * displayScale));
                 }
             }
             foreach (StationComboBox filterBox in new[] { campaignFilter, sortOrder }) {
@@ -348,18 +348,17 @@ internal sealed partial class StationForm : Form {
             }} finally { arrangingCompact = false; }
         };
         previewCard.MouseUp += PreviewDragEnd;
-        LayoutEventHandler compactLayoutOnChange = delegate { arrangeCompactLayout(); };
         // LanguageChanged runs the arrangement again once relabelled text widths are known.
         applyCompactLayout = arrangeCompactLayout;
-        Resize += delegate { arrangeCompactLayout(); }; root.Resize += delegate { arrangeCompactLayout(); }; root.Layout += compactLayoutOnChange;
+        Resize += delegate { arrangeCompactLayout(); }; root.Resize += delegate { arrangeCompactLayout(); }; root.Layout += delegate { arrangeCompactLayout(); };
         Shown += delegate { arrangeCompactLayout(); };
         int filterIndex = 0;
         foreach (StationButton filter in filterButtons) {
             // The loop counter is shared by every closure. Copying it gives each button its own
             // index.
-            int filterIndex_ = filterIndex;
+            int buttonIndex = filterIndex;
             filter.Click += delegate {
-                selectedFilter = filterIndex_;
+                selectedFilter = buttonIndex;
                 RenderJobs(); LoadThumbnails(currentJobs);
             };
             filterIndex++;

@@ -307,9 +307,9 @@ internal sealed partial class StationForm : Form {
             // Every file gets a thumbnail in the first mode; the other modes only cover the first
             // file.
             for (int index = 0; index < job.files.Length; index++)
-                keys.Add(thumbKey(job.id, index, job.revision, job.files[index], jobModes[0]));
+                keys.Add(ThumbnailKey(job.id, index, job.revision, job.files[index], jobModes[0]));
             for (int page = 1; page < jobModes.Count; page++)
-                keys.Add(thumbKey(job.id, 0, job.revision, job.files[0], jobModes[page]));
+                keys.Add(ThumbnailKey(job.id, 0, job.revision, job.files[0], jobModes[page]));
         }
         if (thumbnails.Images.Count == 0) thumbnails.Images.Add("empty", thumbnailSources["empty"]);
         // The keys are copied because entries are removed during the loop. The placeholder is
@@ -326,11 +326,11 @@ internal sealed partial class StationForm : Form {
         var request = new List<object>(); var targets = new List<string>(); int generation = modelGeneration;
         foreach (Job job in items) {
             for (int index = 0; index < job.files.Length; index++) {
-                string key = thumbKey(job.id, index, job.revision, job.files[index], jobModes[0]);
+                string key = ThumbnailKey(job.id, index, job.revision, job.files[index], jobModes[0]);
                 if (!thumbnailSources.ContainsKey(key)) { request.Add(new { jobId = job.id, idIndex = index, type = "file", path = job.files[index], mode = jobModes[0] }); targets.Add(key); }
             }
             for (int page = 1; page < jobModes.Count; page++) {
-                string key = thumbKey(job.id, 0, job.revision, job.files[0], jobModes[page]);
+                string key = ThumbnailKey(job.id, 0, job.revision, job.files[0], jobModes[page]);
                 if (!thumbnailSources.ContainsKey(key)) { request.Add(new { jobId = job.id, idIndex = 0, type = "file", path = job.files[0], mode = jobModes[page] }); targets.Add(key); }
             }
         }
@@ -420,7 +420,7 @@ internal sealed partial class StationForm : Form {
             jobsLoaded = true;
             try {
                 // The reply is not used; only the call itself matters.
-                var ignored = await Request("/api/system/storage_check");
+                await Request("/api/system/storage_check");
             } catch {
                 // Storage diagnostics are helpful but must not interrupt printing.
             }
@@ -720,8 +720,7 @@ internal sealed partial class StationForm : Form {
     }
 
     private static void FitFlowWidth(Control control, FlowLayoutPanel flow) {
-        int width = Math.Max(1, flow.ClientSize.Width - flow.Padding.Horizontal - control.Margin.Horizontal);
-        control.Width = width;
+        control.Width = Math.Max(1, flow.ClientSize.Width - flow.Padding.Horizontal - control.Margin.Horizontal);
     }
 
     private static void BoundFlowLabel(Label label, FlowLayoutPanel flow) {
@@ -746,10 +745,10 @@ internal sealed partial class StationForm : Form {
             // Results for an older model generation are discarded.
             if (generation != modelGeneration) return;
             // Jobs are ordered by routeId where present, otherwise by id.
-            Virtual = json.Deserialize<Job[]>(raw).OrderBy(item => item.routeId == null ? JoinId(item.id) : JoinId(item.routeId)).ToArray();
+            currentJobs = json.Deserialize<Job[]>(raw).OrderBy(item => item.routeId == null ? JoinId(item.id) : JoinId(item.routeId)).ToArray();
             // This call is not awaited. Its own generation check drops its results if the jobs
             // reload again.
-            LoadThumbnails(Virtual);
+            LoadThumbnails(currentJobs);
             // Any selection is cleared after every reload.
             ChangeSelection(false);
         }
@@ -759,15 +758,13 @@ internal sealed partial class StationForm : Form {
 
     private int modelGeneration;
 
-    private Job[] Virtual { get { return currentJobs; } set { currentJobs = value; } }
-
     private void AutoClearBusy() { }
 
     private void PositionAutoToast() { FitAutoPrintProgress(); }
 
     private static string JoinId(string id) { return id; }
 
-    private static string thumbKey(string id, int index, int revision, string file, string mode) {
+    private static string ThumbnailKey(string id, int index, int revision, string file, string mode) {
         return id + "|" + index + "|" + revision + "|" + file + "|" + mode;
     }
 
