@@ -22,7 +22,7 @@ namespace CyveRel.Station {
   /// disabled. Each later check overrides the earlier ones.
   /// </summary>
   internal class StationButton : Button {
-    private bool primary,destructive,active,running,selected;protected bool Hovered,Pressed;
+    private bool primary,destructive,engaged,running,selected;protected bool Hovered,Pressed;
     /// <summary>
     /// Affects only the preferred size, so setting it does not repaint.
     /// </summary>
@@ -30,7 +30,7 @@ namespace CyveRel.Station {
     internal bool Running {get{return running;}set{running=value;Invalidate();}}
     internal bool Primary {get{return primary;}set{primary=value;Invalidate();}}
     internal bool Destructive {get{return destructive;}set{destructive=value;Invalidate();}}
-    internal bool Engaged {get{return active;}set{active=value;Invalidate();}}
+    internal bool Engaged {get{return engaged;}set{engaged=value;Invalidate();}}
     internal bool Selected {get{return selected;}set{selected=value;Invalidate();}}
     internal StationButton(){
       FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;UseVisualStyleBackColor=false;BackColor=StationPalette.Canvas;ForeColor=StationPalette.Chocolate;
@@ -67,17 +67,17 @@ namespace CyveRel.Station {
       if(Hovered)fill=primary?Color.FromArgb(255,207,70):Color.FromArgb(245,243,238);
       if(Pressed)fill=primary?Color.FromArgb(240,181,21):Color.FromArgb(235,232,225);
       if(selected)fill=Pressed?Color.FromArgb(247,209,94):Hovered?Color.FromArgb(255,226,139):Color.FromArgb(255,237,182);
-      if(active)fill=Pressed?Color.FromArgb(174,49,49):Hovered?Color.FromArgb(196,58,58):Color.FromArgb(210,65,65);
+      if(engaged)fill=Pressed?Color.FromArgb(174,49,49):Hovered?Color.FromArgb(196,58,58):Color.FromArgb(210,65,65);
       if(running)fill=Pressed?Color.FromArgb(31,91,56):Hovered?Color.FromArgb(39,109,67):Color.FromArgb(47,122,78);
       if(!Enabled)fill=Color.FromArgb(242,241,238);
-      Color text=!Enabled?Color.FromArgb(166,162,155):destructive?Color.FromArgb(185,62,55):StationPalette.Chocolate;
-      if(active&&Enabled)text=Color.White;
-      if(running&&Enabled)text=Color.White;
+      Color textColor=!Enabled?Color.FromArgb(166,162,155):destructive?Color.FromArgb(185,62,55):StationPalette.Chocolate;
+      if(engaged&&Enabled)textColor=Color.White;
+      if(running&&Enabled)textColor=Color.White;
       e.Graphics.SmoothingMode=SmoothingMode.AntiAlias;
       using(var surface=StationPalette.RoundRectangle(rect,8*scale))
       using(var brush=new SolidBrush(fill))
       using(var pen=new Pen(selected&&Enabled?StationPalette.Yellow:primary&&Enabled?fill:StationPalette.Border,scale)){e.Graphics.FillPath(brush,surface);e.Graphics.DrawPath(pen,surface);}
-      TextRenderer.DrawText(e.Graphics,Text,Font,ClientRectangle,text,TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter);
+      TextRenderer.DrawText(e.Graphics,Text,Font,ClientRectangle,textColor,TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter);
       DrawKeyboardFocus(e.Graphics,scale);
     }
     protected void DrawKeyboardFocus(System.Drawing.Graphics graphics,float scale){
