@@ -300,8 +300,8 @@ namespace CyveRel.Station
             // screen DPI and clamped to the monitor's work area once the layout is built.
             MinimumSize = new Size(960, 600);
             Size = new Size(1280, 790);
-            BackColor = Color.FromArgb(247, 247, 245);
-            ForeColor = Color.FromArgb(59, 43, 32);
+            BackColor = StationPalette.Canvas;
+            ForeColor = StationPalette.Chocolate;
             Font = new Font("Segoe UI", 10F);
 
             // A user close only hides the window while AllowClose is false. Closes for any other
@@ -353,18 +353,18 @@ namespace CyveRel.Station
 
             // Convert the 960×600 baseline using this form's real DPI, clamped to the
             // monitor's work area.
-            using (Graphics scale = CreateGraphics())
+            using (Graphics graphics = CreateGraphics())
             {
                 Rectangle monitor = Screen.FromControl(this).WorkingArea;
                 MinimumSize = new Size(
-                    Math.Min(monitor.Width, (int)Math.Ceiling(960F * scale.DpiX / 96F)),
-                    Math.Min(monitor.Height, (int)Math.Ceiling(600F * scale.DpiY / 96F)));
+                    Math.Min(monitor.Width, (int)Math.Ceiling(960F * graphics.DpiX / 96F)),
+                    Math.Min(monitor.Height, (int)Math.Ceiling(600F * graphics.DpiY / 96F)));
                 // Capping Size as well keeps the 1280×790 default from opening larger than the
                 // monitor.
                 Size = new Size(Math.Min(Width, monitor.Width), Math.Min(Height, monitor.Height));
 
-                mainSplit.Panel1MinSize = (int)Math.Ceiling(550F * scale.DpiX / 96F);
-                mainSplit.Panel2MinSize = (int)Math.Ceiling(280F * scale.DpiX / 96F);
+                mainSplit.Panel1MinSize = (int)Math.Ceiling(550F * graphics.DpiX / 96F);
+                mainSplit.Panel2MinSize = (int)Math.Ceiling(280F * graphics.DpiX / 96F);
             }
 
             // The update check runs once the window is first shown. Any failure in it is swallowed

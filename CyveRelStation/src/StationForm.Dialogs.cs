@@ -68,17 +68,17 @@ bool ChooseAutoPrintPlan(AutoPrintPreview plan,out string eventKey,out string mo
   eventPicker.SelectedIndex=0;for(int i=0;i<plan.events.Length;i++)if(plan.events[i].eventKey.StartsWith("folder:",StringComparison.Ordinal)){eventPicker.SelectedIndex=i;break;}
   if(active!=null)for(int i=0;i<plan.events.Length;i++)if(plan.events[i].eventKey==active.Key)eventPicker.SelectedIndex=i;
   grid.Controls.Add(eventPicker,0,3);
-  var lbl=DialogLine("");lbl.Font=new Font("Segoe UI Semibold",9.5F);grid.Controls.Add(lbl,0,4);
+  var countLabel=DialogLine("");countLabel.Font=new Font("Segoe UI Semibold",9.5F);grid.Controls.Add(countLabel,0,4);
   var newOnly=new RadioButton{Text=T("Только новые задания"),Checked=true,AutoSize=true,Dock=DockStyle.Fill,Margin=new Padding(0,1,0,3)};
   var backlog=new RadioButton{AutoSize=true,Dock=DockStyle.Fill,Margin=new Padding(0,1,0,3)};
   var autoHint=new Label{Dock=DockStyle.Fill,ForeColor=StationPalette.Muted,Margin=new Padding(0,5,0,0)};
-  Action update=new AutoPrintEventBindings{events=eventPicker,count=lbl,backlog=backlog,autoHint=autoHint}.UpdateButtons;
+  Action update=new AutoPrintEventBindings{events=eventPicker,count=countLabel,backlog=backlog,autoHint=autoHint}.UpdateButtons;
   eventPicker.SelectedIndexChanged+=delegate{update();};update();
   grid.Controls.Add(newOnly,0,5);grid.Controls.Add(backlog,0,6);grid.Controls.Add(autoHint,0,7);
   // Any result other than OK returns false with eventKey and mode left null. The picker always has
   // a selection here, since plan.events is non-empty and SelectedIndex was set.
   StationButton ok=new StationButton{Text=T("Включить"),AutoSize=true,Primary=true,DialogResult=DialogResult.OK},cancel=new StationButton{Text=T("Отмена"),AutoSize=true,DialogResult=DialogResult.Cancel};footer.Controls.Add(ok);footer.Controls.Add(cancel);dialog.CancelButton=cancel;dialog.AutoScaleDimensions=new SizeF(96F,96F);dialog.ResumeLayout(true);if(dialog.ShowDialog(owner??this)!=DialogResult.OK)return false;eventKey=((AutoPrintEvent)eventPicker.SelectedItem).eventKey;mode=backlog.Checked?"include_backlog":"new_only";return true;
- }finally{if(dialog!=null)((IDisposable)dialog).Dispose();}
+ }finally{if(dialog!=null)dialog.Dispose();}
 }
 void ShowFolderSourceDialog(FolderStatus state){
  StationCard card;FlowLayoutPanel footer;Form dialog=CreateStationDialog("Автопринтер — папка",out card,out footer);
@@ -121,9 +121,9 @@ void ShowFolderSourceDialog(FolderStatus state){
   updateWatch();
   TableLayoutPanel row=new TableLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,ColumnCount=2,Margin=Padding.Empty};row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
   TextBox directory=new TextBox{Dock=DockStyle.Fill,Text=state.profile==null?"":state.profile.directory,AccessibleName=T("Папка с фотографиями"),Margin=new Padding(0,7,6,7)};
-  StationButton btnFolder=new StationButton{Text=T("Выбрать папку…"),AutoSize=true,Compact=true};
-  btnFolder.Click+=delegate{using(FolderBrowserDialog picker=new FolderBrowserDialog()){picker.Description=T("Выберите папку с фотографиями");picker.ShowNewFolderButton=true;if(picker.ShowDialog(dialog)==DialogResult.OK)directory.Text=picker.SelectedPath;}};
-  row.Controls.Add(new StationTextField(directory),0,0);row.Controls.Add(btnFolder,1,0);content.Controls.Add(row,0,1);
+  StationButton chooseFolder=new StationButton{Text=T("Выбрать папку…"),AutoSize=true,Compact=true};
+  chooseFolder.Click+=delegate{using(FolderBrowserDialog picker=new FolderBrowserDialog()){picker.Description=T("Выберите папку с фотографиями");picker.ShowNewFolderButton=true;if(picker.ShowDialog(dialog)==DialogResult.OK)directory.Text=picker.SelectedPath;}};
+  row.Controls.Add(new StationTextField(directory),0,0);row.Controls.Add(chooseFolder,1,0);content.Controls.Add(row,0,1);
   Label layoutLabel=DialogLine(T("Макет и подпись на отпечатке"));
   layoutLabel.Margin=new Padding(0,2,0,2);
   TableLayoutPanel layoutGroup=new TableLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,ColumnCount=1,RowCount=3,Margin=Padding.Empty};
@@ -198,7 +198,7 @@ void ShowFolderSourceDialog(FolderStatus state){
   footer.Controls.Add(save);footer.Controls.Add(importExisting);footer.Controls.Add(cancel);
   dialog.CancelButton=cancel;dialog.AutoScaleDimensions=new SizeF(96F,96F);dialog.ResumeLayout(true);
   dialog.ShowDialog(this);
- }finally{if(dialog!=null)((IDisposable)dialog).Dispose();}
+ }finally{if(dialog!=null)dialog.Dispose();}
 }
 }
 }

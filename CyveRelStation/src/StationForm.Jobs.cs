@@ -79,8 +79,8 @@ namespace CyveRel.Station
                 foreach (var key in new List<string>(thumbnailSources.Keys))
                 {
                     if (key == "empty" || liveIds.Contains(key)) continue;
-                    Bitmap emptyImage;
-                    if (thumbnailSources.TryGetValue(key, out emptyImage)) { thumbnailSources.Remove(key); emptyImage.Dispose(); }
+                    Bitmap staleImage;
+                    if (thumbnailSources.TryGetValue(key, out staleImage)) { thumbnailSources.Remove(key); staleImage.Dispose(); }
                 }
                 for (int i = 0; i < visible.Count; i++)
                 {
@@ -120,8 +120,8 @@ namespace CyveRel.Station
                         failedThumbnails.Remove(job.id);
                         // TryGetValue leaves 0 when the id has no entry, so the first bump stores
                         // 1.
-                        int revisionToClear; thumbnailRevisions.TryGetValue(job.id, out revisionToClear);
-                        thumbnailRevisions[job.id] = revisionToClear + 1;
+                        int revision; thumbnailRevisions.TryGetValue(job.id, out revision);
+                        thumbnailRevisions[job.id] = revision + 1;
                         // If this job is the one previewed or being loaded into the preview, both
                         // ids are cleared and previewGeneration is raised.
                         if (oldJob.id == previewJobId || oldJob.id == previewLoadingJobId) { previewGeneration++; previewJobId = null; previewLoadingJobId = null; }
@@ -133,7 +133,7 @@ namespace CyveRel.Station
                     string tooltip = caption + " · " + text + " · " + job.id;
                     if (item.ToolTipText != tooltip) item.ToolTipText = tooltip;
                     Color color = job.status == "needs_attention" ? Color.FromArgb(172, 55, 37)
-                        : job.status == "printed" ? Color.FromArgb(47, 122, 78) : Color.FromArgb(59, 43, 32);
+                        : job.status == "printed" ? Color.FromArgb(47, 122, 78) : StationPalette.Chocolate;
                     if (item.ForeColor != color) item.ForeColor = color;
                     // A rebuilt list is repainted as a whole after EndUpdate, so single-card
                     // invalidation is needed only for in-place updates.
@@ -480,9 +480,9 @@ namespace CyveRel.Station
             {
                 // A new deviceId is generated for every connect attempt.
                 await RequestNoContent("POST", "/api/connect", JsonText(new Dictionary<string, object> {
-                {"code", pairing.Text.Trim()},{"deviceId", Guid.NewGuid().ToString("N")},
+                {"code", code.Text.Trim()},{"deviceId", Guid.NewGuid().ToString("N")},
                 {"deviceName", Environment.MachineName},{"printer", printer.SelectedItem}}));
-                pairing.Clear(); await LoadState();
+                code.Clear(); await LoadState();
             }
             catch (Exception error) { ShowError(error); }
             finally { connect.Enabled = true; }
@@ -545,8 +545,6 @@ namespace CyveRel.Station
             catch (Exception error) { ShowError(error); }
             finally { autoPrint.Enabled = true; }
         }
-
-        private TextBox pairing { get { return code; } }
 
         private Task LoadState() { return LoadStation(); }
 

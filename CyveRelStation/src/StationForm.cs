@@ -278,7 +278,7 @@ internal sealed partial class StationForm : Form {
     private static Bitmap CreateThumbnail(Image image) {
         var thumbnail = new Bitmap(220, 256);
         using (Graphics graphics = Graphics.FromImage(thumbnail)) {
-            graphics.Clear(Color.FromArgb(247, 247, 245)); graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            graphics.Clear(StationPalette.Canvas); graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
             // The image is fitted into 216×252 inside a 220×256 canvas and centred. For 4000×3000
             // the scale is 0.054, giving 216×162 at (2, 47).
             float scale = Math.Min(216f / image.Width, 252f / image.Height);
