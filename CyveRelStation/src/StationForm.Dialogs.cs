@@ -188,7 +188,7 @@ void ShowFolderSourceDialog(FolderStatus state){
   Label hint=new Label{Dock=DockStyle.Fill,ForeColor=StationPalette.Muted,Margin=new Padding(0,5,0,0),UseMnemonic=false,Text=T("Оригиналы не меняются. Автопечать — в очереди.")};viewTips.SetToolTip(directory,T("JPG/PNG/HEIC до 10 МБ. Новые фото добавляются в очередь с выбранным макетом."));if(!string.IsNullOrEmpty(state.error))hint.Text=state.error;hint.Tag="dialogLine";hint.AutoEllipsis=true;FitStationDialogLines(hint);queueColumn.Controls.Add(hint,0,1);queueColumn.SetColumnSpan(hint,2);
   StationButton save=new StationButton{Text=T("Сохранить"),AutoSize=true,Primary=true,Compact=true},importExisting=new StationButton{Text=T("Добавить старые фото…"),AutoSize=true,Compact=true},cancel=new StationButton{Text=T("Закрыть"),AutoSize=true,Compact=true,DialogResult=DialogResult.Cancel};
   folder.directory=directory;folder.layoutSource=layoutSource;folder.sourceInfo=sourceInfo;folder.customLayout=customLayout;folder.preset=preset;folder.presetValues=presetValues;folder.caption=caption;folder.layoutFields=layoutFields;folder.photoLayer=photoLayer;folder.layerValues=layerValues;folder.overlayRow=overlayRow;folder.chooseTheme=chooseTheme;folder.overlayName=overlayName;folder.updateLayoutSource=updateLayoutSource;folder.hint=hint;
-  folder.save=save;folder.importExisting=importExisting;folder.cancel=cancel;folder.persist=folder.persistProfile;
+  folder.save=save;folder.importExisting=importExisting;folder.cancel=cancel;folder.persist=folder.PersistProfile;
   save.Click+=folder.SaveClick;
   importExisting.Click+=folder.ImportExistingClick;
   toggleWatch.Click+=folder.ToggleWatchClick;

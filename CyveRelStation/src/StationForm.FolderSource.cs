@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace CyveRel.Station {
     partial class StationForm {
         private sealed partial class FolderSourceBindings {
-            private async void updatePreview() {
+            private async void UpdatePreview() {
                 this.previewTimer.Stop();
                 if (this.dialog.IsDisposed) { return; }
                 // While a save, a theme choice or another render is running, the timer is restarted
@@ -57,8 +57,8 @@ namespace CyveRel.Station {
                 }
             }
 
-            private async void chooseOverlay() {
-                // Blocks a second theme dialog while one is open; persist and updatePreview also check
+            private async void PickReadyTheme() {
+                // Blocks a second theme dialog while one is open; persist and UpdatePreview also check
                 // this flag.
                 if (this.choosingTheme) { return; }
                 this.choosingTheme = true;
@@ -85,7 +85,7 @@ namespace CyveRel.Station {
                 }
             }
 
-            public async Task persistProfile(bool includeExisting, bool? requestedState, bool closeAfterSave) {
+            public async Task PersistProfile(bool includeExisting, bool? requestedState, bool closeAfterSave) {
                 if (this.busy || this.choosingTheme) { return; }
                 // True only when false is passed explicitly. A null request means "keep the current
                 // watch state", not "disable".
@@ -158,19 +158,19 @@ namespace CyveRel.Station {
                 }
             }
 
-            private async void onSave() {
+            private async void OnSave() {
                 await this.persist(false, null, true);
             }
 
-            private async void onImportExisting() {
+            private async void OnImportExisting() {
                 await this.persist(true, null, true);
             }
 
-            private async void onToggleWatch() {
+            private async void OnToggleWatch() {
                 await this.persist(false, !this.watchEnabled, false);
             }
 
-            private async Task loadThemes(FolderStatus status) {
+            private async Task LoadThemes(FolderStatus status) {
                 try {
                     JavaScriptSerializer json = new JavaScriptSerializer();
                     string catalogText = await this.Request("/api/template-themes", "GET", null).ConfigureAwait(true);
@@ -206,15 +206,15 @@ namespace CyveRel.Station {
             private Task RefreshAutoPrintStatus() { return this.stateScope.owner.RefreshAutoPrintStatus(); }
             private void ShowError(Exception error) { this.stateScope.owner.ShowError(error); }
 
-            public void PreviewTick(object sender, EventArgs args) { this.updatePreview(); }
+            public void PreviewTick(object sender, EventArgs args) { this.UpdatePreview(); }
 
-            public void ChooseThemeClick(object sender, EventArgs args) { this.chooseOverlay(); }
+            public void ChooseThemeClick(object sender, EventArgs args) { this.PickReadyTheme(); }
 
-            public void SaveClick(object sender, EventArgs args) { this.onSave(); }
+            public void SaveClick(object sender, EventArgs args) { this.OnSave(); }
 
-            public void ImportExistingClick(object sender, EventArgs args) { this.onImportExisting(); }
+            public void ImportExistingClick(object sender, EventArgs args) { this.OnImportExisting(); }
 
-            public void ToggleWatchClick(object sender, EventArgs args) { this.onToggleWatch(); }
+            public void ToggleWatchClick(object sender, EventArgs args) { this.OnToggleWatch(); }
         }
 
         private sealed class ThemeCatalog {

@@ -12,9 +12,9 @@ using Microsoft.Win32;
 
 namespace CyveRel.Station {
     internal sealed partial class StationForm : Form {
-        private static readonly Color clForeground = StationPalette.Chocolate, clMuted = StationPalette.Muted, clGuest = StationPalette.Canvas, clSurface = Color.White;
+        private static readonly Color foregroundColor = StationPalette.Chocolate, mutedColor = StationPalette.Muted, canvasColor = StationPalette.Canvas, surfaceColor = Color.White;
         // Headings use this colour too, so it is the palette's dark outline colour, not the light card border.
-        private static readonly Color clBorder = StationPalette.Chocolate, clAccent = StationPalette.Coral, clAccentSoft = Color.FromArgb(255, 237, 182);
+        private static readonly Color outlineColor = StationPalette.Chocolate, accentColor = StationPalette.Coral, accentSoftColor = Color.FromArgb(255, 237, 182);
         private Form wizard;
         private Font uiFont { get { return Font; } }
 
@@ -63,20 +63,20 @@ namespace CyveRel.Station {
                 dialog.Text = T("Готовые макеты"); dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
                 dialog.MaximizeBox = false; dialog.MinimizeBox = false; dialog.ShowInTaskbar = false;
                 dialog.Width = 980; dialog.Height = 560; dialog.StartPosition = owner.Visible ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
-                dialog.BackColor = clGuest; dialog.Font = uiFont; dialog.Padding = new Padding(24);
-                var title = new Label { Text = T("Готовые макеты · 4 категории"), Location = new Point(24, 18), Width = 900, Height = 28, Font = new Font("Segoe UI", 16, FontStyle.Bold), ForeColor = clBorder };
-                var subtitle = new Label { Text = T("Для каждой категории готово 3 макета. Выбранный макет нажатием кнопки будет добавлен слева вашим текущим слоем."), Location = new Point(24, 48), Width = 900, Height = 22, ForeColor = clMuted };
+                dialog.BackColor = canvasColor; dialog.Font = uiFont; dialog.Padding = new Padding(24);
+                var title = new Label { Text = T("Готовые макеты · 4 категории"), Location = new Point(24, 18), Width = 900, Height = 28, Font = new Font("Segoe UI", 16, FontStyle.Bold), ForeColor = outlineColor };
+                var subtitle = new Label { Text = T("Для каждой категории готово 3 макета. Выбранный макет нажатием кнопки будет добавлен слева вашим текущим слоем."), Location = new Point(24, 48), Width = 900, Height = 22, ForeColor = mutedColor };
                 dialog.Controls.AddRange(new Control[] { title, subtitle });
                 ReadyTheme selected = null;
                 for (var index = 0; index < catalog.Length; index++) {
                     var theme = catalog[index];
                     // Two columns, then a new row. Index 3 gives Left 24 + 1×470 = 494 and Top 82
                     // + 1×216 = 298, which fits inside the 980×560 dialog.
-                    var card = new Panel { Left = 24 + (index % 2) * 470, Top = 82 + (index / 2) * 216, Width = 466, Height = 202, BackColor = clSurface };
-                    var preview = new PictureBox { Location = new Point(12, 12), Width = 104, Height = 172, BackColor = clGuest, Image = previews[index], SizeMode = PictureBoxSizeMode.Zoom };
-                    var name = new Label { Text = theme.title, Location = new Point(136, 16), Width = 318, Height = 22, Font = new Font("Segoe UI Semibold", 12, FontStyle.Bold), ForeColor = clBorder };
-                    var badge = new Label { Text = T(theme.badge) + " · " + T(StationLanguage.CategoryTitle(theme.category)), Location = new Point(136, 48), Width = 318, Height = 22, ForeColor = clAccent, Font = StationLanguage.LatinFont(new Font("Segoe UI Semibold", 9), "Inter") };
-                    var description = new Label { Text = T(theme.description), Location = new Point(136, 75), Width = 318, Height = 70, ForeColor = clMuted };
+                    var card = new Panel { Left = 24 + (index % 2) * 470, Top = 82 + (index / 2) * 216, Width = 466, Height = 202, BackColor = surfaceColor };
+                    var preview = new PictureBox { Location = new Point(12, 12), Width = 104, Height = 172, BackColor = canvasColor, Image = previews[index], SizeMode = PictureBoxSizeMode.Zoom };
+                    var name = new Label { Text = theme.title, Location = new Point(136, 16), Width = 318, Height = 22, Font = new Font("Segoe UI Semibold", 12, FontStyle.Bold), ForeColor = outlineColor };
+                    var badge = new Label { Text = T(theme.badge) + " · " + T(StationLanguage.CategoryTitle(theme.category)), Location = new Point(136, 48), Width = 318, Height = 22, ForeColor = accentColor, Font = StationLanguage.LatinFont(new Font("Segoe UI Semibold", 9), "Inter") };
+                    var description = new Label { Text = T(theme.description), Location = new Point(136, 75), Width = 318, Height = 70, ForeColor = mutedColor };
                     var use = new StationButton { Text = T("Добавить макет"), Location = new Point(136, 160), Width = 144, Height = 30, Primary = true };
                     // theme is declared inside the loop, so each button's closure captures its own
                     // card's theme.
@@ -96,14 +96,14 @@ namespace CyveRel.Station {
                 dialog.FormBorderStyle = FormBorderStyle.FixedDialog; dialog.MaximizeBox = false; dialog.MinimizeBox = false;
                 dialog.ShowInTaskbar = false; dialog.Width = 520; dialog.Height = 480;
                 dialog.StartPosition = FormStartPosition.CenterParent;
-                var progress = new StationCard { Left = 22, Top = 144, Width = 74, Height = 23, Padding = new Padding(0, 2, 0, 2), SurfaceColor = clAccentSoft, BorderColor = clAccentSoft };
-                var progressLabel = new Label { Text = "25%", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = StationLanguage.LatinFont(new Font("Segoe UI Semibold", 9), "Inter"), ForeColor = clAccent };
+                var progress = new StationCard { Left = 22, Top = 144, Width = 74, Height = 23, Padding = new Padding(0, 2, 0, 2), SurfaceColor = accentSoftColor, BorderColor = accentSoftColor };
+                var progressLabel = new Label { Text = "25%", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = StationLanguage.LatinFont(new Font("Segoe UI Semibold", 9), "Inter"), ForeColor = accentColor };
                 progress.Controls.Add(progressLabel);
-                                var caption = new Label { Text = T("Шаг 1 из 5"), Left = 108, Top = 142, Width = 372, Font = new Font("Segoe UI Semibold", 9), ForeColor = clMuted };
+                                var caption = new Label { Text = T("Шаг 1 из 5"), Left = 108, Top = 142, Width = 372, Font = new Font("Segoe UI Semibold", 9), ForeColor = mutedColor };
                 var body = new StationCard { Left = 22, Top = 178, Width = 454, Height = 238, Padding = new Padding(23) };
-                body.SetSurfaceTones(clSurface, clBorder);
-                var title = new Label { Text = T("Подключите станцию"), Left = 26, Top = 22, Width = 402, Height = 41, Font = new Font("Segoe UI Semibold", 19, FontStyle.Bold), ForeColor = clBorder };
-                var description = new Label { Left = 26, Top = 70, Width = 400, Height = 76, Font = uiFont, ForeColor = clMuted };
+                body.SetSurfaceTones(surfaceColor, outlineColor);
+                var title = new Label { Text = T("Подключите станцию"), Left = 26, Top = 22, Width = 402, Height = 41, Font = new Font("Segoe UI Semibold", 19, FontStyle.Bold), ForeColor = outlineColor };
+                var description = new Label { Left = 26, Top = 70, Width = 400, Height = 76, Font = uiFont, ForeColor = mutedColor };
                 var actions = new FlowLayoutPanel { Left = 26, Top = 152, Width = 400, Height = 76, FlowDirection = FlowDirection.TopDown, WrapContents = false };
                                 body.Controls.AddRange(new Control[] { title, description, actions });
                                 var dots = new Label();
@@ -112,7 +112,7 @@ namespace CyveRel.Station {
                                 dialog.Controls.AddRange(new Control[] { progress, caption, body, dots, back, next });
                                 var selectedPrinter = Array.Find(printers, IsSelectedPrinter);
                                 var physicalPaper = selectedPrinter != null && !selectedPrinter.isVirtual && paper.SelectedItem != null;
-                var verified = new CheckBox { Text = T("Я напечатал этот тестовый макет как обычный фотопринтер и увидел бумажную пробу"), AutoSize = false, Width = 360, Height = 48, ForeColor = clForeground };
+                var verified = new CheckBox { Text = T("Я напечатал этот тестовый макет как обычный фотопринтер и увидел бумажную пробу"), AutoSize = false, Width = 360, Height = 48, ForeColor = foregroundColor };
                 // The test-print confirmation is tied to this printer and paper pair, e.g.
                 // "P1||10x15". Changing either one no longer matches the stored value, so the box
                 // starts unchecked.

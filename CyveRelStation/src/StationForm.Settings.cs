@@ -27,8 +27,8 @@ internal sealed partial class StationForm : Form
         // The manifest is captured up front, so a later SetAvailableUpdate call cannot change
         // which package this run installs.
         var manifest = availableUpdate; downloadingUpdate = true; installUpdate.Enabled = checkUpdates.Enabled = false;
-        var prepared = false; var started = false; Action<int>? progressUpdate = null;
-        try { updateBannerText.Text = T("Загружаем обновление… ") + "0%"; if (progressUpdate == null) progressUpdate = ShowUpdateDownloadProgress; var progress = new Progress<int>(progressUpdate); var packagePath = await StationUpdates.DownloadAsync(manifest, progress, lifetime.Token);
+        var prepared = false; var started = false;
+        try { updateBannerText.Text = T("Загружаем обновление… ") + "0%"; var progress = new Progress<int>(ShowUpdateDownloadProgress); var packagePath = await StationUpdates.DownloadAsync(manifest, progress, lifetime.Token);
             if (IsDisposed) return; preparingUpdate = true; SetBusy(true); updateBannerText.Text = T("Обновление загружено и проверено. Готовим безопасную установку…"); prepared = true;
             // Prepare must precede InstallUpdate. A 409 from it lands in the catch and asks the
             // user to wait for current operations.
@@ -86,7 +86,7 @@ internal sealed partial class StationForm : Form
         {
             // A missing or non-string "directory" becomes an IOException, which is reported by
             // ShowError.
-            try { var serializer = json; var response = await Request("/api/archive/open", "POST", new { create = true }); var result = serializer.Deserialize<Dictionary<string, object>>(response); if (result == null || !result.TryGetValue("directory", out var directory) || !(directory is string value)) throw new IOException(T("Не удалось получить папку локальных копий.")); OpenArchiveDirectory(value); message.Text = T("Запрос на открытие папки передан Проводнику Windows."); }
+            try { var response = await Request("/api/archive/open", "POST", new { create = true }); var result = json.Deserialize<Dictionary<string, object>>(response); if (result == null || !result.TryGetValue("directory", out var directory) || !(directory is string value)) throw new IOException(T("Не удалось получить папку локальных копий.")); OpenArchiveDirectory(value); message.Text = T("Запрос на открытие папки передан Проводнику Windows."); }
             catch (Exception e) { ShowError(e); }
         }
         finally { SetBusy(false); }
