@@ -105,9 +105,9 @@ namespace CyveRel.PrintPrototype
                 using (var attributes = new System.Drawing.Imaging.ImageAttributes())
                 {
                     attributes.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.78f });
-                    var width_text = graphics.MeasureString("CyveRel", font).Width;
+                    var textWidth = graphics.MeasureString("CyveRel", font).Width;
                     float gap = cell * 0.13f;
-                    float iconX = (width - icon - gap - width_text) / 2f;
+                    float iconX = (width - icon - gap - textWidth) / 2f;
                     foreach (var fraction in new[] {0.27f, 0.57f, 0.84f})
                     {
                         float y = height * fraction - cell / 2f;

@@ -38,14 +38,14 @@ internal static class Program
 
         internal InstallationMetadata()
         {
-            foreach (var startMenu in new[] {
+            foreach (var shortcutFolder in new[] {
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)
             })
             {
                 foreach (var name in new[] { AppName, ShortcutName })
                 {
-                    var path = Path.Combine(startMenu, name + ".lnk");
+                    var path = Path.Combine(shortcutFolder, name + ".lnk");
                     // A null entry means the shortcut did not exist, so Restore deletes whatever
                     // the install created there.
                     shortcuts[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
@@ -290,14 +290,14 @@ internal static class Program
             installationPublished = true;
 
             var executable = Path.Combine(InstallDir, "CyveRel Station.exe");
-            foreach (var startMenu in new[] {
+            foreach (var shortcutFolder in new[] {
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)
             })
             {
-                CreateShortcut(Path.Combine(startMenu, ShortcutName + ".lnk"), executable);
+                CreateShortcut(Path.Combine(shortcutFolder, ShortcutName + ".lnk"), executable);
                 // Removes the shortcut under the older name so only one remains.
-                DeleteIfExists(Path.Combine(startMenu, AppName + ".lnk"));
+                DeleteIfExists(Path.Combine(shortcutFolder, AppName + ".lnk"));
             }
             using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\CyveRel Station");
             key.SetValue("DisplayName", ShortcutName);
