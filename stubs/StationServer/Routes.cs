@@ -19,7 +19,7 @@ namespace CyveRel.StationServer
             string route = method + " " + path.TrimEnd('/');
             switch (route)
             {
-                case "GET /api/settings": lock (Station.Gate) return Program.JsonReply(Station.S.settings);
+                case "GET /api/settings": lock (Station.Gate) return Program.JsonReply(Station.Current.settings);
                 case "PUT /api/settings": return Program.JsonReply(PutSettings(data));
                 case "GET /api/printers": lock (Station.Gate) return Program.JsonReply(PrinterList());
                 case "GET /api/cloud/status": lock (Station.Gate) return Program.JsonReply(Cloud.Status());
@@ -83,7 +83,7 @@ namespace CyveRel.StationServer
         {
             lock (Station.Gate)
             {
-                var settings = Station.S.settings;
+                var settings = Station.Current.settings;
                 string printer = data.ContainsKey("printer") ? Args.Str(data, "printer") ?? "" : settings.printer ?? "";
                 string paper = data.ContainsKey("paper") ? Args.Str(data, "paper") ?? "" : settings.paper ?? "";
                 if (printer.Length > 0)
@@ -118,7 +118,7 @@ namespace CyveRel.StationServer
             return Station.Printers.Select(printer => new Dictionary<string, object> {
                 { "name", printer.name }, { "papers", printer.papers.Select(paper => new Dictionary<string, object> { { "name", paper.name } }).ToArray() },
                 { "isVirtual", printer.isVirtual }, { "status", printer.status ?? "ready" },
-                { "queuedJobs", Station.S.jobs.Count(job => job.status == "submitted_to_spooler" && !job.pdf && Station.S.work[job.id].printer == printer.name) }
+                { "queuedJobs", Station.Current.jobs.Count(job => job.status == "submitted_to_spooler" && !job.pdf && Station.Current.work[job.id].printer == printer.name) }
             }).ToList();
         }
 
@@ -127,7 +127,7 @@ namespace CyveRel.StationServer
             lock (Station.Gate)
             {
                 Station.FindJob(id);
-                var work = Station.S.work[id];
+                var work = Station.Current.work[id];
                 string sheet = Path.Combine(Station.JobDir(id), "sheet.png");
                 if (File.Exists(sheet)) return sheet;
                 return work.photo == null ? null : Path.Combine(Station.JobDir(id), work.photo);
@@ -154,7 +154,7 @@ namespace CyveRel.StationServer
             lock (Station.Gate)
             {
                 var job = Station.FindJob(id);
-                var work = Station.S.work[id];
+                var work = Station.Current.work[id];
                 Station.Flags(job);
                 switch (action)
                 {
@@ -164,7 +164,7 @@ namespace CyveRel.StationServer
                         job.status = "printed";
                         job.printedAt = Station.Now();
                         job.requiresPrintCheck = false;
-                        if (Station.S.settings.cleanupPrintedFiles) Station.DeleteWorkingFiles(job);
+                        if (Station.Current.settings.cleanupPrintedFiles) Station.DeleteWorkingFiles(job);
                         break;
                     case "retry":
                         if (!job.canRetry) throw new ApiError(409, "Безопасный повтор подготовки недоступен. Проверьте очередь Windows.");
@@ -179,7 +179,7 @@ namespace CyveRel.StationServer
                         Guid requestId;
                         if (!Guid.TryParse(Args.Str(data, "requestId") ?? "", out requestId)) throw new ApiError(400, "Некорректный идентификатор операции повторной печати.");
                         string request = requestId.ToString("D");
-                        var earlier = Station.S.work.FirstOrDefault(item => item.Value.reprintRequestId == request);
+                        var earlier = Station.Current.work.FirstOrDefault(item => item.Value.reprintRequestId == request);
                         if (earlier.Key != null) return Station.FindJob(earlier.Key);
                         if (!job.canReprint) throw new ApiError(409, "Задание уже отправляется или требует проверки. Повторная печать автоматически запрещена.");
                         if (job.requiresPrintCheck && !Args.True(data, "confirmChecked")) throw new ApiError(400, "Подтвердите повторную печать отправленного облачного задания.");
@@ -187,7 +187,7 @@ namespace CyveRel.StationServer
                         copy.connectionId = job.connectionId;
                         copy.workspaceName = job.workspaceName;
                         copy.campaignHashtag = job.campaignHashtag;
-                        var copyWork = Station.S.work[copy.id];
+                        var copyWork = Station.Current.work[copy.id];
                         copyWork.photo = work.photo;
                         copyWork.calibration = work.calibration;
                         copyWork.reprintRequestId = request;
@@ -226,7 +226,7 @@ namespace CyveRel.StationServer
             lock (Station.Gate)
             {
                 var job = Station.NewJob("local", null, null, null, null);
-                Station.S.work[job.id].calibration = true;
+                Station.Current.work[job.id].calibration = true;
                 Station.Flags(job);
                 Station.Save();
                 id = job.id;
@@ -236,7 +236,7 @@ namespace CyveRel.StationServer
             {
                 lock (Station.Gate)
                 {
-                    var job = Station.S.jobs.FirstOrDefault(item => item.id == id);
+                    var job = Station.Current.jobs.FirstOrDefault(item => item.id == id);
                     if (job == null || job.status != "rendering" || Station.Prepared) return job;
                 }
                 Thread.Sleep(200);
@@ -254,20 +254,20 @@ namespace CyveRel.StationServer
                 if (scope == null)
                 {
                     Station.StopAutoPrint();
-                    if (Station.S.jobs.Any(job => job.status == "submitting"))
+                    if (Station.Current.jobs.Any(job => job.status == "submitting"))
                     {
                         Station.Save();
                         throw new ApiError(409, "Автопечать выключена. Дождитесь завершения текущей операции и повторите очистку.");
                     }
-                    removed = Station.S.jobs.ToList();
+                    removed = Station.Current.jobs.ToList();
                 }
                 else if (scope == "completed")
-                    removed = Station.S.jobs.Where(job => job.status == "printed" || (job.status == "submitted_to_spooler" && job.pdf)).ToList();
-                else if (scope == "all" && !string.IsNullOrEmpty(eventKey) && Station.S.jobs.Any(job => job.eventKey == eventKey))
+                    removed = Station.Current.jobs.Where(job => job.status == "printed" || (job.status == "submitted_to_spooler" && job.pdf)).ToList();
+                else if (scope == "all" && !string.IsNullOrEmpty(eventKey) && Station.Current.jobs.Any(job => job.eventKey == eventKey))
                 {
-                    var policy = Station.S.settings.autoPrintPolicy;
+                    var policy = Station.Current.settings.autoPrintPolicy;
                     if (policy != null && policy.eventKey == eventKey) Station.StopAutoPrint();
-                    removed = Station.S.jobs.Where(job => job.eventKey == eventKey && job.status != "submitting" && !(job.status == "submitted_to_spooler" && !job.pdf)).ToList();
+                    removed = Station.Current.jobs.Where(job => job.eventKey == eventKey && job.status != "submitting" && !(job.status == "submitted_to_spooler" && !job.pdf)).ToList();
                 }
                 else throw new ApiError(400, "Укажите область очистки all или completed и корректное событие.");
                 foreach (var job in removed) Station.RemoveJob(job);
@@ -279,12 +279,12 @@ namespace CyveRel.StationServer
         /// <summary>Events that can be auto-printed: each event key of the queue, and the folder source.</summary>
         static List<Dictionary<string, object>> Events()
         {
-            var events = Station.S.jobs.Where(job => !string.IsNullOrEmpty(job.eventKey)).GroupBy(job => job.eventKey).Select(group => new Dictionary<string, object> {
+            var events = Station.Current.jobs.Where(job => !string.IsNullOrEmpty(job.eventKey)).GroupBy(job => job.eventKey).Select(group => new Dictionary<string, object> {
                 { "eventKey", group.Key }, { "campaignName", group.Select(job => job.campaignName).FirstOrDefault(name => !string.IsNullOrEmpty(name)) ?? group.Key },
                 { "waitingCount", group.Count(job => job.status == "ready") }, { "readyCount", group.Count(job => job.status == "ready") },
                 { "importingCount", group.Count(job => job.status == "rendering") }
             }).ToList();
-            var profile = Station.S.settings.folderProfile;
+            var profile = Station.Current.settings.folderProfile;
             if (profile != null && !string.IsNullOrEmpty(profile.directory))
             {
                 string key = "folder:" + profile.id;
@@ -303,15 +303,15 @@ namespace CyveRel.StationServer
         {
             lock (Station.Gate)
             {
-                var settings = Station.S.settings;
+                var settings = Station.Current.settings;
                 var printer = Station.FindPrinter(settings.printer);
                 if (printer == null || printer.papers.All(item => item.name != settings.paper)) throw new ApiError(400, "Выберите принтер и формат бумаги.");
                 if (printer.isVirtual) throw new ApiError(400, "Автопечать доступна только для физического принтера.");
-                Station.S.auto.token = Guid.NewGuid().ToString("N");
-                Station.S.auto.tokenPrinter = settings.printer;
-                Station.S.auto.tokenPaper = settings.paper;
+                Station.Current.auto.token = Guid.NewGuid().ToString("N");
+                Station.Current.auto.tokenPrinter = settings.printer;
+                Station.Current.auto.tokenPaper = settings.paper;
                 Station.Save();
-                return new Dictionary<string, object> { { "token", Station.S.auto.token }, { "printer", settings.printer }, { "paper", settings.paper }, { "events", Events() } };
+                return new Dictionary<string, object> { { "token", Station.Current.auto.token }, { "printer", settings.printer }, { "paper", settings.paper }, { "events", Events() } };
             }
         }
 
@@ -319,8 +319,8 @@ namespace CyveRel.StationServer
         {
             lock (Station.Gate)
             {
-                var settings = Station.S.settings;
-                var auto = Station.S.auto;
+                var settings = Station.Current.settings;
+                var auto = Station.Current.auto;
                 string token = Args.Str(data, "token"), eventKey = Args.Str(data, "eventKey"), mode = Args.Str(data, "mode");
                 if (token == null || token != auto.token || auto.tokenPrinter != settings.printer || auto.tokenPaper != settings.paper) throw new ApiError(409, "Некорректные настройки станции.");
                 if (mode != "new_only" && mode != "include_backlog") throw new ApiError(400, "Некорректные настройки станции.");
@@ -329,7 +329,7 @@ namespace CyveRel.StationServer
                 Station.StopAutoPrint();
                 settings.autoPrint = true;
                 settings.autoPrintPolicy = new AutoPrintPolicy { eventKey = eventKey, campaignName = (string)chosen["campaignName"], mode = mode, activationId = Guid.NewGuid().ToString("N") };
-                if (mode == "new_only") auto.excluded = Station.S.jobs.Where(job => job.eventKey == eventKey).Select(job => job.id).ToList();
+                if (mode == "new_only") auto.excluded = Station.Current.jobs.Where(job => job.eventKey == eventKey).Select(job => job.id).ToList();
                 Station.Save();
                 return settings;
             }
@@ -337,15 +337,15 @@ namespace CyveRel.StationServer
 
         static Dictionary<string, object> AutoPrintStatus()
         {
-            var policy = Station.S.settings.autoPrintPolicy;
-            bool enabled = Station.S.settings.autoPrint && policy != null;
-            var jobs = enabled ? Station.S.jobs.Where(job => job.eventKey == policy.eventKey && !Station.S.auto.excluded.Contains(job.id)).ToList() : new List<Job>();
+            var policy = Station.Current.settings.autoPrintPolicy;
+            bool enabled = Station.Current.settings.autoPrint && policy != null;
+            var jobs = enabled ? Station.Current.jobs.Where(job => job.eventKey == policy.eventKey && !Station.Current.auto.excluded.Contains(job.id)).ToList() : new List<Job>();
             int pending = jobs.Count(job => job.status == "ready"), preparing = jobs.Count(job => job.status == "rendering");
             return new Dictionary<string, object> {
                 { "enabled", enabled }, { "activationId", enabled ? policy.activationId : "" }, { "mode", enabled ? policy.mode : "" }, { "campaignName", enabled ? policy.campaignName : "" },
-                { "sentToWindows", enabled ? Station.S.auto.sent : 0 }, { "processing", jobs.Count(job => job.status == "submitting") }, { "preparing", preparing },
+                { "sentToWindows", enabled ? Station.Current.auto.sent : 0 }, { "processing", jobs.Count(job => job.status == "submitting") }, { "preparing", preparing },
                 { "pending", pending }, { "errors", jobs.Count(job => job.status == "needs_attention") }, { "uncertain", jobs.Count(job => job.requiresPrintCheck) },
-                { "excludedExisting", enabled ? Station.S.auto.excluded.Count : 0 }, { "waitingForNew", enabled && pending == 0 && preparing == 0 },
+                { "excludedExisting", enabled ? Station.Current.auto.excluded.Count : 0 }, { "waitingForNew", enabled && pending == 0 && preparing == 0 },
                 { "historyComplete", enabled && pending == 0 && preparing == 0 }
             };
         }
@@ -374,10 +374,10 @@ namespace CyveRel.StationServer
                 return new Dictionary<string, object> {
                     { "generatedAt", Station.Now() }, { "server", "CyveRel.StationServer (stand-in)" }, { "dataDirectory", Station.DataDir },
                     { "picturesDirectory", Station.PicturesDir }, { "cloudDirectory", Station.CloudDir }, { "renderer", Station.Renderer },
-                    { "rendererFound", File.Exists(Station.Renderer) }, { "updatePrepared", Station.Prepared }, { "settings", Station.S.settings },
+                    { "rendererFound", File.Exists(Station.Renderer) }, { "updatePrepared", Station.Prepared }, { "settings", Station.Current.settings },
                     { "cloud", cloud }, { "printers", PrinterList() }, { "folder", Folder.Status() }, { "autoPrint", AutoPrintStatus() },
-                    { "jobs", Station.S.jobs.GroupBy(job => job.status).ToDictionary(group => group.Key, group => group.Count()) },
-                    { "renderErrors", Station.S.work.Where(item => item.Value.renderError != null).ToDictionary(item => item.Key, item => item.Value.renderError) }
+                    { "jobs", Station.Current.jobs.GroupBy(job => job.status).ToDictionary(group => group.Key, group => group.Count()) },
+                    { "renderErrors", Station.Current.work.Where(item => item.Value.renderError != null).ToDictionary(item => item.Key, item => item.Value.renderError) }
                 };
             }
         }

@@ -60,32 +60,32 @@ namespace CyveRel.StationServer
         /// <summary>Callers hold Gate.</summary>
         internal static Dictionary<string, object> Status()
         {
-            var profile = Station.S.settings.folderProfile;
+            var profile = Station.Current.settings.folderProfile;
             int pending = 0;
             string error = "";
             if (profile != null && !string.IsNullOrEmpty(profile.directory))
             {
                 if (!Directory.Exists(profile.directory)) error = "Папка с фотографиями не найдена: " + profile.directory;
-                else if (profile.enabled) pending = Files(profile.directory).Count(file => !Station.S.folder.baseline.Contains(file) && !Station.S.folder.imported.Contains(file));
+                else if (profile.enabled) pending = Files(profile.directory).Count(file => !Station.Current.folder.baseline.Contains(file) && !Station.Current.folder.imported.Contains(file));
             }
             return new Dictionary<string, object> {
-                { "profile", profile }, { "baselineCount", Station.S.folder.baseline.Count }, { "importedCount", Station.S.folder.imported.Count },
+                { "profile", profile }, { "baselineCount", Station.Current.folder.baseline.Count }, { "importedCount", Station.Current.folder.imported.Count },
                 { "pending", pending }, { "error", error }, { "allowedThemes", Media.ThemeIds }
             };
         }
 
         internal static int PendingFiles()
         {
-            var profile = Station.S.settings.folderProfile;
+            var profile = Station.Current.settings.folderProfile;
             if (profile == null || !profile.enabled) return 0;
-            return Files(profile.directory).Count(file => !Station.S.folder.baseline.Contains(file) && !Station.S.folder.imported.Contains(file));
+            return Files(profile.directory).Count(file => !Station.Current.folder.baseline.Contains(file) && !Station.Current.folder.imported.Contains(file));
         }
 
         internal static Dictionary<string, object> PutProfile(Dictionary<string, object> data)
         {
             lock (Station.Gate)
             {
-                var profile = Station.S.settings.folderProfile ?? new FolderProfile { id = Guid.NewGuid().ToString("N"), templatePreset = "classic_portrait", templateCaption = "CyveRel", templatePhotoLayer = "above_frame", layoutSource = "custom", directory = "" };
+                var profile = Station.Current.settings.folderProfile ?? new FolderProfile { id = Guid.NewGuid().ToString("N"), templatePreset = "classic_portrait", templateCaption = "CyveRel", templatePhotoLayer = "above_frame", layoutSource = "custom", directory = "" };
                 string directory = (Args.Str(data, "directory") ?? profile.directory ?? "").Trim();
                 bool enabled = Args.Bool(data, "enabled") ?? profile.enabled;
                 if (enabled && (directory.Length == 0 || !Directory.Exists(directory))) throw new ApiError(400, "Папка с фотографиями не найдена: " + directory);
@@ -108,7 +108,7 @@ namespace CyveRel.StationServer
                     if (File.Exists(OverlayFile)) File.Delete(OverlayFile);
                     profile.overlay = null;
                 }
-                var state = Station.S.folder;
+                var state = Station.Current.folder;
                 bool moved = !string.Equals(state.directory, directory, StringComparison.Ordinal);
                 if (moved) { state.directory = directory; state.baseline.Clear(); state.imported.Clear(); }
                 // Photos already in the folder when watching starts are the baseline: only newer
@@ -117,7 +117,7 @@ namespace CyveRel.StationServer
                     state.baseline = Files(directory).Where(file => !state.imported.Contains(file)).ToList();
                 profile.directory = directory;
                 profile.enabled = enabled;
-                Station.S.settings.folderProfile = profile;
+                Station.Current.settings.folderProfile = profile;
                 Station.Save();
                 return Status();
             }
@@ -127,9 +127,9 @@ namespace CyveRel.StationServer
         {
             lock (Station.Gate)
             {
-                var profile = Station.S.settings.folderProfile;
+                var profile = Station.Current.settings.folderProfile;
                 if (profile == null || string.IsNullOrEmpty(profile.directory) || !Directory.Exists(profile.directory)) throw new ApiError(400, "Папка с фотографиями не найдена.");
-                var state = Station.S.folder;
+                var state = Station.Current.folder;
                 int imported = 0;
                 if (includeExisting)
                 {
@@ -148,9 +148,9 @@ namespace CyveRel.StationServer
         {
             lock (Station.Gate)
             {
-                var profile = Station.S.settings.folderProfile;
+                var profile = Station.Current.settings.folderProfile;
                 if (profile == null || !profile.enabled || !Directory.Exists(profile.directory)) return;
-                var state = Station.S.folder;
+                var state = Station.Current.folder;
                 bool changed = false;
                 foreach (string file in Files(profile.directory))
                 {
@@ -171,7 +171,7 @@ namespace CyveRel.StationServer
                 : Media.BuildTemplate(profile.templatePreset, profile.templateCaption, profile.templatePhotoLayer, profile.templateLayout);
             string overlay = !eventLayout && profile.overlay != null && File.Exists(OverlayFile) ? OverlayFile : null;
             Station.ImportPhoto(file, "folder", EventKey(profile), profile.id, CampaignName(profile), template, overlay);
-            Station.S.folder.imported.Add(file);
+            Station.Current.folder.imported.Add(file);
         }
 
         /// <summary>Renders the layout being edited with the newest photo of the folder.</summary>
@@ -186,7 +186,7 @@ namespace CyveRel.StationServer
                 Directory.CreateDirectory(directory);
                 lock (Station.Gate)
                 {
-                    var profile = Station.S.settings.folderProfile ?? new FolderProfile { templatePreset = "classic_portrait", templateCaption = "CyveRel", directory = "" };
+                    var profile = Station.Current.settings.folderProfile ?? new FolderProfile { templatePreset = "classic_portrait", templateCaption = "CyveRel", directory = "" };
                     // The dialog sends the layout it holds (the saved one, until another preset drops it).
                     object layout = data.ContainsKey("templateLayout") ? data["templateLayout"] : null;
                     if (Args.Str(data, "layoutSource") == "event") template = Media.BuildTemplate("classic_portrait", string.IsNullOrEmpty(profile.directory) ? "CyveRel" : CampaignName(profile), "", null);
@@ -212,7 +212,7 @@ namespace CyveRel.StationServer
         /// <summary>Callers hold Gate.</summary>
         internal static Dictionary<string, object> Status()
         {
-            var cloud = Station.S.cloud;
+            var cloud = Station.Current.cloud;
             return new Dictionary<string, object> {
                 { "connected", cloud.connected }, { "lastSyncAt", cloud.lastSyncAt }, { "lastError", cloud.lastError ?? "" }, { "lastErrorCode", cloud.lastErrorCode ?? "" },
                 { "lastWarning", cloud.lastWarning ?? "" }, { "lastWarningCode", cloud.lastWarningCode ?? "" }, { "connectionId", cloud.connectionId ?? "" },
@@ -240,7 +240,7 @@ namespace CyveRel.StationServer
                 var account = new Dictionary<string, object>();
                 string accountFile = Path.Combine(Station.CloudDir, "account.json");
                 if (File.Exists(accountFile)) account = Program.Json().DeserializeObject(File.ReadAllText(accountFile, Program.Utf8)) as Dictionary<string, object> ?? account;
-                var cloud = Station.S.cloud;
+                var cloud = Station.Current.cloud;
                 cloud.connected = true;
                 cloud.connectionId = Guid.NewGuid().ToString("N");
                 cloud.code = code;
@@ -260,7 +260,7 @@ namespace CyveRel.StationServer
             bool partial = false;
             lock (Station.Gate)
             {
-                var cloud = Station.S.cloud;
+                var cloud = Station.Current.cloud;
                 if (!cloud.connected) throw new ApiError(409, "Подключение станции отключено или недействительно. Создайте новый код в кабинете и подключите станцию заново.");
                 if (!Directory.Exists(Station.CloudDir))
                 {
@@ -285,7 +285,7 @@ namespace CyveRel.StationServer
                                 Station.ImportPhoto(file.FullName, "pb4", "cloud:" + folder.Name, folder.Name, folder.Name, Media.BuildTemplate("classic_portrait", folder.Name, "", null), null);
                                 cloud.imported.Add(key);
                                 imported++;
-                                if (Station.S.settings.savePhotosLocally.GetValueOrDefault(true)) Archive.Keep(folder.Name, file.FullName);
+                                if (Station.Current.settings.savePhotosLocally.GetValueOrDefault(true)) Archive.Keep(folder.Name, file.FullName);
                             }
                             catch (IOException error) { Console.Error.WriteLine(error.Message); errors++; }
                         }
@@ -326,11 +326,11 @@ namespace CyveRel.StationServer
         internal static Dictionary<string, object> Status(string eventKey)
         {
             bool station = string.IsNullOrEmpty(eventKey), cloudEvent = !station && eventKey.StartsWith("cloud:", StringComparison.Ordinal);
-            string eventName = station ? "" : cloudEvent ? eventKey.Substring("cloud:".Length) : Station.S.jobs.Where(job => job.eventKey == eventKey).Select(job => job.campaignName).FirstOrDefault() ?? "";
-            int? total = Station.S.cloud.connected && (station || cloudEvent) ? Photos(station ? Station.CloudDir : Path.Combine(Station.CloudDir, eventName)) : (int?)null;
+            string eventName = station ? "" : cloudEvent ? eventKey.Substring("cloud:".Length) : Station.Current.jobs.Where(job => job.eventKey == eventKey).Select(job => job.campaignName).FirstOrDefault() ?? "";
+            int? total = Station.Current.cloud.connected && (station || cloudEvent) ? Photos(station ? Station.CloudDir : Path.Combine(Station.CloudDir, eventName)) : (int?)null;
             return new Dictionary<string, object> {
-                { "enabled", Station.S.settings.savePhotosLocally.GetValueOrDefault(true) }, { "directory", Directory }, { "saved", Photos(station ? Directory : Path.Combine(Directory, eventName)) }, { "total", total },
-                { "prints", Station.S.jobs.Count(job => job.status == "printed" && (station || job.eventKey == eventKey)) }, { "error", "" }, { "scope", station ? "station" : "event" },
+                { "enabled", Station.Current.settings.savePhotosLocally.GetValueOrDefault(true) }, { "directory", Directory }, { "saved", Photos(station ? Directory : Path.Combine(Directory, eventName)) }, { "total", total },
+                { "prints", Station.Current.jobs.Count(job => job.status == "printed" && (station || job.eventKey == eventKey)) }, { "error", "" }, { "scope", station ? "station" : "event" },
                 { "eventName", eventName }, { "downloading", false }
             };
         }

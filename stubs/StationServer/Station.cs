@@ -13,7 +13,7 @@ namespace CyveRel.StationServer
     static class Station
     {
         internal static readonly object Gate = new object();
-        internal static State S;
+        internal static State Current;
         internal static List<PrinterEntry> Printers;
         internal static string DataDir, JobsDir, PicturesDir, CloudDir, Renderer;
         internal static readonly string[] PhotoExtensions = { ".jpg", ".jpeg", ".png" };
@@ -32,20 +32,20 @@ namespace CyveRel.StationServer
             JobsDir = Path.Combine(DataDir, "jobs");
             Directory.CreateDirectory(JobsDir);
             string stateFile = Path.Combine(DataDir, "state.json");
-            S = File.Exists(stateFile) ? Program.Json().Deserialize<State>(File.ReadAllText(stateFile, Program.Utf8)) : new State();
-            bool fresh = S.settings == null;
-            if (S.settings == null) S.settings = new Settings { printer = "", paper = "", savePhotosLocally = true, scaleMode = "fit" };
-            if (S.jobs == null) S.jobs = new List<Job>();
-            if (S.work == null) S.work = new Dictionary<string, JobWork>();
-            if (S.cloud == null) S.cloud = new CloudState();
-            if (S.cloud.imported == null) S.cloud.imported = new List<string>();
-            if (S.folder == null) S.folder = new FolderState();
-            if (S.folder.baseline == null) S.folder.baseline = new List<string>();
-            if (S.folder.imported == null) S.folder.imported = new List<string>();
-            if (S.auto == null) S.auto = new AutoPrintState();
-            if (S.auto.excluded == null) S.auto.excluded = new List<string>();
+            Current = File.Exists(stateFile) ? Program.Json().Deserialize<State>(File.ReadAllText(stateFile, Program.Utf8)) : new State();
+            bool fresh = Current.settings == null;
+            if (Current.settings == null) Current.settings = new Settings { printer = "", paper = "", savePhotosLocally = true, scaleMode = "fit" };
+            if (Current.jobs == null) Current.jobs = new List<Job>();
+            if (Current.work == null) Current.work = new Dictionary<string, JobWork>();
+            if (Current.cloud == null) Current.cloud = new CloudState();
+            if (Current.cloud.imported == null) Current.cloud.imported = new List<string>();
+            if (Current.folder == null) Current.folder = new FolderState();
+            if (Current.folder.baseline == null) Current.folder.baseline = new List<string>();
+            if (Current.folder.imported == null) Current.folder.imported = new List<string>();
+            if (Current.auto == null) Current.auto = new AutoPrintState();
+            if (Current.auto.excluded == null) Current.auto.excluded = new List<string>();
             // A job cut off in the middle of a send has an unknown result.
-            foreach (var job in S.jobs.Where(item => item.status == "submitting"))
+            foreach (var job in Current.jobs.Where(item => item.status == "submitting"))
             {
                 job.status = "needs_attention"; job.errorCode = "print_unknown"; job.requiresPrintCheck = true;
             }
@@ -69,7 +69,7 @@ namespace CyveRel.StationServer
             }
             // A new station starts on the first printer and its first paper: the window shows them for an
             // empty choice, and auto-print is previewed with the saved ones.
-            if (fresh && Printers.Count > 0 && Printers[0].papers.Count > 0) { S.settings.printer = Printers[0].name; S.settings.paper = Printers[0].papers[0].name; }
+            if (fresh && Printers.Count > 0 && Printers[0].papers.Count > 0) { Current.settings.printer = Printers[0].name; Current.settings.paper = Printers[0].papers[0].name; }
             Save();
         }
 
@@ -83,7 +83,7 @@ namespace CyveRel.StationServer
         internal static void Save()
         {
             string file = Path.Combine(DataDir, "state.json");
-            File.WriteAllText(file + ".tmp", Program.Json().Serialize(S), Program.Utf8);
+            File.WriteAllText(file + ".tmp", Program.Json().Serialize(Current), Program.Utf8);
             if (File.Exists(file)) File.Delete(file);
             File.Move(file + ".tmp", file);
         }
@@ -112,18 +112,18 @@ namespace CyveRel.StationServer
             job.canCancelSpool = sent && !job.pdf && string.IsNullOrEmpty(job.spoolCancelRequestedAt);
             job.canReprint = job.status == "printed" || sent;
             job.canRetry = job.status == "needs_attention" && !job.requiresPrintCheck;
-            job.currentConnection = !string.IsNullOrEmpty(job.connectionId) && S.cloud.connected && job.connectionId == S.cloud.connectionId;
+            job.currentConnection = !string.IsNullOrEmpty(job.connectionId) && Current.cloud.connected && job.connectionId == Current.cloud.connectionId;
         }
 
         internal static List<Job> OrderedJobs()
         {
-            foreach (var job in S.jobs) Flags(job);
-            return S.jobs.OrderByDescending(job => S.work[job.id].sequence).ToList();
+            foreach (var job in Current.jobs) Flags(job);
+            return Current.jobs.OrderByDescending(job => Current.work[job.id].sequence).ToList();
         }
 
         internal static Job FindJob(string id)
         {
-            var job = S.jobs.FirstOrDefault(item => item.id == id);
+            var job = Current.jobs.FirstOrDefault(item => item.id == id);
             if (job == null) throw new ApiError(404, "Задание больше недоступно: проверьте модерацию и другие станции.");
             return job;
         }
@@ -131,11 +131,11 @@ namespace CyveRel.StationServer
         /// <summary>Adds a job that waits for rendering. Callers hold Gate.</summary>
         internal static Job NewJob(string source, string eventKey, string campaignId, string campaignName, string origin)
         {
-            long sequence = ++S.nextSequence;
+            long sequence = ++Current.nextSequence;
             var job = new Job { id = "job-" + sequence.ToString(CultureInfo.InvariantCulture), status = "rendering", source = source, importedAt = Now(), eventKey = eventKey, campaignId = campaignId, campaignName = campaignName };
-            if (source == "pb4") { job.connectionId = S.cloud.connectionId; job.workspaceName = S.cloud.workspaceName; }
-            S.jobs.Add(job);
-            S.work[job.id] = new JobWork { sequence = sequence, origin = origin };
+            if (source == "pb4") { job.connectionId = Current.cloud.connectionId; job.workspaceName = Current.cloud.workspaceName; }
+            Current.jobs.Add(job);
+            Current.work[job.id] = new JobWork { sequence = sequence, origin = origin };
             Directory.CreateDirectory(JobDir(job.id));
             return job;
         }
@@ -145,7 +145,7 @@ namespace CyveRel.StationServer
         {
             var job = NewJob(source, eventKey, campaignId, campaignName, file);
             string directory = JobDir(job.id);
-            var work = S.work[job.id];
+            var work = Current.work[job.id];
             work.photo = "photo" + Path.GetExtension(file).ToLowerInvariant();
             File.Copy(file, Path.Combine(directory, work.photo));
             Media.WriteTemplate(directory, template, overlay);
@@ -155,15 +155,15 @@ namespace CyveRel.StationServer
 
         internal static void RemoveJob(Job job)
         {
-            S.jobs.Remove(job);
-            S.work.Remove(job.id);
+            Current.jobs.Remove(job);
+            Current.work.Remove(job.id);
             try { if (Directory.Exists(JobDir(job.id))) Directory.Delete(JobDir(job.id), true); }
             catch (IOException error) { Console.Error.WriteLine(error.Message); }
         }
 
         internal static void DeleteWorkingFiles(Job job)
         {
-            var work = S.work[job.id];
+            var work = Current.work[job.id];
             foreach (string name in new[] { work.photo, "sheet.png" })
             {
                 if (string.IsNullOrEmpty(name)) continue;
@@ -179,16 +179,16 @@ namespace CyveRel.StationServer
 
         internal static void StopAutoPrint()
         {
-            S.settings.autoPrint = false;
-            S.settings.autoPrintPolicy = null;
-            S.auto.excluded.Clear();
-            S.auto.sent = 0;
-            S.auto.token = null;
+            Current.settings.autoPrint = false;
+            Current.settings.autoPrintPolicy = null;
+            Current.auto.excluded.Clear();
+            Current.auto.sent = 0;
+            Current.auto.token = null;
         }
 
         internal static bool IsBusy()
         {
-            lock (Gate) return active > 0 || S.jobs.Any(job => job.status == "submitting" || job.status == "rendering");
+            lock (Gate) return active > 0 || Current.jobs.Any(job => job.status == "submitting" || job.status == "rendering");
         }
 
         internal static void Enter() { Interlocked.Increment(ref active); }
@@ -215,7 +215,7 @@ namespace CyveRel.StationServer
                 if (!File.Exists(sheet)) throw new ApiError(409, "Безопасный повтор подготовки недоступен. Проверьте очередь Windows.");
                 Directory.CreateDirectory(printer.output);
                 spool = Path.Combine(printer.output, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + id + (printer.isVirtual ? ".pdf" : ".png"));
-                settings = S.settings;
+                settings = Current.settings;
                 job.status = "submitting";
                 Flags(job);
                 Save();
@@ -231,9 +231,9 @@ namespace CyveRel.StationServer
             finally { Leave(); }
             lock (Gate)
             {
-                var job = S.jobs.FirstOrDefault(item => item.id == id);
+                var job = Current.jobs.FirstOrDefault(item => item.id == id);
                 if (job == null) return;
-                var work = S.work[id];
+                var work = Current.work[id];
                 if (error == null)
                 {
                     job.status = "submitted_to_spooler";
@@ -290,11 +290,11 @@ namespace CyveRel.StationServer
             JobWork work;
             lock (Gate)
             {
-                var job = S.jobs.Where(item => item.status == "rendering").OrderBy(item => S.work[item.id].sequence).FirstOrDefault();
+                var job = Current.jobs.Where(item => item.status == "rendering").OrderBy(item => Current.work[item.id].sequence).FirstOrDefault();
                 if (job == null) return false;
                 id = job.id;
                 directory = JobDir(id);
-                work = S.work[id];
+                work = Current.work[id];
                 Enter();
             }
             string error = null;
@@ -318,7 +318,7 @@ namespace CyveRel.StationServer
             finally { Leave(); }
             lock (Gate)
             {
-                var job = S.jobs.FirstOrDefault(item => item.id == id);
+                var job = Current.jobs.FirstOrDefault(item => item.id == id);
                 if (job == null) return true;
                 if (error == null) { job.status = "ready"; job.errorCode = null; work.renderError = null; }
                 else { job.status = "needs_attention"; job.errorCode = "render_failed"; work.renderError = error; Console.Error.WriteLine("Render " + id + ": " + error); }
@@ -333,7 +333,7 @@ namespace CyveRel.StationServer
             string id, printer, paper;
             lock (Gate)
             {
-                var settings = S.settings;
+                var settings = Current.settings;
                 if (!settings.autoPrint || settings.autoPrintPolicy == null) return;
                 var target = FindPrinter(settings.printer);
                 if (target == null || target.isVirtual || target.papers.All(item => item.name != settings.paper))
@@ -342,11 +342,11 @@ namespace CyveRel.StationServer
                     Save();
                     return;
                 }
-                var job = S.jobs.Where(item => item.status == "ready" && item.eventKey == settings.autoPrintPolicy.eventKey && !S.auto.excluded.Contains(item.id))
-                    .OrderBy(item => S.work[item.id].sequence).FirstOrDefault();
+                var job = Current.jobs.Where(item => item.status == "ready" && item.eventKey == settings.autoPrintPolicy.eventKey && !Current.auto.excluded.Contains(item.id))
+                    .OrderBy(item => Current.work[item.id].sequence).FirstOrDefault();
                 if (job == null) return;
                 id = job.id; printer = settings.printer; paper = settings.paper;
-                S.auto.sent++;
+                Current.auto.sent++;
             }
             try { Print(id, printer, paper, true); }
             catch (ApiError error)
@@ -354,8 +354,8 @@ namespace CyveRel.StationServer
                 Console.Error.WriteLine("Auto-print " + id + ": " + error.Message);
                 lock (Gate)
                 {
-                    S.auto.sent--;
-                    var job = S.jobs.FirstOrDefault(item => item.id == id);
+                    Current.auto.sent--;
+                    var job = Current.jobs.FirstOrDefault(item => item.id == id);
                     if (job != null && job.status == "ready") { job.status = "needs_attention"; job.errorCode = "print_failed"; Flags(job); Save(); }
                 }
             }
